@@ -1,0 +1,8 @@
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+	sealed class IgnoresAccessChecksToAttribute : Attribute
+	{
+		public IgnoresAccessChecksToAttribute(string assemblyName) { }
+	}
+}
