@@ -1,0 +1,17 @@
+// The loader's and the game's part: loads the plug-ins, then starts a local world (server and local player).
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace Host
+{
+    public static class Launcher
+    {
+        public static void Start(string pluginsDir)
+        {
+            Chainloader.Start(pluginsDir);
+            new GameObject("_GameMain", typeof(ZNet), typeof(global::Console));
+            Player.m_localPlayer = new GameObject("Player", typeof(Player)).GetComponent<Player>();
+            Engine.Step();
+        }
+    }
+}

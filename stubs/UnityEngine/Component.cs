@@ -1,0 +1,308 @@
+// Stand-in for the engine's Component, Transform, Behaviour and MonoBehaviour.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+        internal GameObject m_gameObject;
+
+        public GameObject gameObject => m_gameObject;
+
+        public Transform transform => m_gameObject?.transform;
+
+        public override string name
+        {
+            get { return m_gameObject?.name; }
+            set { m_gameObject.name = value; }
+        }
+
+        public string tag => m_gameObject.tag;
+
+        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
+
+        public T GetComponent<T>() => m_gameObject.GetComponent<T>();
+
+        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
+
+        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
+
+        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
+
+        public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
+
+        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
+
+        public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
+
+        internal override void OnDestroyNow()
+        {
+            base.OnDestroyNow();
+            m_gameObject?.m_components.Remove(this);
+        }
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        private Transform m_parent;
+        private readonly List<Transform> m_children = new List<Transform>();
+
+        public Vector3 localPosition { get; set; }
+
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+
+        public Vector3 localScale { get; set; } = Vector3.one;
+
+        public Transform parent
+        {
+            get { return m_parent; }
+            set { SetParent(value); }
+        }
+
+        public Transform root => m_parent == null ? this : m_parent.root;
+
+        public int childCount => m_children.Count;
+
+        public Vector3 position
+        {
+            get { return m_parent == null ? localPosition : m_parent.position + localPosition; }
+            set { localPosition = m_parent == null ? value : value - m_parent.position; }
+        }
+
+        public Quaternion rotation
+        {
+            get { return localRotation; }
+            set { localRotation = value; }
+        }
+
+        public Vector3 forward => rotation * Vector3.forward;
+
+        public void SetParent(Transform newParent)
+        {
+            SetParent(newParent, true);
+        }
+
+        public void SetParent(Transform newParent, bool worldPositionStays)
+        {
+            Vector3 world = position;
+            if (!ReferenceEquals(m_parent, null))
+            {
+                m_parent.m_children.Remove(this);
+            }
+
+            m_parent = newParent;
+            if (!ReferenceEquals(newParent, null))
+            {
+                newParent.m_children.Add(this);
+            }
+
+            if (worldPositionStays)
+            {
+                position = world;
+            }
+        }
+
+        public Transform GetChild(int index) => m_children[index];
+
+        public void SetAsLastSibling()
+        {
+            if (!ReferenceEquals(m_parent, null))
+            {
+                m_parent.m_children.Remove(this);
+                m_parent.m_children.Add(this);
+            }
+        }
+
+        public void SetAsFirstSibling()
+        {
+            if (!ReferenceEquals(m_parent, null))
+            {
+                m_parent.m_children.Remove(this);
+                m_parent.m_children.Insert(0, this);
+            }
+        }
+
+        public int GetSiblingIndex() => ReferenceEquals(m_parent, null) ? 0 : m_parent.m_children.IndexOf(this);
+
+        public Transform Find(string n)
+        {
+            Transform t = this;
+            foreach (string part in n.Split('/'))
+            {
+                t = t?.m_children.FirstOrDefault(c => c.name == part);
+            }
+
+            return t;
+        }
+
+        public bool IsChildOf(Transform p)
+        {
+            for (Transform t = this; t != null; t = t.m_parent)
+            {
+                if (t == p)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
+    }
+
+    public class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; }
+
+        public Vector2 anchorMax { get; set; }
+
+        public Vector2 anchoredPosition { get; set; }
+
+        public Vector2 sizeDelta { get; set; }
+
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+
+        public Vector2 offsetMin { get; set; }
+
+        public Vector2 offsetMax { get; set; }
+    }
+
+    public class Behaviour : Component
+    {
+        private bool m_enabled = true;
+
+        public bool enabled
+        {
+            get { return m_enabled; }
+            set
+            {
+                if (m_enabled == value)
+                {
+                    return;
+                }
+
+                m_enabled = value;
+                if (this is MonoBehaviour && gameObject.activeInHierarchy)
+                {
+                    Engine.Call(this, value ? "OnEnable" : "OnDisable");
+                }
+            }
+        }
+
+        public bool isActiveAndEnabled => m_enabled && !m_destroyed && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool m_started;
+        internal List<Engine.Routine> m_routines = new List<Engine.Routine>();
+        internal List<Engine.Pending> m_invokes = new List<Engine.Pending>();
+
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            var r = new Engine.Routine(routine);
+            m_routines.Add(r);
+            r.Advance();
+            return r.Handle;
+        }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            m_routines.RemoveAll(r => r.Handle == routine);
+        }
+
+        public void StopAllCoroutines()
+        {
+            m_routines.Clear();
+        }
+
+        public void Invoke(string methodName, float time)
+        {
+            m_invokes.Add(new Engine.Pending(methodName, Time.time + time, -1f));
+        }
+
+        public void InvokeRepeating(string methodName, float time, float repeatRate)
+        {
+            m_invokes.Add(new Engine.Pending(methodName, Time.time + time, repeatRate));
+        }
+
+        public void CancelInvoke()
+        {
+            m_invokes.Clear();
+        }
+
+        public void CancelInvoke(string methodName)
+        {
+            m_invokes.RemoveAll(p => p.Method == methodName);
+        }
+
+        public bool IsInvoking(string methodName)
+        {
+            return m_invokes.Any(p => p.Method == methodName);
+        }
+
+        internal override void OnDestroyNow()
+        {
+            if (!m_destroyed)
+            {
+                Engine.Call(this, "OnDestroy");
+            }
+
+            base.OnDestroyNow();
+            Engine.Forget(this);
+        }
+    }
+
+    public sealed class Coroutine
+    {
+    }
+
+    public class YieldInstruction
+    {
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_seconds;
+
+        public WaitForSeconds(float seconds)
+        {
+            m_seconds = seconds;
+        }
+    }
+
+    public sealed class WaitForEndOfFrame : YieldInstruction
+    {
+    }
+
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+
+        public object Current => null;
+
+        public bool MoveNext() => keepWaiting;
+
+        public void Reset()
+        {
+        }
+    }
+
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        private readonly Func<bool> m_predicate;
+
+        public WaitUntil(Func<bool> predicate)
+        {
+            m_predicate = predicate;
+        }
+
+        public override bool keepWaiting => !m_predicate();
+    }
+}
