@@ -22,16 +22,3 @@ public class ZNet : MonoBehaviour
         return false;
     }
 }
-
-public class Character : MonoBehaviour
-{
-}
-
-public class Humanoid : Character
-{
-}
-
-public class Player : Humanoid
-{
-    public static Player m_localPlayer;
-}

@@ -1,0 +1,4 @@
+// Stand-in for the game's network package.
+public class ZPackage
+{
+}
