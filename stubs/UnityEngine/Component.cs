@@ -171,6 +171,8 @@ namespace UnityEngine
         public Vector2 offsetMin { get; set; }
 
         public Vector2 offsetMax { get; set; }
+
+        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
 
     public class Behaviour : Component

@@ -1,0 +1,38 @@
+// Stand-in for the engine's UI module (UnityEngine.UI): Graphic, Text, Shadow and Outline, each holding what is set on it.
+namespace UnityEngine.UI
+{
+    public class Graphic : MonoBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+
+        public bool raycastTarget { get; set; } = true;
+
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class Text : Graphic
+    {
+        public Font font { get; set; }
+
+        public string text { get; set; } = "";
+
+        public int fontSize { get; set; } = 14;
+
+        public TextAnchor alignment { get; set; }
+
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+
+        public VerticalWrapMode verticalOverflow { get; set; }
+    }
+
+    public class Shadow : MonoBehaviour
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+    }
+
+    public class Outline : Shadow
+    {
+    }
+}
