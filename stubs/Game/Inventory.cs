@@ -1,4 +1,19 @@
 // Stand-in for the game's inventory.
+using System;
+using System.Collections.Generic;
+
 public class Inventory
 {
+    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+
+    public Action m_onChanged;
+
+    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
+
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+
+    public void Changed()
+    {
+        m_onChanged?.Invoke();
+    }
 }
