@@ -1,4 +1,5 @@
 // Stand-in for the game's item pickup and its item data.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
@@ -7,6 +8,77 @@ public class ItemDrop : MonoBehaviour
     {
         public class SharedData
         {
+        }
+
+        public int m_quality = 1;
+
+        public float m_durability = 100f;
+
+        public int m_variant;
+
+        public int m_worldLevel;
+
+        public long m_crafterID;
+
+        public string m_crafterName = "";
+
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+        public bool m_equipped;
+    }
+
+    public ItemData m_itemData = new ItemData();
+
+    public void SetQuality(int quality)
+    {
+        m_itemData.m_quality = quality;
+    }
+
+    /// <summary>Writes the pickup's item data to its own ZDO (index -1), where LoadFromZDO reads it back.</summary>
+    public void Save()
+    {
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview == null || !nview.IsValid() || !nview.IsOwner())
+        {
+            return;
+        }
+
+        var pkg = new ZPackage();
+        pkg.Write(m_itemData.m_quality);
+        pkg.Write(m_itemData.m_durability);
+        pkg.Write(m_itemData.m_variant);
+        pkg.Write(m_itemData.m_worldLevel);
+        pkg.Write(m_itemData.m_crafterID);
+        pkg.Write(m_itemData.m_crafterName);
+        pkg.Write(m_itemData.m_customData.Count);
+        foreach (KeyValuePair<string, string> kv in m_itemData.m_customData)
+        {
+            pkg.Write(kv.Key);
+            pkg.Write(kv.Value);
+        }
+
+        nview.GetZDO().Set(-1, pkg.GetArray());
+    }
+
+    /// <summary>Loads the item data the ZDO keeps under the index (-1: a pickup's own); where none is kept the item stays as it is.</summary>
+    public static void LoadFromZDO(int index, ItemData itemData, ZDO zdo)
+    {
+        byte[] data = zdo.GetByteArray(index, null);
+        if (data == null || data.Length == 0)
+        {
+            return;
+        }
+
+        var pkg = new ZPackage(data);
+        itemData.m_quality = pkg.ReadInt();
+        itemData.m_durability = pkg.ReadSingle();
+        itemData.m_variant = pkg.ReadInt();
+        itemData.m_worldLevel = pkg.ReadInt();
+        itemData.m_crafterID = pkg.ReadLong();
+        itemData.m_crafterName = pkg.ReadString();
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            itemData.m_customData[pkg.ReadString()] = pkg.ReadString();
         }
     }
 }

@@ -140,5 +140,13 @@ namespace UnityEngine
 
             return copy;
         }
+
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+        {
+            return FindObjectsByType<T>(sortMode).Where(o => findObjectsInactive == FindObjectsInactive.Include
+                || (o is GameObject go ? go : (o as Component)?.gameObject)?.activeInHierarchy != false).ToArray();
+        }
     }
+
+    public enum FindObjectsInactive { Exclude, Include }
 }
