@@ -29,7 +29,6 @@ public class ItemDrop : MonoBehaviour
 
         public bool m_equipped;
 
-        public float m_durability;
         public int m_quality = 1;
 
         public float m_durability = 100f;
@@ -43,8 +42,6 @@ public class ItemDrop : MonoBehaviour
         public string m_crafterName = "";
 
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-
-        public bool m_equipped;
     }
 
     public ItemData m_itemData = new ItemData();
