@@ -10,6 +10,8 @@ namespace Host
         {
             Chainloader.Start(pluginsDir);
             new GameObject("_GameMain", typeof(ZNet), typeof(global::Console));
+            new ZDOMan();
+            new GameObject("_ZoneCtrl", typeof(ZNetScene), typeof(RandEventSystem));
             Player.m_localPlayer = new GameObject("Player", typeof(Player)).GetComponent<Player>();
             Engine.Step();
         }

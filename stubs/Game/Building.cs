@@ -73,4 +73,11 @@ public class EnvMan : MonoBehaviour
     {
         return m_raining;
     }
+
+    public static bool m_isDay;
+
+    public static bool IsDay()
+    {
+        return m_isDay;
+    }
 }

@@ -1,8 +1,54 @@
 // Stand-in for the game's networked object data (ZDO) and its id.
 public class ZDO
 {
+    public ZDOID m_uid;
+
+    public UnityEngine.Vector3 m_position;
+
+    public int m_prefab;
+
+    public long m_owner;
+
+    public readonly System.Collections.Generic.Dictionary<int, bool> m_bools = new System.Collections.Generic.Dictionary<int, bool>();
+
+    /// <summary>Kept in the world save instead of being removed when no one is near.</summary>
+    public bool Persistent { get; set; }
+
+    public UnityEngine.Vector3 GetPosition()
+    {
+        return m_position;
+    }
+
+    public int GetPrefab()
+    {
+        return m_prefab;
+    }
+
+    public void SetOwner(long uid)
+    {
+        m_owner = uid;
+    }
+
+    public void Set(int hash, bool value)
+    {
+        m_bools[hash] = value;
+    }
+
+    public bool GetBool(int hash, bool defaultValue = false)
+    {
+        return m_bools.TryGetValue(hash, out bool value) ? value : defaultValue;
+    }
 }
 
 public struct ZDOID
 {
+    public long UserID;
+
+    public uint ID;
+
+    public ZDOID(long userID, uint id)
+    {
+        UserID = userID;
+        ID = id;
+    }
 }

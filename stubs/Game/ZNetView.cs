@@ -3,4 +3,32 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
+    public ZDO m_zdo;
+
+    /// <summary>Creates the object's networked data where the world has a ZDOMan.</summary>
+    private void Awake()
+    {
+        if (ZDOMan.instance != null)
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, name.GetHashCode());
+        }
+    }
+
+    public bool IsValid()
+    {
+        return m_zdo != null;
+    }
+
+    public ZDO GetZDO()
+    {
+        return m_zdo;
+    }
+
+    /// <summary>Removes the object and its networked data.</summary>
+    public void Destroy()
+    {
+        ZDOMan.instance.DestroyZDO(m_zdo);
+        m_zdo = null;
+        Object.Destroy(gameObject);
+    }
 }
