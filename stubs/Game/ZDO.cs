@@ -5,8 +5,6 @@ public class ZDO
 {
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
-    private long m_owner = ZDOMan.GetSessionID();
-
     public void Set(int hash, byte[] value)
     {
         m_byteArrays[hash] = value;
@@ -17,9 +15,42 @@ public class ZDO
         return m_byteArrays.TryGetValue(hash, out byte[] value) ? value : defaultValue;
     }
 
+    public ZDOID m_uid;
+
+    public UnityEngine.Vector3 m_position;
+
+    public int m_prefab;
+
+    public long m_owner = ZDOMan.GetSessionID();
+
+    public readonly System.Collections.Generic.Dictionary<int, bool> m_bools = new System.Collections.Generic.Dictionary<int, bool>();
+
+    /// <summary>Kept in the world save instead of being removed when no one is near.</summary>
+    public bool Persistent { get; set; }
+
+    public UnityEngine.Vector3 GetPosition()
+    {
+        return m_position;
+    }
+
+    public int GetPrefab()
+    {
+        return m_prefab;
+    }
+
     public void SetOwner(long uid)
     {
         m_owner = uid;
+    }
+
+    public void Set(int hash, bool value)
+    {
+        m_bools[hash] = value;
+    }
+
+    public bool GetBool(int hash, bool defaultValue = false)
+    {
+        return m_bools.TryGetValue(hash, out bool value) ? value : defaultValue;
     }
 
     /// <summary>Owned by this machine's session.</summary>
@@ -31,4 +62,13 @@ public class ZDO
 
 public struct ZDOID
 {
+    public long UserID;
+
+    public uint ID;
+
+    public ZDOID(long userID, uint id)
+    {
+        UserID = userID;
+        ID = id;
+    }
 }

@@ -3,16 +3,33 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
-    private ZDO m_zdo = new ZDO();
+    public ZDO m_zdo = new ZDO();
+
+    /// <summary>Creates the object's networked data where the world has a ZDOMan.</summary>
+    private void Awake()
+    {
+        if (ZDOMan.instance != null)
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, name.GetHashCode());
+        }
+    }
+
+    public bool IsValid()
+    {
+        return m_zdo != null;
+    }
 
     public ZDO GetZDO()
     {
         return m_zdo;
     }
 
-    public bool IsValid()
+    /// <summary>Removes the object and its networked data.</summary>
+    public void Destroy()
     {
-        return m_zdo != null;
+        ZDOMan.instance.DestroyZDO(m_zdo);
+        m_zdo = null;
+        Object.Destroy(gameObject);
     }
 
     public bool IsOwner()
