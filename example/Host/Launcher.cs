@@ -11,6 +11,8 @@ namespace Host
             Chainloader.Start(pluginsDir);
             new GameObject("_GameMain", typeof(ZNet), typeof(global::Console));
             Player.m_localPlayer = new GameObject("Player", typeof(Player)).GetComponent<Player>();
+            Player.m_localPlayer.m_nview = Player.m_localPlayer.gameObject.AddComponent<ZNetView>();
+            Player.m_localPlayer.m_nview.m_zdo = new ZDO { m_owner = ZDOMan.GetSessionID() };
             Engine.Step();
         }
     }

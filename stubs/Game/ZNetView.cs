@@ -3,4 +3,15 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
+    public ZDO m_zdo;
+
+    public bool IsValid()
+    {
+        return m_zdo != null;
+    }
+
+    public bool IsOwner()
+    {
+        return IsValid() && m_zdo.IsOwner();
+    }
 }
