@@ -13,6 +13,8 @@ namespace Host
             new ZDOMan();
             new GameObject("_ZoneCtrl", typeof(ZNetScene), typeof(RandEventSystem));
             Player.m_localPlayer = new GameObject("Player", typeof(Player)).GetComponent<Player>();
+            Player.m_localPlayer.m_nview = Player.m_localPlayer.gameObject.AddComponent<ZNetView>();
+            Player.m_localPlayer.m_nview.m_zdo = new ZDO { m_owner = ZDOMan.GetSessionID() };
             Engine.Step();
         }
     }

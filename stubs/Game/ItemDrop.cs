@@ -17,13 +17,15 @@ public class ItemDrop : MonoBehaviour
             public bool m_useDurability;
 
             public float m_durabilityDrain;
+
+            public float m_equipDuration = 1f;
         }
 
         public enum ItemType
         {
             None = 0,
             Shoulder = 17,
-        }
+Material = 1,Consumable = 2,OneHandedWeapon = 3        }
 
         public SharedData m_shared = new SharedData();
 
@@ -42,6 +44,11 @@ public class ItemDrop : MonoBehaviour
         public string m_crafterName = "";
 
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+        public bool IsEquipable()
+        {
+            return m_shared.m_itemType == ItemType.OneHandedWeapon;
+        }
     }
 
     public ItemData m_itemData = new ItemData();
