@@ -11,6 +11,7 @@ namespace Host
             Chainloader.Start(pluginsDir);
             new GameObject("_GameMain", typeof(ZNet), typeof(global::Console));
             Player.m_localPlayer = new GameObject("Player", typeof(Player)).GetComponent<Player>();
+            new GameObject("_ZNetScene", typeof(ZNetScene));
             Engine.Step();
         }
     }

@@ -3,8 +3,159 @@ using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
+    public Character m_character;
+
+    public Tameable m_tamable;
+
+    public System.Collections.Generic.List<Vector3> m_path = new System.Collections.Generic.List<Vector3>();
+
+    public Vector3 m_moveDir;
+
+    public bool m_alerted;
+
+    public bool m_patrol;
+
+    public Vector3 m_patrolPoint;
+
+    public float m_randomMoveRange = 4f;
+
+    public float m_randomMoveInterval = 5f;
+
+    public float m_randomMoveUpdateTimer;
+
+    public Vector3 m_randomMoveTarget;
+
+    public bool m_reachedRandomMoveTarget = true;
+
+    protected virtual void Awake()
+    {
+        m_character = GetComponent<Character>();
+        m_tamable = GetComponent<Tameable>();
+    }
+
+    /// <summary>One step of the creature's thinking; the wander timer runs down.</summary>
+    public virtual bool UpdateAI(float dt)
+    {
+        m_randomMoveUpdateTimer -= dt;
+        return true;
+    }
+
+    public void StopMoving()
+    {
+        m_moveDir = Vector3.zero;
+    }
+
+    public void SetAlerted(bool alert)
+    {
+        m_alerted = alert;
+    }
+
+    public void ResetRandomMovement()
+    {
+        m_reachedRandomMoveTarget = true;
+        m_randomMoveUpdateTimer = 0f;
+    }
+
+    public bool GetPatrolPoint(out Vector3 point)
+    {
+        point = m_patrolPoint;
+        return m_patrol;
+    }
+
+    public void SetPatrolPoint()
+    {
+        SetPatrolPoint(transform.position);
+    }
+
+    public void SetPatrolPoint(Vector3 point)
+    {
+        m_patrol = true;
+        m_patrolPoint = point;
+    }
+
+    public void ResetPatrolPoint()
+    {
+        m_patrol = false;
+    }
+
+    /// <summary>Heads for the point (flat distance); true once within dist of it.</summary>
+    public bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        if (m_character != null)
+        {
+            m_character.SetRun(run);
+        }
+
+        Vector3 d = point - transform.position;
+        d.y = 0f;
+        if (d.magnitude <= dist)
+        {
+            StopMoving();
+            return true;
+        }
+
+        m_moveDir = d.normalized;
+        return false;
+    }
+
+    public void Follow(GameObject go, float dt)
+    {
+        MoveTo(dt, go.transform.position, 3f, false);
+    }
+
+    /// <summary>Wanders to a random point within m_randomMoveRange of the centre, a new one each interval.</summary>
+    public void RandomMovement(float dt, Vector3 centerPoint, bool snapToGround)
+    {
+        if (m_randomMoveUpdateTimer <= 0f)
+        {
+            m_randomMoveTarget = centerPoint + Quaternion.Euler(0f, Random.Range(0, 360), 0f) * Vector3.forward * Random.Range(0f, m_randomMoveRange);
+            m_reachedRandomMoveTarget = false;
+            m_randomMoveUpdateTimer = m_randomMoveInterval;
+        }
+
+        if (!m_reachedRandomMoveTarget && MoveTo(dt, m_randomMoveTarget, 0.2f, false))
+        {
+            m_reachedRandomMoveTarget = true;
+        }
+    }
 }
 
 public class MonsterAI : BaseAI
 {
+    public Character m_targetCreature;
+
+    public StaticTarget m_targetStatic;
+
+    public GameObject m_follow;
+
+    public GameObject GetFollowTarget() => m_follow;
+
+    public void SetFollowTarget(GameObject go)
+    {
+        m_follow = go;
+    }
+
+    /// <summary>Hunts its target, else follows, else wanders about its patrol point (or where it stands).</summary>
+    public override bool UpdateAI(float dt)
+    {
+        base.UpdateAI(dt);
+        if (m_targetCreature != null)
+        {
+            MoveTo(dt, m_targetCreature.transform.position, 1f, true);
+        }
+        else if (m_targetStatic != null)
+        {
+            MoveTo(dt, m_targetStatic.transform.position, 1f, true);
+        }
+        else if (m_follow != null)
+        {
+            Follow(m_follow, dt);
+        }
+        else
+        {
+            RandomMovement(dt, GetPatrolPoint(out Vector3 point) ? point : transform.position, true);
+        }
+
+        return true;
+    }
 }

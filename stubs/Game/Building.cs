@@ -39,6 +39,81 @@ public class WearNTear : MonoBehaviour
 
 public class Ship : MonoBehaviour
 {
+    public enum Speed
+    {
+        Stop,
+        Back,
+        Slow,
+        Half,
+        Full,
+    }
+
+    public Speed m_speed;
+
+    public ZNetView m_nview;
+
+    public Rigidbody m_body;
+
+    public bool m_hasSail;
+
+    public bool m_sailWasInPosition = true;
+
+    public BoxCollider m_floatCollider;
+
+    public float m_upsideDownDmg = 20f;
+
+    /// <summary>The players aboard.</summary>
+    public readonly System.Collections.Generic.List<Player> m_players = new System.Collections.Generic.List<Player>();
+
+    /// <summary>The ship the local player is aboard.</summary>
+    public static Ship GetLocalShip()
+    {
+        foreach (Ship ship in Object.FindObjectsByType<Ship>(FindObjectsSortMode.None))
+        {
+            if (Player.m_localPlayer != null && ship.IsPlayerInBoat(Player.m_localPlayer))
+            {
+                return ship;
+            }
+        }
+
+        return null;
+    }
+
+    public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
+
+    /// <summary>The ship takes its network view and body.</summary>
+    public void Start()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+    }
+
+    public void FixedUpdate()
+    {
+        CustomFixedUpdate(Time.fixedDeltaTime);
+    }
+
+    /// <summary>The ship's physics step: the hull moves by its body's speed and takes upside-down damage.</summary>
+    public void CustomFixedUpdate(float fixedDeltaTime)
+    {
+        if (m_body == null)
+        {
+            return;
+        }
+
+        m_body.position += m_body.linearVelocity * fixedDeltaTime;
+        UpdateUpsideDmg(fixedDeltaTime);
+    }
+
+    /// <summary>An upside-down hull loses health.</summary>
+    public void UpdateUpsideDmg(float dt)
+    {
+        WearNTear wear = GetComponent<WearNTear>();
+        if (transform.up.y < 0f && wear != null)
+        {
+            wear.m_health -= m_upsideDownDmg * dt;
+        }
+    }
 }
 
 public class WaterVolume : MonoBehaviour

@@ -3,6 +3,13 @@ using UnityEngine;
 
 public class MessageHud : MonoBehaviour
 {
+    public static MessageHud instance;
+
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2,
+    }
 }
 
 public class Hud : MonoBehaviour
@@ -11,8 +18,21 @@ public class Hud : MonoBehaviour
 
 public class Menu : MonoBehaviour
 {
+    public static bool m_visible;
+
+    public static bool IsVisible() => m_visible;
 }
 
 public class Chat : Terminal
 {
+    public static Chat instance;
+
+    public bool m_focused;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public bool HasFocus() => m_focused;
 }

@@ -85,4 +85,8 @@ public class Console : Terminal
     {
         instance = this;
     }
+
+    public bool m_visible;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
 }

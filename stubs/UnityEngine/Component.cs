@@ -154,6 +154,25 @@ namespace UnityEngine
         }
 
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
+
+        public Vector3 up => rotation * Vector3.up;
+
+        public Vector3 right => rotation * Vector3.right;
+
+        /// <summary>The rotation as angles in degrees (0 to 360), in the engine's Z, X, Y order.</summary>
+        public Vector3 eulerAngles
+        {
+            get
+            {
+                Quaternion q = rotation;
+                float x = (float)System.Math.Asin(Mathf.Clamp(2f * (q.w * q.x - q.y * q.z), -1f, 1f));
+                float y = (float)System.Math.Atan2(2f * (q.w * q.y + q.x * q.z), 1f - 2f * (q.x * q.x + q.y * q.y));
+                float z = (float)System.Math.Atan2(2f * (q.w * q.z + q.x * q.y), 1f - 2f * (q.x * q.x + q.z * q.z));
+                return new Vector3(Degrees(x), Degrees(y), Degrees(z));
+            }
+        }
+
+        private static float Degrees(float radians) => (radians * 180f / Mathf.PI + 360f) % 360f;
     }
 
     public class RectTransform : Transform

@@ -20,6 +20,7 @@ namespace UnityEngine
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4,
+        AltGr = 313,
     }
 
     public static class Input

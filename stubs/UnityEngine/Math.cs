@@ -124,6 +124,11 @@ namespace UnityEngine
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() ^ z.GetHashCode();
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
+
+        public void Normalize()
+        {
+            this = normalized;
+        }
     }
 
     public struct Quaternion

@@ -215,7 +215,7 @@ namespace Pelsavex.SteadySail
                     ?? TameDeck.FindNearby(user, Plugin.ShipXferRange.Value);
                 // SnapOnDeck already sets the pet to stay, so a successful snap records no entry.
                 // DockAfterBoard only marks the pet and plays the effect.
-                if (userAboard && ship != null && SnapOnDeck(pet, user, ship))
+                if (Plugin.DeckSnap.Value && userAboard && ship != null && SnapOnDeck(pet, user, ship))
                 {
                     DockAfterBoard(tame);
                     return;

@@ -16,6 +16,13 @@ internal static class TameableEIsPet
 {
     private static bool Prefix(Tameable __instance, Humanoid user, bool hold, bool alt, ref bool __result)
     {
+        if (!hold && alt && TameShipXfer.TryGetAltAction(__instance, user, out var mode))
+        {
+            TameShipXfer.Request(__instance, user, mode);
+            TameShipXfer.MessageLocal(user, __instance, mode);
+            __result = true;
+            return false;
+        }
         if (hold || alt || !__instance.IsTamed() || __instance.m_nview == null || !__instance.m_nview.IsValid()) return true;
         // A press within one second of the last pet does nothing and reports false; e.g. last pet
         // at 10.0, a press at 10.8 is ignored and one at 11.1 pets.

@@ -1,0 +1,6 @@
+// Stand-in for the game's building piece.
+using UnityEngine;
+
+public class Piece : MonoBehaviour
+{
+}

@@ -1,0 +1,5 @@
+// Stand-in for the game's player statistics.
+public enum PlayerStatType
+{
+    Pets,
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's popup base type.
+public class PopupBase
+{
+}

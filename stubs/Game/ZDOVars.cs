@@ -1,0 +1,5 @@
+// Stand-in for the game's keys of networked object data.
+public static class ZDOVars
+{
+    public static readonly int s_follow = "follow".GetHashCode();
+}

@@ -1,0 +1,36 @@
+// Working replacement of the SeneaL UI mod's notices: announcements and hud messages, kept in the order shown.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace SeneaLUI.Hud
+{
+    public static class Notices
+    {
+        /// <summary>Every notice shown, oldest first.</summary>
+        public static readonly List<string> Shown = new List<string>();
+
+        /// <summary>Announces the text under its topic; nothing to show is not announced.</summary>
+        public static bool TryAnnounce(object source, string topic, string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return false;
+            }
+
+            Shown.Add(topic + ": " + text);
+            return true;
+        }
+
+        /// <summary>Shows the text as a message of the given hud.</summary>
+        public static bool TryMessage(MessageHud hud, MessageHud.MessageType type, string text, int amount, Sprite icon, bool flag)
+        {
+            if (hud == null || string.IsNullOrEmpty(text))
+            {
+                return false;
+            }
+
+            Shown.Add(text);
+            return true;
+        }
+    }
+}
