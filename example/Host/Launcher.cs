@@ -12,9 +12,7 @@ namespace Host
             new GameObject("_GameMain", typeof(ZNet), typeof(global::Console));
             new ZDOMan();
             new GameObject("_ZoneCtrl", typeof(ZNetScene), typeof(RandEventSystem));
-            Player.m_localPlayer = new GameObject("Player", typeof(Player)).GetComponent<Player>();
-            Player.m_localPlayer.m_nview = Player.m_localPlayer.gameObject.AddComponent<ZNetView>();
-            Player.m_localPlayer.m_nview.m_zdo = new ZDO { m_owner = ZDOMan.GetSessionID() };
+            Player.m_localPlayer = new GameObject("Player", typeof(ZNetView), typeof(Player)).GetComponent<Player>();
             Engine.Step();
         }
     }

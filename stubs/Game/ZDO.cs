@@ -15,7 +15,7 @@ public class ZDO
         return m_byteArrays.TryGetValue(hash, out byte[] value) ? value : defaultValue;
     }
 
-    public ZDOID m_uid;
+    public ZDOID m_uid = new ZDOID(ZDOMan.GetSessionID(), ++s_nextId);
 
     public UnityEngine.Vector3 m_position;
 
@@ -57,6 +57,21 @@ public class ZDO
     public bool IsOwner()
     {
         return m_owner == ZDOMan.GetSessionID();
+    }
+    private static uint s_nextId;
+
+    private readonly System.Collections.Generic.Dictionary<int, string> m_strings = new System.Collections.Generic.Dictionary<int, string>();
+
+    public void Set(int hash, string value)
+    {
+        m_strings[hash] = value;
+    }
+
+    public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string value) ? value : defaultValue;
+
+    public void SetPosition(UnityEngine.Vector3 pos)
+    {
+        m_position = pos;
     }
 }
 

@@ -4,4 +4,5 @@ public static class ZDOVars
     public static int s_eventCreature = "eventCreature".GetHashCode();
 
     public static int s_tamed = "tamed".GetHashCode();
+    public static readonly int s_follow = "follow".GetHashCode();
 }
