@@ -301,20 +301,6 @@ namespace Pelsavex.LanternTrinket
         }
     }
 
-    // After a successful equip by the player, the lantern moves into the chosen cell
-    // and starts dark.
-    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.EquipItem))]
-    internal static class EquipIntoWisp
-    {
-        private static void Postfix(Humanoid __instance, ItemDrop.ItemData item, bool __result)
-        {
-            // Failed equips and equips by anything other than a Player are ignored.
-            if (!__result || __instance is not Player player) return;
-            WispSlot.Move(player, item);
-            Plugin.StartDark(player, item);
-        }
-    }
-
     // While the Charm cell is the chosen wisp cell, treat the lantern as a charm.
     internal static class CountLanternAsCharm
     {
@@ -432,34 +418,6 @@ namespace Pelsavex.LanternTrinket
         public static void ResetMagicTotals(Player player)
         {
             Plugin.ResetMagicTotals(player);
-        }
-    }
-
-    // Drops a dark lantern from the magic equipment list EpicLoot counts.
-    [HarmonyPatch]
-    internal static class HideDarkLanternMagic
-    {
-        private static bool Prepare()
-        {
-            return AccessTools.Method("EpicLoot.PlayerExtensions:GetMagicEquipment") != null;
-        }
-
-        private static MethodBase TargetMethod()
-        {
-            return AccessTools.Method("EpicLoot.PlayerExtensions:GetMagicEquipment");
-        }
-
-        private static void Postfix(List<ItemDrop.ItemData> __result)
-        {
-            if (Plugin.EnchantsOnlyWhileLit == null || !Plugin.EnchantsOnlyWhileLit.Value
-                || __result == null) return;
-            // The loop walks backwards so that RemoveAt does not skip the item after a removed
-            // one.
-            for (int i = __result.Count - 1; i >= 0; i--)
-            {
-                ItemDrop.ItemData item = __result[i];
-                if (Lit.IsLantern(item) && !Lit.LightOn(item)) __result.RemoveAt(i);
-            }
         }
     }
 }

@@ -52,6 +52,11 @@ namespace Pelsavex.LanternTrinket
             if (setup != null)
                 harmony.Patch(setup, postfix: new HarmonyMethod(typeof(WispLight), nameof(AfterSetup)));
 
+            // The item tooltip names the hotkey on a wisplight.
+            var tooltip = AccessTools.Method(typeof(ItemDrop.ItemData), "GetTooltip", new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int) });
+            if (tooltip != null)
+                harmony.Patch(tooltip, postfix: new HarmonyMethod(typeof(WispLight), nameof(AfterTooltip)));
+
             _applied = true;
         }
 
@@ -70,6 +75,11 @@ namespace Pelsavex.LanternTrinket
             // nothing is forced.
             if (!_hidden || __instance == null || __instance.m_character != Player.m_localPlayer) return;
             ApplyTo(__instance);
+        }
+
+        private static void AfterTooltip(ItemDrop.ItemData item, ref string __result)
+        {
+            AppendTooltip(item, ref __result);
         }
 
         public static void SyncLocal()

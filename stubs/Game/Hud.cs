@@ -3,6 +3,13 @@ using UnityEngine;
 
 public class MessageHud : MonoBehaviour
 {
+    public static MessageHud instance;
+
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2,
+    }
 }
 
 public class Hud : MonoBehaviour
@@ -11,8 +18,22 @@ public class Hud : MonoBehaviour
 
 public class Menu : MonoBehaviour
 {
+    public static bool visible;
+
+    public static bool IsVisible()
+    {
+        return visible;
+    }
 }
 
 public class Chat : Terminal
 {
+    public static Chat instance;
+
+    public bool m_focused;
+
+    public bool HasFocus()
+    {
+        return m_focused;
+    }
 }

@@ -85,4 +85,11 @@ public class Console : Terminal
     {
         instance = this;
     }
+
+    public static bool visible;
+
+    public static bool IsVisible()
+    {
+        return visible;
+    }
 }

@@ -1,0 +1,13 @@
+// Stand-in for the game's integer grid position.
+public struct Vector2i
+{
+    public int x;
+
+    public int y;
+
+    public Vector2i(int x, int y)
+    {
+        this.x = x;
+        this.y = y;
+    }
+}
