@@ -66,9 +66,6 @@ public class Character : MonoBehaviour
 
     public float m_groundForceTimer;
 
-    /// <summary>The messages shown to this character, oldest first.</summary>
-    public readonly System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
-
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -101,7 +98,7 @@ public class Character : MonoBehaviour
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
-        Messages.Add(msg);
+        m_messages.Add(msg);
     }
 
     /// <summary>The ship whose body the character last stood on.</summary>
@@ -116,6 +113,15 @@ public class Character : MonoBehaviour
             v.y = m_jumpForce;
             m_body.linearVelocity = v;
         }
+    }
+    public SEMan m_seman = new SEMan();
+
+    /// <summary>The messages shown to this character, oldest first.</summary>
+    public readonly List<string> m_messages = new List<string>();
+
+    public SEMan GetSEMan()
+    {
+        return m_seman;
     }
 }
 
@@ -153,7 +159,7 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {
-        return item != null && (item == m_rightItem || item == m_leftItem);
+        return item != null && (item.m_equipped || item == m_rightItem || item == m_leftItem);
     }
 
     /// <summary>Empties the hands (the right one only when asked), with the sheathe animation when asked.</summary>
@@ -166,6 +172,41 @@ public class Humanoid : Character
         }
 
         m_hideAnimation = animation;
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null)
+        {
+            return false;
+        }
+
+        item.m_equipped = true;
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item != null)
+        {
+            item.m_equipped = false;
+        }
+    }
+
+    /// <summary>Takes the item out of the inventory (unequipped first); the ground is not modelled.</summary>
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (item.m_equipped)
+        {
+            UnequipItem(item, false);
+        }
+
+        return inventory.m_inventory.Remove(item);
+    }
+
+    public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt)
+    {
+        item.m_durability -= dt;
     }
 }
 
@@ -299,4 +340,6 @@ public class Player : Humanoid
         Object.Destroy(piece.gameObject);
         return true;
     }
+
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 }

@@ -18,9 +18,9 @@ public class Hud : MonoBehaviour
 
 public class Menu : MonoBehaviour
 {
-    public static bool m_visible;
+    public static bool visible;
 
-    public static bool IsVisible() => m_visible;
+    public static bool IsVisible() => visible;
 }
 
 public class Chat : Terminal

@@ -16,4 +16,13 @@ public class Inventory
     {
         m_onChanged?.Invoke();
     }
+
+    public int m_width = 8;
+
+    public int m_height = 4;
+
+    public ItemDrop.ItemData GetItemAt(int x, int y)
+    {
+        return m_inventory.Find(item => item.m_gridPos.x == x && item.m_gridPos.y == y);
+    }
 }

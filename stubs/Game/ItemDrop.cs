@@ -19,13 +19,15 @@ public class ItemDrop : MonoBehaviour
             public float m_durabilityDrain;
 
             public float m_equipDuration = 1f;
+
+            public StatusEffect m_equipStatusEffect;
         }
 
         public enum ItemType
         {
             None = 0,
             Shoulder = 17,
-Material = 1,Consumable = 2,OneHandedWeapon = 3        }
+Material = 1,Consumable = 2,OneHandedWeapon = 3        ,Helmet = 6,Chest = 7,Ammo = 9,Legs = 11,Misc = 16,Utility = 18,AmmoNonEquipable = 23,Trinket = 24}
 
         public SharedData m_shared = new SharedData();
 
@@ -48,6 +50,16 @@ Material = 1,Consumable = 2,OneHandedWeapon = 3        }
         public bool IsEquipable()
         {
             return m_shared.m_itemType == ItemType.OneHandedWeapon;
+        }
+
+        public GameObject m_dropPrefab;
+
+        public Vector2i m_gridPos;
+
+        /// <summary>The tooltip text: the item's name.</summary>
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1)
+        {
+            return item.m_shared.m_name;
         }
     }
 

@@ -86,7 +86,7 @@ public class Console : Terminal
         instance = this;
     }
 
-    public bool m_visible;
+    public static bool visible;
 
-    public static bool IsVisible() => instance != null && instance.m_visible;
+    public static bool IsVisible() => visible;
 }

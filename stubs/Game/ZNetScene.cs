@@ -1,5 +1,7 @@
 // Stand-in for the game's scene of networked objects and prefabs.
 using UnityEngine;
+// Stand-in for the game's scene of networked objects and prefabs.
+using System.Collections.Generic;
 
 public class ZNetScene : MonoBehaviour
 {

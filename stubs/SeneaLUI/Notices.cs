@@ -6,8 +6,8 @@ namespace SeneaLUI.Hud
 {
     public static class Notices
     {
-        /// <summary>Every notice shown, oldest first.</summary>
-        public static readonly List<string> Shown = new List<string>();
+        /// <summary>The lines posted, oldest first.</summary>
+        public static readonly List<string> Lines = new List<string>();
 
         /// <summary>Announces the text under its topic; nothing to show is not announced.</summary>
         public static bool TryAnnounce(object source, string topic, string text)
@@ -17,7 +17,7 @@ namespace SeneaLUI.Hud
                 return false;
             }
 
-            Shown.Add(topic + ": " + text);
+            Lines.Add(topic + ": " + text);
             return true;
         }
 
@@ -29,7 +29,7 @@ namespace SeneaLUI.Hud
                 return false;
             }
 
-            Shown.Add(text);
+            Lines.Add(text);
             return true;
         }
     }

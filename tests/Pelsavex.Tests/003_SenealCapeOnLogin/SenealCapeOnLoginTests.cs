@@ -41,7 +41,6 @@ namespace Pelsavex.Tests.SenealCapeOnLogin
                 CapeSlot.Item = null;
                 CapeSlot._owner = null;
                 CapeSlot.MovementModifier = 0f;
-                Slots.EquipRow.Remove(player.GetInventory());
                 UnityEngine.Object.Destroy(player.gameObject);
             }
         }
@@ -70,13 +69,13 @@ namespace Pelsavex.Tests.SenealCapeOnLogin
                 {
                     CapeSlot.Item = null;
                     cape.m_equipped = false;
-                    Slots.EquipRow.Remove(player.GetInventory());
+                    cape.m_gridPos = default(Vector2i);
                     hook();
                     Assert.Same(cape, CapeSlot.Item);
                     Assert.Same(player, CapeSlot._owner);
                     Assert.True(cape.m_equipped);
                     Assert.Equal(0.05f, CapeSlot.MovementModifier);
-                    Assert.Equal(new[] { cape }, Slots.EquipRow[player.GetInventory()]);
+                    Assert.Equal(Slots.SlotCell(player.GetInventory(), 1), cape.m_gridPos);
                 }
             });
         }
@@ -94,7 +93,7 @@ namespace Pelsavex.Tests.SenealCapeOnLogin
                 Backpacks.On = true;
                 Engine.Step();
                 Assert.Same(cape, CapeSlot.Item);
-                Assert.Contains(cape, Slots.EquipRow[player.GetInventory()]);
+                Assert.Equal(Slots.SlotCell(player.GetInventory(), 1), cape.m_gridPos);
             });
         }
 

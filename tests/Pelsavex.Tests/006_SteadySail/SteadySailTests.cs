@@ -167,7 +167,7 @@ namespace Pelsavex.Tests.SteadySail
             Assert.True(helm.Interact(player, false, false));
             Assert.Null(helm.m_user);
             Assert.Equal(1f, ship.transform.up.y, 3);
-            Assert.Equal("Righting the ship", player.Messages.Last());
+            Assert.Equal("Righting the ship", player.m_messages.Last());
 
             ship.transform.rotation = Quaternion.Euler(0f, 0f, 180f);
             ship.m_nview.GetZDO().m_owner = 2L;
@@ -281,9 +281,9 @@ namespace Pelsavex.Tests.SteadySail
             player.Interact(wolf.gameObject, false, false);
             Assert.Equal(Time.time, wolf.m_lastPetTime);
             Assert.Null(wolf.m_monsterAI.GetFollowTarget());
-            Assert.Equal("Wolf $hud_tamelove", player.Messages.Last());
+            Assert.Equal("Wolf $hud_tamelove", player.m_messages.Last());
             Assert.False(wolf.Interact(player, false, false));
-            Assert.Single(player.Messages);
+            Assert.Single(player.m_messages);
             Destroy(launcher, player, wolf);
         }
 
@@ -298,14 +298,14 @@ namespace Pelsavex.Tests.SteadySail
             player.m_hoveringCreature = boar.m_character;
 
             Press(KeyCode.Y);
-            Assert.Equal("Boar $hud_tamefollow", player.Messages.Last());
+            Assert.Equal("Boar $hud_tamefollow", player.m_messages.Last());
             Assert.Equal("Viking", boar.m_nview.GetZDO().GetString(ZDOVars.s_follow, ""));
             var ai = boar.GetComponent<AnimalAI>();
             ai.UpdateAI(0.02f);
             Assert.Equal(new Vector3(-1f, 0f, 0f), ai.m_moveDir);
 
             Press(KeyCode.Y);
-            Assert.Equal("Boar $hud_tamestay", player.Messages.Last());
+            Assert.Equal("Boar $hud_tamestay", player.m_messages.Last());
             Assert.Equal("", boar.m_nview.GetZDO().GetString(ZDOVars.s_follow, ""));
             Destroy(launcher, player, boar);
         }
@@ -321,20 +321,20 @@ namespace Pelsavex.Tests.SteadySail
             Assert.EndsWith("This one boards with you — climb aboard", wolf.GetHoverText());
 
             Press(KeyCode.U);
-            Assert.Equal("Tame: Fenris — will board when you climb aboard", Notices.Shown.Last());
+            Assert.Equal("Tame: Fenris — will board when you climb aboard", Notices.Lines.Last());
             Assert.EndsWith("Cancel ship move", wolf.GetHoverText());
             player.transform.position = At + new Vector3(0f, 0.5f, -3f);
             ship.m_players.Add(player);
             Engine.Run(1f);
-            Assert.Equal("Tame: Fenris — coming aboard", Notices.Shown.Last());
+            Assert.Equal("Tame: Fenris — coming aboard", Notices.Lines.Last());
             Assert.Same(ship, wolf.m_character.GetStandingOnShip());
 
             Press(KeyCode.U);
-            Assert.Equal("Tame: Fenris — will come ashore when you leave", Notices.Shown.Last());
+            Assert.Equal("Tame: Fenris — will come ashore when you leave", Notices.Lines.Last());
             ship.m_players.Remove(player);
             player.transform.position = At + new Vector3(9f, 0f, 0f);
             Engine.Step();
-            Assert.Equal("Tame: Fenris — letting ashore", Notices.Shown.Last());
+            Assert.Equal("Tame: Fenris — letting ashore", Notices.Lines.Last());
             Assert.Null(wolf.m_character.GetStandingOnShip());
             Assert.Same(player.gameObject, wolf.m_monsterAI.GetFollowTarget());
             Destroy(launcher, ship, player, wolf);
@@ -352,7 +352,7 @@ namespace Pelsavex.Tests.SteadySail
             Engine.Step();
 
             player.Interact(wolf.gameObject, false, true);
-            Assert.Equal("Tame: Geri — coming aboard", Notices.Shown.Last());
+            Assert.Equal("Tame: Geri — coming aboard", Notices.Lines.Last());
             Assert.Same(ship, wolf.m_character.GetStandingOnShip());
 
             Plugin.DeckSnap.Value = false;
