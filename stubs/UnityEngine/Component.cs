@@ -154,6 +154,33 @@ namespace UnityEngine
         }
 
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
+
+        public void SetSiblingIndex(int index)
+        {
+            if (!ReferenceEquals(m_parent, null))
+            {
+                m_parent.m_children.Remove(this);
+                m_parent.m_children.Insert(Math.Min(Math.Max(0, index), m_parent.m_children.Count), this);
+            }
+        }
+
+        /// <summary>Local to world: scaled, rotated and moved as the transform and its parents are.</summary>
+        public Vector3 TransformPoint(Vector3 point)
+        {
+            Vector3 p = localRotation * new Vector3(point.x * localScale.x, point.y * localScale.y, point.z * localScale.z) + localPosition;
+            return m_parent == null ? p : m_parent.TransformPoint(p);
+        }
+
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+
+        /// <summary>World to local: the inverse of TransformPoint.</summary>
+        public Vector3 InverseTransformPoint(Vector3 position)
+        {
+            Vector3 p = m_parent == null ? position : m_parent.InverseTransformPoint(position);
+            Quaternion r = localRotation;
+            Vector3 q = new Quaternion(-r.x, -r.y, -r.z, r.w) * (p - localPosition);
+            return new Vector3(q.x / localScale.x, q.y / localScale.y, q.z / localScale.z);
+        }
     }
 
     public class RectTransform : Transform
@@ -171,6 +198,9 @@ namespace UnityEngine
         public Vector2 offsetMin { get; set; }
 
         public Vector2 offsetMax { get; set; }
+
+        /// <summary>The rectangle in local space: its size, placed about the pivot.</summary>
+        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
 
     public class Behaviour : Component

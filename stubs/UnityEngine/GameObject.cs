@@ -177,5 +177,10 @@ namespace UnityEngine
             transform.SetParent(null);
             Engine.Unregister(this);
         }
+
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
+        {
+            return GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
+        }
     }
 }

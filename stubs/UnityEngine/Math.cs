@@ -34,6 +34,8 @@ namespace UnityEngine
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode();
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
+
+        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
     }
 
     public struct Vector3
@@ -293,5 +295,16 @@ namespace UnityEngine
         public static float Ceil(float f) => (float)Math.Ceiling(f);
 
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
+
+        public static float Max(params float[] values)
+        {
+            float max = values.Length > 0 ? values[0] : 0f;
+            foreach (float v in values)
+            {
+                max = v > max ? v : max;
+            }
+
+            return max;
+        }
     }
 }

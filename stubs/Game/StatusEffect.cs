@@ -1,0 +1,6 @@
+// Stand-in for the game's status effect.
+using UnityEngine;
+
+public class StatusEffect : ScriptableObject
+{
+}

@@ -1,0 +1,9 @@
+// Stand-in for the game's trader.
+using UnityEngine;
+
+public class Trader : MonoBehaviour
+{
+    public void OnSold()
+    {
+    }
+}

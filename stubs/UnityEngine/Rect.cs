@@ -1,0 +1,27 @@
+// Stand-in for the engine's Rect: a position and a size.
+namespace UnityEngine
+{
+    public struct Rect
+    {
+        public float x;
+        public float y;
+        public float width;
+        public float height;
+
+        public Rect(float x, float y, float width, float height)
+        {
+            this.x = x;
+            this.y = y;
+            this.width = width;
+            this.height = height;
+        }
+
+        public float xMin => x;
+
+        public float xMax => x + width;
+
+        public float yMin => y;
+
+        public float yMax => y + height;
+    }
+}
