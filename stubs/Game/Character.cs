@@ -96,9 +96,14 @@ public class Character : MonoBehaviour
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : default(ZDOID);
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    /// <summary>Shows the message to this character, on the message hud where there is one.</summary>
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool force = false)
     {
         m_messages.Add(msg);
+        if (MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(type, msg);
+        }
     }
 
     /// <summary>The ship whose body the character last stood on.</summary>
@@ -122,6 +127,79 @@ public class Character : MonoBehaviour
     public SEMan GetSEMan()
     {
         return m_seman;
+    }
+
+    public float m_health = 10f;
+
+    public int m_level = 1;
+
+    private float m_maxHealthNow;
+    private float m_healthNow;
+
+    public int GetLevel()
+    {
+        return m_level;
+    }
+
+    /// <summary>The max health is the base health of the character.</summary>
+    public void SetupMaxHealth()
+    {
+        SetMaxHealth(m_health);
+    }
+
+    public float GetMaxHealth()
+    {
+        return m_maxHealthNow;
+    }
+
+    /// <summary>A lower max also lowers the current health to it.</summary>
+    public void SetMaxHealth(float health)
+    {
+        m_maxHealthNow = health;
+        m_healthNow = Mathf.Min(m_healthNow, health);
+    }
+
+    public float GetHealth()
+    {
+        return m_healthNow;
+    }
+
+    public void SetHealth(float health)
+    {
+        m_healthNow = Mathf.Clamp(health, 0f, m_maxHealthNow);
+    }
+
+    public float GetHealthPercentage()
+    {
+        return m_maxHealthNow > 0f ? m_healthNow / m_maxHealthNow : 0f;
+    }
+
+    public Skills GetSkills()
+    {
+        return GetComponent<Skills>();
+    }
+
+    public float GetSkillFactor(Skills.SkillType skill)
+    {
+        Skills skills = GetSkills();
+        return skills != null ? skills.GetSkillFactor(skill) : 0f;
+    }
+
+    public Vector3 GetCenterPoint()
+    {
+        return transform.position;
+    }
+
+    /// <summary>Every live character within the radius of the point.</summary>
+    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
+    {
+        foreach (Character c in FindObjectsOfType<Character>())
+        {
+            if (Vector3.Distance(c.transform.position, point) <= radius)
+            {
+                characters.Add(c);
+            }
+        }
     }
 }
 
@@ -342,4 +420,31 @@ public class Player : Humanoid
     }
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+    public Transform m_head;
+
+    public EffectList m_skillLevelupEffects = new EffectList();
+
+    private readonly HashSet<string> m_uniques = new HashSet<string>();
+    private readonly Inventory m_inventory = new Inventory();
+
+    public bool HaveUniqueKey(string name)
+    {
+        return m_uniques.Contains(name);
+    }
+
+    public void AddUniqueKey(string name)
+    {
+        m_uniques.Add(name);
+    }
+
+    public long GetPlayerID()
+    {
+        return GetInstanceID();
+    }
+
+    public Inventory GetInventory()
+    {
+        return m_inventory;
+    }
 }

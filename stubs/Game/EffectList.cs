@@ -1,6 +1,8 @@
 // Stand-in for the game's effect lists: prefabs spawned together at a point.
 using System.Linq;
 using UnityEngine;
+// Stand-in for the game's list of effect prefabs: Create spawns a copy of each at the position.
+using System.Collections.Generic;
 
 public class EffectList
 {

@@ -1,5 +1,7 @@
 // Stand-in for the game's on-screen parts: the message hud, the hud, the menu and the chat.
 using UnityEngine;
+// Stand-in for the game's on-screen parts: the message hud, the hud, the menu and the chat.
+using System.Collections.Generic;
 
 public class MessageHud : MonoBehaviour
 {
@@ -9,6 +11,19 @@ public class MessageHud : MonoBehaviour
     {
         TopLeft = 1,
         Center = 2,
+    }
+
+    /// <summary>The messages shown, oldest first.</summary>
+    public readonly List<string> Messages = new List<string>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public void ShowMessage(MessageType type, string text)
+    {
+        Messages.Add(text);
     }
 }
 
@@ -35,4 +50,8 @@ public class Chat : Terminal
     }
 
     public bool HasFocus() => m_focused;
+
+    public float m_hideTimer;
+
+    public RectTransform m_chatWindow;
 }

@@ -21,13 +21,21 @@ public class ItemDrop : MonoBehaviour
             public float m_equipDuration = 1f;
 
             public StatusEffect m_equipStatusEffect;
+
+            public string m_description = "";
+
+            public float m_blockPower;
+
+            public float m_blockPowerPerLevel;
+
+            public float m_deflectionForce;
         }
 
         public enum ItemType
         {
             None = 0,
             Shoulder = 17,
-Material = 1,Consumable = 2,OneHandedWeapon = 3        ,Helmet = 6,Chest = 7,Ammo = 9,Legs = 11,Misc = 16,Utility = 18,AmmoNonEquipable = 23,Trinket = 24}
+Material = 1,Consumable = 2,OneHandedWeapon = 3        ,Helmet = 6,Chest = 7,Ammo = 9,Legs = 11,Misc = 16,Utility = 18,AmmoNonEquipable = 23,Trinket = 24,Bow = 4,Shield = 5}
 
         public SharedData m_shared = new SharedData();
 
@@ -60,6 +68,14 @@ Material = 1,Consumable = 2,OneHandedWeapon = 3        ,Helmet = 6,Chest = 7,Amm
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1)
         {
             return item.m_shared.m_name;
+        }
+
+        public int m_stack = 1;
+
+        /// <summary>The base block power, raised per quality level above the first.</summary>
+        public float GetBaseBlockPower(int quality)
+        {
+            return m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
         }
     }
 

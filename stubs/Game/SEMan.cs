@@ -9,4 +9,14 @@ public class SEMan
     {
         return m_statusEffects;
     }
+
+    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
+    {
+        return m_statusEffects.Remove(se);
+    }
+
+    /// <summary>Status effects may change the timed block bonus; the plain manager leaves it as it is.</summary>
+    public void ModifyTimedBlockBonus(ref float timedBlockBonus)
+    {
+    }
 }

@@ -73,6 +73,11 @@ public class ZDO
     {
         m_position = pos;
     }
+
+    public long GetOwner()
+    {
+        return m_owner;
+    }
 }
 
 public struct ZDOID

@@ -9,4 +9,9 @@ public class ZSFX : MonoBehaviour
     {
         m_volumeModifier = v;
     }
+    public bool m_playOnAwake = true;
+
+    public float m_minVol = 1f;
+
+    public float m_maxVol = 1f;
 }

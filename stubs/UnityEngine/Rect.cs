@@ -18,5 +18,13 @@ namespace UnityEngine
         public float width { get; set; }
 
         public float height { get; set; }
+
+        public float xMin => x;
+
+        public float xMax => x + width;
+
+        public float yMin => y;
+
+        public float yMax => y + height;
     }
 }

@@ -1,3 +1,5 @@
+// Stand-in for the engine's UnityEngine.UI: graphics, text, images and buttons, each holding what is set on it.
+using UnityEngine.Events;
 // Stand-in for the engine's UI module (UnityEngine.UI): Graphic, Text, Shadow and Outline, each holding what is set on it.
 namespace UnityEngine.UI
 {
@@ -23,6 +25,13 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get; set; }
 
         public VerticalWrapMode verticalOverflow { get; set; }
+
+        public FontStyle fontStyle { get; set; }
+
+        public bool supportRichText { get; set; } = true;
+
+        /// <summary>One line of the font size for each line of the text.</summary>
+        public float preferredHeight => fontSize * (string.IsNullOrEmpty(text) ? 0 : text.Split('\n').Length);
     }
 
     public class Shadow : MonoBehaviour
@@ -33,6 +42,28 @@ namespace UnityEngine.UI
     }
 
     public class Outline : Shadow
+    {
+    }
+
+    public class Image : Graphic
+    {
+    }
+
+    public class Selectable : MonoBehaviour
+    {
+        public Graphic targetGraphic { get; set; }
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : UnityEvent
+        {
+        }
+
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+    }
+
+    public class GraphicRaycaster : MonoBehaviour
     {
     }
 }
