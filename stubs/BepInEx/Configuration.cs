@@ -245,6 +245,11 @@ namespace BepInEx.Configuration
                 entry.SetSerializedValue(text);
             }
 
+            if (SaveOnConfigSet)
+            {
+                Save();
+            }
+
             return entry;
         }
 
