@@ -215,6 +215,7 @@ namespace Pelsavex.TalentPace
             // Every patch below is registered on this single instance.
             Harmony harmony = new Harmony(PluginGUID);
             BlockTooltipPatch.Apply(harmony);
+            DamageTooltipPatch.Apply(harmony);
             HaldorShardSell.Apply(harmony);
             ShardTooltipSync.Apply(harmony);
             // ParryScalePatch declares its target with attributes, so PatchAll on its type is

@@ -36,6 +36,23 @@ public class HitData
         {
             return m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         }
+
+        /// <summary>The tooltip lines of the damages above zero, each with its listed value.</summary>
+        public string GetTooltipString(Skills.SkillType skillType)
+        {
+            string text = "";
+            string[] tokens = { "blunt", "slash", "pierce", "chop", "pickaxe", "fire", "frost", "lightning", "poison", "spirit", "damage" };
+            float[] values = { m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit, m_damage };
+            for (int i = 0; i < tokens.Length; i++)
+            {
+                if (values[i] > 0f)
+                {
+                    text += "\n$inventory_" + tokens[i] + ": <color=orange>" + Mathf.RoundToInt(values[i]) + "</color>";
+                }
+            }
+
+            return text;
+        }
     }
 
     public DamageTypes m_damage;

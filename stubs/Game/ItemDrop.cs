@@ -29,6 +29,8 @@ public class ItemDrop : MonoBehaviour
             public float m_blockPowerPerLevel;
 
             public float m_deflectionForce;
+
+            public int m_value;
         }
 
         public enum ItemType
@@ -76,6 +78,17 @@ Material = 1,Consumable = 2,OneHandedWeapon = 3        ,Helmet = 6,Chest = 7,Amm
         public float GetBaseBlockPower(int quality)
         {
             return m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
+        }
+
+        /// <summary>The tooltip text: the item's name and, for a shield, its block power at the quality and its deflection force.</summary>
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting)
+        {
+            if (item.m_shared.m_itemType != ItemType.Shield)
+            {
+                return item.m_shared.m_name;
+            }
+
+            return item.m_shared.m_name + "\n$item_blockarmor: <color=orange>" + item.GetBaseBlockPower(qualityLevel) + "</color>\n$item_blockforce: <color=orange>" + item.m_shared.m_deflectionForce + "</color>";
         }
     }
 

@@ -10,7 +10,7 @@ namespace TradersExtended
 
         public static ItemToSell selectedItem;
 
-        /// <summary>Takes the picked item from the local player's inventory and refills the store's list.</summary>
+        /// <summary>Takes the picked item from the local player's inventory, pays its value in the store's coins and refills the store's list.</summary>
         public static void SellSelectedItem(StoreGui storeGui)
         {
             if (selectedItem == null || Player.m_localPlayer == null)
@@ -19,6 +19,7 @@ namespace TradersExtended
             }
 
             Player.m_localPlayer.GetInventory().RemoveItem(selectedItem.item);
+            Player.m_localPlayer.GetInventory().AddItem(storeGui.m_coinPrefab.gameObject.name, selectedItem.item.m_shared.m_value * selectedItem.item.m_stack, storeGui.m_coinPrefab.m_itemData.m_quality, storeGui.m_coinPrefab.m_itemData.m_variant, 0L, "");
             selectedItem = null;
             storeGui.FillList();
         }
