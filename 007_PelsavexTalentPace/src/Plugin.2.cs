@@ -177,10 +177,10 @@ namespace Pelsavex.TalentPace
         /// the local player. Both options are checked again here, so turning them off at runtime
         /// silences an already installed patch.
         /// </summary>
-        private static void AfterAddXp(Skills __instance, int __result)
+        private static void AfterAddXp([HarmonyArgument(0)] Skills skills, int __result)
         {
-            if (__result <= 0 || __instance == null || !WantsAddXpPatch()) return;
-            Player player = s_skillsPlayer == null ? null : s_skillsPlayer.GetValue(__instance) as Player;
+            if (__result <= 0 || skills == null || !WantsAddXpPatch()) return;
+            Player player = s_skillsPlayer == null ? null : s_skillsPlayer.GetValue(skills) as Player;
             if (player == null || player != Player.m_localPlayer) return;
             if (IsOn())
             {
@@ -197,7 +197,7 @@ namespace Pelsavex.TalentPace
                     // preview.
                     int levelHint = QuerySrLevel(player);
                     if (levelHint <= 0)
-                        levelHint = QuerySrLevelFromSkills(__instance);
+                        levelHint = QuerySrLevelFromSkills(skills);
                     SendYellLevelUp(player, false, levelHint);
                 }
                 catch (Exception ex) { Plugin.Log("Talent Pace: level up yell chat failed: " + ex.Message); }

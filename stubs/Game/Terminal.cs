@@ -75,6 +75,12 @@ public class Terminal : MonoBehaviour
             AddString("Unknown command " + args[0]);
         }
     }
+
+    /// <summary>A chat line said by the user: "user: text".</summary>
+    public void AddString(string user, string text, Talker.Type type, bool timestamp = false)
+    {
+        AddString(user + ": " + text);
+    }
 }
 
 public class Console : Terminal

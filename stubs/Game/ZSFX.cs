@@ -14,4 +14,16 @@ public class ZSFX : MonoBehaviour
     public float m_minVol = 1f;
 
     public float m_maxVol = 1f;
+
+    public AudioClip[] m_audioClips = new AudioClip[0];
+
+    /// <summary>Plays its audio source.</summary>
+    public void Play()
+    {
+        AudioSource source = GetComponent<AudioSource>();
+        if (source != null)
+        {
+            source.Play();
+        }
+    }
 }

@@ -1,0 +1,21 @@
+// Working replacement of SkillsReworked's kill rewards: the local player, who made the kill, earns its XP.
+using SkillsReworked.Systems.Progression;
+
+namespace SkillsReworked.Systems.Rewards
+{
+    public static class KillRewardFlow
+    {
+        /// <summary>Announces the death and gives its XP to the killer; returns the XP given.</summary>
+        public static float AnnounceDeath(Character victim, float baseXp, bool isBoss)
+        {
+            Skills skills = Player.m_localPlayer != null ? Player.m_localPlayer.GetSkills() : null;
+            if (skills == null)
+            {
+                return 0f;
+            }
+
+            LevelProgressionService.AddXp(skills, baseXp);
+            return baseXp;
+        }
+    }
+}
