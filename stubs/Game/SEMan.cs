@@ -19,4 +19,24 @@ public class SEMan
     public void ModifyTimedBlockBonus(ref float timedBlockBonus)
     {
     }
+
+    /// <summary>Adds the status effect to the list, or returns the one of that name already there.</summary>
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    {
+        StatusEffect existing = m_statusEffects.Find(se => se.name == statusEffect.name);
+        if (existing != null)
+        {
+            return existing;
+        }
+
+        m_statusEffects.Add(statusEffect);
+        return statusEffect;
+    }
+
+    /// <summary>Adds the status effect of that name hash from the ObjectDB.</summary>
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    {
+        StatusEffect statusEffect = ObjectDB.instance == null ? null : ObjectDB.instance.GetStatusEffect(nameHash);
+        return statusEffect == null ? null : AddStatusEffect(statusEffect, resetTime, itemLevel, skillLevel);
+    }
 }

@@ -6,4 +6,9 @@ public class SE_Stats : StatusEffect
     public float m_swimSpeedModifier;
 
     public float m_runStaminaDrainModifier;
+
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+    }
 }

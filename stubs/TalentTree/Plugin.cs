@@ -7,5 +7,9 @@ namespace TalentTree
     [BepInDependency("M2Valheim.SkillsReworked", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
+        private void Update()
+        {
+            UI.ValheimTextDialog.Tick();
+        }
     }
 }

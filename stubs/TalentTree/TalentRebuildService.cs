@@ -38,6 +38,16 @@ namespace Core
         public static void SyncToPlayer(TalentRuntime runtime)
         {
             s_synced[runtime.Player.GetPlayerID()] = runtime.Cache;
+            SEMan seman = runtime.Player.GetSEMan();
+            var passives = seman.GetStatusEffects().Find(se => se.name == SE_TalentPassives.Name) as SE_TalentPassives;
+            if (passives == null)
+            {
+                passives = new SE_TalentPassives { name = SE_TalentPassives.Name };
+                passives.Setup(runtime.Player);
+                seman.AddStatusEffect(passives);
+            }
+
+            passives.SyncFromCache(runtime.Cache);
         }
 
         /// <summary>The passives the player has (none before the first sync).</summary>

@@ -21,6 +21,9 @@ namespace Core
 
         /// <summary>Points per rank: a minor talent (tier 0) costs 1, a tier 2 talent 2, a keystone (tier 1) 3.</summary>
         public int Cost => Tier == 0 ? 1 : (Tier == 2 ? 2 : 3);
+
+        /// <summary>The effect values one rank of the talent gives, by key.</summary>
+        public Dictionary<string, float> Values { get; } = new Dictionary<string, float>();
     }
 
     public static class TalentRegistry

@@ -15,6 +15,29 @@ namespace Core
     {
         /// <summary>The rank in effect of each talent.</summary>
         public Dictionary<string, int> Ranks { get; } = new Dictionary<string, int>();
+
+        /// <summary>A talent in effect sets the flag of its id.</summary>
+        public bool HasFlag(string flag)
+        {
+            return Ranks.ContainsKey(flag);
+        }
+
+        /// <summary>The value summed over the talents in effect, each giving its per-rank value times its rank.</summary>
+        public float GetFloat(string key, float fallback)
+        {
+            bool found = false;
+            float sum = 0f;
+            foreach (KeyValuePair<string, int> pair in Ranks)
+            {
+                if (TalentRegistry.TryGet(pair.Key, out TalentDefinition def) && def.Values.TryGetValue(key, out float value))
+                {
+                    found = true;
+                    sum += value * pair.Value;
+                }
+            }
+
+            return found ? sum : fallback;
+        }
     }
 
     public class TalentRuntime

@@ -70,6 +70,15 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
+            if (UsesRectTransform(componentType))
+            {
+                ToRectTransform();
+                if (typeof(RectTransform).IsAssignableFrom(componentType))
+                {
+                    return transform;
+                }
+            }
+
             Component component = (Component)Activator.CreateInstance(componentType, true);
             Attach(component);
             if (component is MonoBehaviour behaviour)
@@ -181,6 +190,36 @@ namespace UnityEngine
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
             return GetComponentsInChildren<Component>(includeInactive).Where(type.IsInstanceOfType).ToArray();
+        }
+
+        /// <summary>UI components (canvases, graphics, selectables) lay out in a RectTransform, as the engine's do.</summary>
+        private static bool UsesRectTransform(Type type)
+        {
+            return typeof(RectTransform).IsAssignableFrom(type) || typeof(Canvas).IsAssignableFrom(type)
+                || typeof(UI.Graphic).IsAssignableFrom(type) || typeof(UI.Selectable).IsAssignableFrom(type);
+        }
+
+        /// <summary>Puts a RectTransform in the place of a plain Transform: same parent, sibling index, children and pose.</summary>
+        private void ToRectTransform()
+        {
+            Transform old = transform;
+            if (old is RectTransform)
+            {
+                return;
+            }
+
+            var rect = new RectTransform { localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
+            int sibling = old.GetSiblingIndex();
+            Transform parent = old.parent;
+            old.SetParent(null, false);
+            m_components.Remove(old);
+            Attach(rect);
+            rect.SetParent(parent, false);
+            rect.SetSiblingIndex(sibling);
+            foreach (Transform child in old)
+            {
+                child.SetParent(rect, false);
+            }
         }
     }
 }
