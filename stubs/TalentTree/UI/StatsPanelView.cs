@@ -13,7 +13,7 @@ namespace UI
             Root.AddComponent<Image>().color = new Color(0.1f, 0.1f, 0.1f, 0.85f);
             Text text = new GameObject("Text").AddComponent<Text>();
             text.transform.SetParent(Root.transform, false);
-            text.font = Resources.GetBuiltinResource<Font>("AveriaSerifBold");
+            text.font = new Font { name = "AveriaSerifBold" };
             Root.SetActive(false);
         }
 

@@ -32,7 +32,7 @@ namespace UI
             label.transform.SetParent(PanelRect, false);
             label.text = text;
             label.fontSize = size;
-            label.font = Resources.GetBuiltinResource<Font>("Valheim-AlveriaSansLibre");
+            label.font = new Font { name = "Valheim-AlveriaSansLibre" };
             label.rectTransform.sizeDelta = new Vector2(400f, size + 10f);
             label.rectTransform.localPosition = new Vector3(0f, y, 0f);
             return label;
