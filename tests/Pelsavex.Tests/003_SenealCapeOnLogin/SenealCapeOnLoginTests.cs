@@ -50,7 +50,7 @@ namespace Pelsavex.Tests.SenealCapeOnLogin
         {
             foreach (string hook in new[] { "Load", "OnSpawned", "OnRespawn" })
             {
-                Patches patches = Harmony.GetPatchInfo(AccessTools.DeclaredMethod(typeof(Player), hook));
+                var patches = Harmony.GetPatchInfo(AccessTools.DeclaredMethod(typeof(Player), hook));
                 Assert.Contains(patches.Postfixes, p => p.owner == Plugin.PluginGuid);
             }
 

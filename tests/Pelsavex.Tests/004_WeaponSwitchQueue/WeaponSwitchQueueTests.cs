@@ -55,7 +55,7 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
                 "General.InstantEquip False", "General.QueueSeconds 3", "General.DebugLogging False" },
                 config.Keys.Select(k => k + " " + config[k].DefaultValue));
 
-            Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(Player), nameof(Player.ToggleEquipped)));
+            var patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(Player), nameof(Player.ToggleEquipped)));
             Assert.Contains(patches.Postfixes, p => p.owner == Plugin.PluginGuid);
             Assert.Contains(PluginsFixture.Log, l => l.Contains("WeaponSwitchQueue 1.0.3 loaded. Client only."));
         }

@@ -65,7 +65,7 @@ namespace Pelsavex.Tests.TalentPace
                 AccessTools.Method(typeof(TradersExtended.StorePanel), "SellSelectedItem"),
             })
             {
-                Patches patches = Harmony.GetPatchInfo(target);
+                var patches = Harmony.GetPatchInfo(target);
                 Assert.Contains(patches.Prefixes.Concat(patches.Postfixes), p => p.owner == Guid);
             }
 

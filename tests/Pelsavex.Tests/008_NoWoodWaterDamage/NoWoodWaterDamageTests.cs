@@ -34,7 +34,7 @@ namespace Pelsavex.Tests.NoWoodWaterDamage
             string cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, "pelsavex.NoWoodWaterDamage.cfg"));
             Assert.Contains("PreventAllWeatherDamage = true", cfg);
             Assert.Contains("ProtectAtWaterline = true", cfg);
-            Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(WearNTear), "IsWet"));
+            var patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(WearNTear), "IsWet"));
             Assert.Contains(patches.Postfixes, p => p.owner == Plugin.PluginGuid);
             Assert.Contains(PluginsFixture.Log, l => l.Contains("fully immune to rain and weather damage everywhere"));
         }
