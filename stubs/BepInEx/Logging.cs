@@ -57,16 +57,11 @@ namespace BepInEx.Logging
             Logger.Raise(args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
 
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-
         public void LogInfo(object data) => Log(LogLevel.Info, data);
 
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

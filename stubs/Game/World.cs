@@ -17,11 +17,6 @@ public class ZNet : MonoBehaviour
         return m_isServer;
     }
 
-    public bool IsDedicated()
-    {
-        return false;
-    }
-
     public readonly System.Collections.Generic.List<ZNetPeer> m_peers = new System.Collections.Generic.List<ZNetPeer>();
 
     /// <summary>The local player's character.</summary>

@@ -107,23 +107,12 @@ namespace UnityEngine
             }
         }
 
-        public Transform GetChild(int index) => m_children[index];
-
         public void SetAsLastSibling()
         {
             if (!ReferenceEquals(m_parent, null))
             {
                 m_parent.m_children.Remove(this);
                 m_parent.m_children.Add(this);
-            }
-        }
-
-        public void SetAsFirstSibling()
-        {
-            if (!ReferenceEquals(m_parent, null))
-            {
-                m_parent.m_children.Remove(this);
-                m_parent.m_children.Insert(0, this);
             }
         }
 
@@ -258,16 +247,6 @@ namespace UnityEngine
             m_routines.Add(r);
             r.Advance();
             return r.Handle;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            m_routines.RemoveAll(r => r.Handle == routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            m_routines.Clear();
         }
 
         public void Invoke(string methodName, float time)

@@ -292,9 +292,7 @@ namespace UnityEngine
         public static float fixedDeltaTime = 0.02f;
         public static float fixedTime;
         public static float unscaledTime;
-        public static float unscaledDeltaTime = 0.02f;
         public static float realtimeSinceStartup;
-        public static float timeScale = 1f;
         public static int frameCount;
     }
 

@@ -48,6 +48,5 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => s_upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
 
-        public static bool anyKey => s_held.Count > 0;
     }
 }

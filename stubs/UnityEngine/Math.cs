@@ -99,12 +99,6 @@ namespace UnityEngine
             return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
         }
 
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
-        {
-            Vector3 n = planeNormal.normalized;
-            return vector - n * Dot(vector, n);
-        }
-
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -204,8 +198,6 @@ namespace UnityEngine
 
         public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
 
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
@@ -224,11 +216,6 @@ namespace UnityEngine
         public static string ToHtmlStringRGBA(Color c)
         {
             return Byte(c.r) + Byte(c.g) + Byte(c.b) + Byte(c.a);
-        }
-
-        public static string ToHtmlStringRGB(Color c)
-        {
-            return Byte(c.r) + Byte(c.g) + Byte(c.b);
         }
 
         public static bool TryParseHtmlString(string htmlString, out Color color)
@@ -255,7 +242,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float Epsilon = float.Epsilon;
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
@@ -285,11 +271,7 @@ namespace UnityEngine
         public static float MoveTowards(float current, float target, float maxDelta) =>
             Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
 
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1754944E-38f * 8f);
-
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
-
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
 
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 

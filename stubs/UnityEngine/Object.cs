@@ -93,15 +93,6 @@ namespace UnityEngine
             Destroy(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            Destroy(obj);
-        }
-
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             return Engine.LiveObjects().SelectMany(go => go.m_components.OfType<T>().Cast<Object>().Prepend(go))
