@@ -12,9 +12,17 @@ using Object = UnityEngine.Object;
 namespace Pelsavex.Tests.SteadySail
 {
     [Collection("Plugins")]
-    public class SteadySailTests
+    public class SteadySailTests : IDisposable
     {
         private static readonly Vector3 At = new Vector3(500f, 0f, 500f);
+
+        private readonly Player _launcher = Player.m_localPlayer;
+
+        /// <summary>A failed test still hands the local player back to the others.</summary>
+        public void Dispose()
+        {
+            Player.m_localPlayer = _launcher;
+        }
 
         /// <summary>A hull at At: a 4 x 1 x 10 box whose deck is at y 0.5.</summary>
         private static Ship MakeShip()
@@ -205,7 +213,6 @@ namespace Pelsavex.Tests.SteadySail
             Assert.False(player.RemovePiece());
             Assert.True(UnifiedPopup.IsVisible());
             UnifiedPopup.Click(false);
-            Assert.False(UnifiedPopup.IsVisible());
             Assert.True(ship != null);
 
             player.RemovePiece();

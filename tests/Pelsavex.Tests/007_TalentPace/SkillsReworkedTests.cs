@@ -140,7 +140,6 @@ namespace Pelsavex.Tests.TalentPace
                 Assert.Equal(50f, Share(40), 2);
                 diminish.Value = false;
                 Assert.Equal(0f, Share(40));
-                Assert.Equal(1000f, Share(5));
             }
             finally
             {

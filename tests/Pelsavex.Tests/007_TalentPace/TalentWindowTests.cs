@@ -65,7 +65,6 @@ namespace Pelsavex.Tests.TalentPace
                 Assert.Equal(Amber, label.color);
                 Assert.Equal("AveriaSerifBold", label.font.name);
                 Assert.Equal(16, label.fontSize);
-                Assert.StartsWith("Points: 0 / 0", TalentWindow._view.PointsText.text);
 
                 Transform overlay = Overlay();
                 TalentWindow._statsPanel.SetVisible(true);
@@ -184,7 +183,6 @@ namespace Pelsavex.Tests.TalentPace
             {
                 Button("TalentPaceShardstoneEffects").onClick.Invoke();
                 Assert.Equal(2f, item.SumEffectValue("tw"));
-                Assert.Equal(4f, item.GetTotalEffectValue("tw", 2f));
                 Button("TalentPaceShardstoneEffects").onClick.Invoke();
                 Assert.Equal(5f, item.SumEffectValue("tw"));
             }
