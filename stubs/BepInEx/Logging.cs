@@ -57,8 +57,6 @@ namespace BepInEx.Logging
             Logger.Raise(args);
         }
 
-        public void LogError(object data) => Log(LogLevel.Error, data);
-
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);

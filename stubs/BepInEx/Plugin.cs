@@ -45,17 +45,6 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute
-    {
-        public BepInProcess(string ProcessName)
-        {
-            this.ProcessName = ProcessName;
-        }
-
-        public string ProcessName { get; }
-    }
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }

@@ -209,8 +209,6 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData m_shoulderItem;
 
-    public Inventory GetInventory() => m_inventory;
-
     public ItemDrop.ItemData m_rightItem;
 
     public ItemDrop.ItemData m_leftItem;

@@ -20,23 +20,11 @@ namespace UnityEngine
             set { m_gameObject.name = value; }
         }
 
-        public string tag => m_gameObject.tag;
-
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
 
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-
-        public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
 
@@ -63,8 +51,6 @@ namespace UnityEngine
             get { return m_parent; }
             set { SetParent(value); }
         }
-
-        public Transform root => m_parent == null ? this : m_parent.root;
 
         public int childCount => m_children.Count;
 
@@ -249,24 +235,9 @@ namespace UnityEngine
             return r.Handle;
         }
 
-        public void Invoke(string methodName, float time)
-        {
-            m_invokes.Add(new Engine.Pending(methodName, Time.time + time, -1f));
-        }
-
         public void InvokeRepeating(string methodName, float time, float repeatRate)
         {
             m_invokes.Add(new Engine.Pending(methodName, Time.time + time, repeatRate));
-        }
-
-        public void CancelInvoke()
-        {
-            m_invokes.Clear();
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            m_invokes.RemoveAll(p => p.Method == methodName);
         }
 
         public bool IsInvoking(string methodName)
@@ -304,10 +275,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -319,17 +286,5 @@ namespace UnityEngine
         public void Reset()
         {
         }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_predicate = predicate;
-        }
-
-        public override bool keepWaiting => !m_predicate();
     }
 }

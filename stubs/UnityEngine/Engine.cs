@@ -300,10 +300,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => System.Console.WriteLine(message);
 
-        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-
-        public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
-
         public static void LogException(Exception exception) => System.Console.WriteLine("Exception: " + exception);
     }
 }

@@ -46,7 +46,5 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => s_downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
 
-        public static bool GetKeyUp(KeyCode key) => s_upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-
     }
 }

@@ -19,12 +19,6 @@ namespace UnityEngine
 
         public static Vector2 one => new Vector2(1f, 1f);
 
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
 
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -51,10 +45,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public Vector3(float x, float y) : this(x, y, 0f)
-        {
-        }
-
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
 
         public static Vector3 one => new Vector3(1f, 1f, 1f);
@@ -65,11 +55,7 @@ namespace UnityEngine
 
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
 
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
-
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 
@@ -91,13 +77,6 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 d = target - current;
-            float m = d.magnitude;
-            return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
-        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 
@@ -155,12 +134,6 @@ namespace UnityEngine
                 (float)(cx * cy * cz + sx * sy * sz));
         }
 
-        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
-            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-            a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-            a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
             var u = new Vector3(q.x, q.y, q.z);
@@ -184,10 +157,6 @@ namespace UnityEngine
             this.a = a;
         }
 
-        public Color(float r, float g, float b) : this(r, g, b, 1f)
-        {
-        }
-
         public static Color white => new Color(1f, 1f, 1f, 1f);
 
         public static Color black => new Color(0f, 0f, 0f, 1f);
@@ -195,10 +164,6 @@ namespace UnityEngine
         public static Color red => new Color(1f, 0f, 0f, 1f);
 
         public static Color green => new Color(0f, 1f, 0f, 1f);
-
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
 
@@ -242,7 +207,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Epsilon = float.Epsilon;
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
 
@@ -256,32 +220,17 @@ namespace UnityEngine
 
         public static float Min(float a, float b) => a < b ? a : b;
 
-        public static int Min(int a, int b) => a < b ? a : b;
-
         public static float Abs(float f) => Math.Abs(f);
 
         public static int Abs(int f) => Math.Abs(f);
 
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
-
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
 
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 
-        public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
-
-        public static float Floor(float f) => (float)Math.Floor(f);
-
         public static float Ceil(float f) => (float)Math.Ceiling(f);
-
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
         public static float Max(params float[] values)
         {

@@ -104,21 +104,6 @@ namespace UnityEngine
             return FindObjectsByType<T>(FindObjectsSortMode.None);
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return (T)Engine.Clone(original, null);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Engine.Clone(original, parent);
-        }
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = (T)Engine.Clone(original, null);
