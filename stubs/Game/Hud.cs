@@ -1,4 +1,4 @@
-// Stand-in for the game's on-screen parts: the message hud, the hud, the menu and the chat.
+// Stand-in for the game's on-screen parts: the message hud, the menu and the chat.
 using UnityEngine;
 // Stand-in for the game's on-screen parts: the message hud, the hud, the menu and the chat.
 using System.Collections.Generic;
@@ -25,10 +25,6 @@ public class MessageHud : MonoBehaviour
     {
         Messages.Add(text);
     }
-}
-
-public class Hud : MonoBehaviour
-{
 }
 
 public class Menu : MonoBehaviour
