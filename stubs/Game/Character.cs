@@ -207,9 +207,9 @@ public class Humanoid : Character
 {
     public Inventory m_inventory = new Inventory();
 
-    public ItemDrop.ItemData m_shoulderItem;
-
     public Inventory GetInventory() => m_inventory;
+
+    public ItemDrop.ItemData m_shoulderItem;
 
     public ItemDrop.ItemData m_rightItem;
 
@@ -426,7 +426,6 @@ public class Player : Humanoid
     public EffectList m_skillLevelupEffects = new EffectList();
 
     private readonly HashSet<string> m_uniques = new HashSet<string>();
-    private readonly Inventory m_inventory = new Inventory();
 
     public bool HaveUniqueKey(string name)
     {
@@ -441,10 +440,5 @@ public class Player : Humanoid
     public long GetPlayerID()
     {
         return GetInstanceID();
-    }
-
-    public Inventory GetInventory()
-    {
-        return m_inventory;
     }
 }

@@ -11,6 +11,11 @@ public class Skills : MonoBehaviour
 
     public Player m_player;
 
+    private void Awake()
+    {
+        m_player = GetComponent<Player>();
+    }
+
     public readonly Dictionary<SkillType, float> m_skillData = new Dictionary<SkillType, float>();
 
     /// <summary>The skill's level as a share of the top level 100.</summary>

@@ -27,26 +27,22 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly Dictionary<KeyCode, int> s_downFrame = new Dictionary<KeyCode, int>();
-        private static readonly Dictionary<KeyCode, int> s_upFrame = new Dictionary<KeyCode, int>();
 
-        /// <summary>Presses or releases a key; GetKeyDown/GetKeyUp report it during the next frame.</summary>
+        /// <summary>Presses or releases a key; GetKeyDown reports a press during the next frame.</summary>
         public static void SetKey(KeyCode key, bool down)
         {
             if (down && s_held.Add(key))
             {
                 s_downFrame[key] = Time.frameCount + 1;
             }
-            else if (!down && s_held.Remove(key))
+            else if (!down)
             {
-                s_upFrame[key] = Time.frameCount + 1;
+                s_held.Remove(key);
             }
         }
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => s_downFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-
-        public static bool GetKeyUp(KeyCode key) => s_upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-
     }
 }

@@ -28,7 +28,6 @@ namespace Pelsavex.Tests.TalentPace
         private static Player NewPlayer(string name, int level)
         {
             var player = new GameObject(name, typeof(ZNetView), typeof(Player), typeof(Skills)).GetComponent<Player>();
-            player.GetSkills().m_player = player;
             player.m_playerName = name;
             LevelSkillService.SetLevel(player, level);
             return player;
