@@ -200,6 +200,7 @@ public class MonsterAI : BaseAI
     {
         return m_despawnInDay;
     }
+
     public Character m_targetCreature;
 
     public StaticTarget m_targetStatic;

@@ -36,14 +36,14 @@ public class Character : MonoBehaviour
     {
         return m_faction;
     }
-    public ZNetView m_nview;
 
-    public bool m_running;
+    public ZNetView m_nview;
 
     public bool IsRunning()
     {
-        return m_running;
+        return m_run;
     }
+
     public static readonly System.Collections.Generic.List<Character> s_characters = new System.Collections.Generic.List<Character>();
 
     public string m_name = "";
@@ -119,6 +119,7 @@ public class Character : MonoBehaviour
             m_body.linearVelocity = v;
         }
     }
+
     public SEMan m_seman = new SEMan();
 
     /// <summary>The messages shown to this character, oldest first.</summary>
@@ -193,7 +194,7 @@ public class Character : MonoBehaviour
     /// <summary>Every live character within the radius of the point.</summary>
     public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
     {
-        foreach (Character c in FindObjectsOfType<Character>())
+        foreach (Character c in s_characters)
         {
             if (Vector3.Distance(c.transform.position, point) <= radius)
             {

@@ -58,6 +58,7 @@ public class ZDO
     {
         return m_owner == ZDOMan.GetSessionID();
     }
+
     private static uint s_nextId;
 
     private readonly System.Collections.Generic.Dictionary<int, string> m_strings = new System.Collections.Generic.Dictionary<int, string>();

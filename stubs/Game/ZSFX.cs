@@ -9,6 +9,7 @@ public class ZSFX : MonoBehaviour
     {
         m_volumeModifier = v;
     }
+
     public bool m_playOnAwake = true;
 
     public float m_minVol = 1f;

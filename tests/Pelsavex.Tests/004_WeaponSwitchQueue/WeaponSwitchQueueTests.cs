@@ -41,7 +41,7 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
 
         private static void Restore()
         {
-            P.m_inAttack = P.m_inDodge = P.m_running = false;
+            P.m_inAttack = P.m_inDodge = P.m_run = false;
             P.m_rightItem = P.m_leftItem = null;
             P.m_inventory.m_inventory.Clear();
             P.m_hideAnimation = false;
@@ -79,14 +79,14 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
                 Assert.Equal(1f, P.m_lastEquipDuration);
 
                 P.m_rightItem = null;
-                P.m_running = true;
+                P.m_run = true;
                 PressMidAttack(sword);
                 Assert.Same(sword, P.GetRightItem());
                 Assert.Equal(0f, P.m_lastEquipDuration);
                 Assert.Equal(1f, sword.m_shared.m_equipDuration);
 
                 P.m_rightItem = null;
-                P.m_running = false;
+                P.m_run = false;
                 P.m_lastEquipDuration = 1f;
                 Plugin.InstantEquip.Value = true;
                 PressMidAttack(sword);
