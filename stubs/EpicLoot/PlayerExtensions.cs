@@ -5,8 +5,8 @@ namespace EpicLoot
 {
     public static class PlayerExtensions
     {
-        /// <summary>The custom-data key a magic item keeps its enchantments under.</summary>
-        public const string MagicItemKey = "EpicLoot.MagicItem";
+        /// <summary>The custom-data key a magic item keeps its enchantments under: its magic item component's id.</summary>
+        public const string MagicItemKey = "EpicLoot." + nameof(MagicItemComponent);
 
         public static List<ItemDrop.ItemData> GetMagicEquipment(this Player player)
         {

@@ -47,7 +47,7 @@ public class Inventory
     /// <summary>Adds a new stack of the named item.</summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool cheated = false, bool pickedUp = false)
     {
-        var item = new ItemDrop.ItemData { m_stack = stack, m_quality = quality, m_variant = variant };
+        var item = new ItemDrop.ItemData { m_stack = stack, m_quality = quality, m_variant = variant, m_crafterID = crafterID, m_crafterName = crafterName };
         item.m_shared.m_name = name;
         m_inventory.Add(item);
         Changed();
