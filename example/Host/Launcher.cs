@@ -13,6 +13,7 @@ namespace Host
             new ZDOMan();
             new GameObject("_ZoneCtrl", typeof(ZNetScene), typeof(RandEventSystem));
             Player.m_localPlayer = new GameObject("Player", typeof(ZNetView), typeof(Player)).GetComponent<Player>();
+            ZNet.instance.m_characterID = Player.m_localPlayer.GetZDOID();
             Engine.Step();
         }
     }

@@ -169,9 +169,14 @@ public class MonsterAI : BaseAI
 
     public bool m_despawnInDay;
 
+    /// <summary>Reads back from its networked object whether the creature was spawned by a random event.</summary>
     protected override void Awake()
     {
         base.Awake();
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_eventCreature = m_nview.GetZDO().GetBool(ZDOVars.s_eventCreature);
+        }
     }
 
     public bool HuntPlayer()

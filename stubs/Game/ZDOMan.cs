@@ -31,8 +31,14 @@ public class ZDOMan
         return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     }
 
+    /// <summary>Removes the ZDO; the scene removes the object it belongs to.</summary>
     public void DestroyZDO(ZDO zdo)
     {
         m_objectsByID.Remove(zdo.m_uid);
+        UnityEngine.GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo.m_uid) : null;
+        if (go != null)
+        {
+            UnityEngine.Object.Destroy(go);
+        }
     }
 }

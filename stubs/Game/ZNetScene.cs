@@ -24,6 +24,13 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p != null && p.name == name);
 
+    /// <summary>Loads the object a ZDO was kept for: an instance of its prefab on that ZDO.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        ZNetView.m_initZDO = zdo;
+        return Object.Instantiate(GetPrefab(zdo.GetPrefab()), zdo.GetPosition(), Quaternion.identity);
+    }
+
     /// <summary>The object whose network data has this id.</summary>
     public GameObject FindInstance(ZDOID id)
     {

@@ -5,10 +5,18 @@ public class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo = new ZDO();
 
-    /// <summary>Creates the object's networked data where the world has a ZDOMan.</summary>
+    /// <summary>The ZDO the next view takes, when the scene loads an object from it.</summary>
+    public static ZDO m_initZDO;
+
+    /// <summary>Takes the ZDO the object is loaded from, else creates the object's networked data where the world has a ZDOMan.</summary>
     private void Awake()
     {
-        if (ZDOMan.instance != null)
+        if (m_initZDO != null)
+        {
+            m_zdo = m_initZDO;
+            m_initZDO = null;
+        }
+        else if (ZDOMan.instance != null)
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, name.GetHashCode());
         }

@@ -123,14 +123,15 @@ namespace Pelsavex.Tests.PersistentRaids
                 Assert.Contains(PluginsFixture.Log, l => l.Contains("Raid creature cap hit: 4 raid creatures on the server (cap 3)."));
                 Set("Safety", "CapBehavior", "2");
                 Run("persistraid cap");
-                Assert.Equal(new[] { false, true, true, true }, raiders.Select(r => ZDOMan.instance.GetZDO(r.m_nview.GetZDO().m_uid) != null));
-                Assert.True(ZDOMan.instance.GetZDO(tame.m_nview.GetZDO().m_uid) != null && Alive(wild));
+                Assert.Equal(new[] { false, true, true, true }, raiders.Select(r => Character.GetAllCharacters().Contains(r.m_character)));
+                Assert.True(Alive(tame) && Alive(wild));
 
                 Set("Safety", "CapScope", "PerPlayerArea");
                 Set("Safety", "MaxPerPlayerArea", "1");
                 Set("Safety", "PlayerAreaRadius", "25");
                 Engine.Run(121f);
-                Assert.Equal(new[] { false, true, true, false }, raiders.Select(r => ZDOMan.instance.GetZDO(r.m_nview.GetZDO().m_uid) != null));
+                Assert.Equal(new[] { false, true, true, false }, raiders.Select(r => Character.GetAllCharacters().Contains(r.m_character)));
+                Assert.Equal("Cleared 4 non-boss monsters", Run("persistraid clear"));
             }
             finally
             {
@@ -214,6 +215,28 @@ namespace Pelsavex.Tests.PersistentRaids
         }
 
         [Fact]
+        public void RaidCreature_LoadedAgain_GetsRaidTreatment()
+        {
+            var prefab = new GameObject("LoadRaider", typeof(ZNetView), typeof(Character), typeof(MonsterAI));
+            prefab.GetComponent<MonsterAI>().m_viewRange = 50f;
+            ZNetScene.instance.m_namedPrefabs["LoadRaider".GetHashCode()] = prefab;
+            MonsterAI raider = Raider("LoadRaider");
+            Object.Destroy(raider.gameObject);
+            MonsterAI loaded = ZNetScene.instance.CreateObject(raider.m_nview.GetZDO()).GetComponent<MonsterAI>();
+            try
+            {
+                Assert.Equal(150f, loaded.m_viewRange);
+                Assert.True(loaded.IsAlerted() && loaded.m_huntPlayer);
+            }
+            finally
+            {
+                ZNetScene.instance.m_namedPrefabs.Remove("LoadRaider".GetHashCode());
+                Object.Destroy(prefab);
+                Remove(loaded);
+            }
+        }
+
+        [Fact]
         public void RaidCreatures_KeepHunting_NeverFleeOrCalmDown()
         {
             MonsterAI raider = Raider("Fuling"), wild = Spawn("Fuling");
@@ -272,7 +295,6 @@ namespace Pelsavex.Tests.PersistentRaids
         [Fact]
         public void StuckRaid_EndsAfterIdleTime_OrWallClock()
         {
-            ZDO me = ZDOMan.instance.CreateNewZDO(new Vector3(500f, 0f, 0f), 0);
             Set("RaidTimeout", "EndEventAfterNoPlayersInAreaMinutes", "0.05");
             try
             {
@@ -284,11 +306,11 @@ namespace Pelsavex.Tests.PersistentRaids
                 Assert.Null(RandEventSystem.instance.m_randomEvent);
                 Assert.Contains(PluginsFixture.Log, l => l.Contains("ending raid 'idle' (no players in event area for 0.05 min)"));
 
-                ZNet.instance.m_characterID = me.m_uid;
                 var held = new RandomEvent { m_name = "held", m_duration = 1000f };
-                RandEventSystem.instance.StartRandomEvent(held, new Vector3(500f, 0f, 0f));
+                RandEventSystem.instance.StartRandomEvent(held, Player.m_localPlayer.transform.position);
                 Engine.Run(4f);
                 Assert.Same(held, RandEventSystem.instance.m_randomEvent);
+                Assert.True(held.m_time > 3.9f);
                 Set("RaidTimeout", "MaxRaidWallClockMinutes", "0.1");
                 Engine.Run(3f);
                 Assert.Null(RandEventSystem.instance.m_randomEvent);
@@ -298,8 +320,6 @@ namespace Pelsavex.Tests.PersistentRaids
             {
                 Set("RaidTimeout", "EndEventAfterNoPlayersInAreaMinutes", "25");
                 Set("RaidTimeout", "MaxRaidWallClockMinutes", "90");
-                ZNet.instance.m_characterID = default(ZDOID);
-                ZDOMan.instance.DestroyZDO(me);
                 RandEventSystem.instance.ResetRandomEvent();
             }
         }
@@ -326,26 +346,25 @@ namespace Pelsavex.Tests.PersistentRaids
         [Fact]
         public void MultipleRaids_KeepTheFirstRunningAndEndItInTurn_OnlyWhenOn()
         {
-            ZDO me = ZDOMan.instance.CreateNewZDO(new Vector3(-500f, 0f, 0f), 0);
-            ZNet.instance.m_characterID = me.m_uid;
+            var far = new Vector3(-500f, 0f, 0f);
             var first = new RandomEvent { m_duration = 0.5f };
             var second = new RandomEvent { m_duration = 1000f };
             try
             {
-                RandEventSystem.instance.StartRandomEvent(first, Vector3.zero);
-                RandEventSystem.instance.StartRandomEvent(second, Vector3.zero);
+                RandEventSystem.instance.StartRandomEvent(first, far);
+                RandEventSystem.instance.StartRandomEvent(second, far);
                 Assert.False(first.m_active);
 
                 RandEventSystem.instance.ResetRandomEvent();
                 Set("MultipleRaids", "AllowMultipleRaids", "true");
-                RandEventSystem.instance.StartRandomEvent(first, Vector3.zero);
-                RandEventSystem.instance.StartRandomEvent(second, new Vector3(100f, 0f, 0f));
+                RandEventSystem.instance.StartRandomEvent(first, far);
+                RandEventSystem.instance.StartRandomEvent(second, far);
                 Assert.True(first.m_active);
                 Assert.Same(second, RandEventSystem.instance.m_randomEvent);
                 Engine.Run(1f);
                 Assert.True(first.m_active);
                 Assert.Equal(0f, first.m_time);
-                first.m_pos = me.GetPosition();
+                first.m_pos = Player.m_localPlayer.transform.position;
                 Engine.Run(1f);
                 Assert.False(first.m_active);
                 Assert.Same(second, RandEventSystem.instance.m_randomEvent);
@@ -353,8 +372,6 @@ namespace Pelsavex.Tests.PersistentRaids
             finally
             {
                 Set("MultipleRaids", "AllowMultipleRaids", "false");
-                ZNet.instance.m_characterID = default(ZDOID);
-                ZDOMan.instance.DestroyZDO(me);
                 Run("persistraid stop");
             }
         }
@@ -363,7 +380,7 @@ namespace Pelsavex.Tests.PersistentRaids
         public void RaidTimer_RunsWithNobodyInArea_OnlyWhenOn()
         {
             var ev = new RandomEvent { m_duration = 1000f };
-            RandEventSystem.instance.StartRandomEvent(ev, Vector3.zero);
+            RandEventSystem.instance.StartRandomEvent(ev, new Vector3(500f, 0f, 0f));
             try
             {
                 Engine.Run(0.5f);
