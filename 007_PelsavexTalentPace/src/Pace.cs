@@ -619,10 +619,10 @@ namespace Pelsavex.TalentPace
             // building is skipped when the inputs match the last call.
             int stage = StageFor(player);
             int cap = EffectiveCap(player, stage);
-            int natural = NaturalFor(player);
             int granted = 0;
             int spent = CountSpentPoints(player);
             int available = CountAvailablePoints(player);
+            int natural = NaturalFor(player);
             object runtime = GetRuntime(player);
             int draft = runtime == null ? 0 : CountDraftPointCost(runtime);
 

@@ -1,4 +1,4 @@
-// Working replacement of SkillsReworked's progression store: each player's Active Skill ranks and spent points.
+// Working replacement of SkillsReworked's progression store: each player's Active Skill ranks, spent points and defeated bosses.
 using System.Collections.Generic;
 
 namespace SkillsReworked.Persistence
@@ -7,6 +7,7 @@ namespace SkillsReworked.Persistence
     {
         private static readonly Dictionary<long, int> s_spent = new Dictionary<long, int>();
         private static readonly Dictionary<long, Dictionary<string, int>> s_activeSkills = new Dictionary<long, Dictionary<string, int>>();
+        private static readonly Dictionary<long, HashSet<string>> s_defeatedBosses = new Dictionary<long, HashSet<string>>();
 
         public static int GetSpentSkillPoints(Player player)
         {
@@ -27,6 +28,17 @@ namespace SkillsReworked.Persistence
             }
 
             return ranks;
+        }
+
+        /// <summary>The names of the bosses the player has defeated (made on first use).</summary>
+        public static HashSet<string> GetDefeatedBosses(Player player)
+        {
+            if (!s_defeatedBosses.TryGetValue(player.GetPlayerID(), out HashSet<string> bosses))
+            {
+                bosses = s_defeatedBosses[player.GetPlayerID()] = new HashSet<string>();
+            }
+
+            return bosses;
         }
     }
 }

@@ -6,6 +6,7 @@ using BepInEx.Configuration;
 using Core;
 using HarmonyLib;
 using SkillsReworked.Systems.Progression;
+using SkillsReworked.Systems.Rewards;
 using UnityEngine;
 using Xunit;
 
@@ -97,6 +98,22 @@ namespace Pelsavex.Tests.TalentPace
                 Player.m_localPlayer = local;
                 capOn.Value = true;
                 tiersOn.Value = true;
+            }
+        }
+
+        [Fact]
+        public void Command_FirstCallOnNewCharacter_ShowsPointsEarned()
+        {
+            Player local = Player.m_localPlayer;
+            Player.m_localPlayer = NewPlayer(6);
+            try
+            {
+                Assert.Contains("Points Earned: <color=#FFFFFF>7</color>", RunCommand());
+            }
+            finally
+            {
+                Object.Destroy(Player.m_localPlayer.gameObject);
+                Player.m_localPlayer = local;
             }
         }
 
@@ -224,6 +241,39 @@ namespace Pelsavex.Tests.TalentPace
             {
                 tenthEvery.Value = 0;
                 tiersOn.Value = true;
+                Object.Destroy(player.gameObject);
+            }
+        }
+
+        [Fact]
+        public void VanillaBosses_CountSkillsReworkedDefeats_TheLargerCountWins()
+        {
+            ConfigEntry<bool> tiersOn = Entry<bool>("Caps", "Enable boss-tier caps");
+            Player local = Player.m_localPlayer;
+            Player player = NewPlayer(10);
+            var boss = new GameObject("boss", typeof(Character)).GetComponent<Character>();
+            tiersOn.Value = false;
+            Player.m_localPlayer = player;
+            try
+            {
+                foreach (string name in new[] { "$enemy_eikthyr", "$enemy_gdking", "$enemy_eikthyr" })
+                {
+                    boss.m_name = name;
+                    KillRewardFlow.AnnounceDeath(boss, 0f, true);
+                }
+
+                // 10 levels, milestones at 5 and 10, two bosses at 8.
+                Assert.Equal(28, Total(player));
+                player.AddUniqueKey("defeated_eikthyr");
+                player.AddUniqueKey("defeated_gdking");
+                player.AddUniqueKey("defeated_bonemass");
+                Assert.Equal(36, Total(player));
+            }
+            finally
+            {
+                tiersOn.Value = true;
+                Player.m_localPlayer = local;
+                Object.Destroy(boss.gameObject);
                 Object.Destroy(player.gameObject);
             }
         }
