@@ -1,8 +1,7 @@
-// Stand-in for the game's effect lists: prefabs spawned together at a point.
+// Stand-in for the game's effect lists: Create spawns a copy of each effect prefab at the position.
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-// Stand-in for the game's list of effect prefabs: Create spawns a copy of each at the position.
-using System.Collections.Generic;
 
 public class EffectList
 {

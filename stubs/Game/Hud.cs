@@ -1,7 +1,6 @@
 // Stand-in for the game's on-screen parts: the message hud, the menu and the chat.
-using UnityEngine;
-// Stand-in for the game's on-screen parts: the message hud, the hud, the menu and the chat.
 using System.Collections.Generic;
+using UnityEngine;
 
 public class MessageHud : MonoBehaviour
 {

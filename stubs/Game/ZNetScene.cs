@@ -1,7 +1,6 @@
 // Stand-in for the game's scene of networked objects and prefabs.
-using UnityEngine;
-// Stand-in for the game's scene of networked objects and prefabs.
 using System.Collections.Generic;
+using UnityEngine;
 
 public class ZNetScene : MonoBehaviour
 {

@@ -1,8 +1,7 @@
-// Stand-in for the engine's fonts and text settings: a font is a named object; the OS font list is the
-// font files of the machine's font folder.
+// Stand-in for the engine's text rendering types: a font is a named object, the OS font list is the
+// font files of the machine's font folder, a built-in resource is a new named object; the text layout enums.
 using System;
 using System.IO;
-// Stand-in for the engine's text rendering types: Font and the text layout enums.
 namespace UnityEngine
 {
     public class Font : Object

@@ -1,6 +1,5 @@
-// Stand-in for the engine's UnityEngine.UI: graphics, text, images and buttons, each holding what is set on it.
+// Stand-in for the engine's UI module (UnityEngine.UI): graphics, text, shadows, images and buttons, each holding what is set on it.
 using UnityEngine.Events;
-// Stand-in for the engine's UI module (UnityEngine.UI): Graphic, Text, Shadow and Outline, each holding what is set on it.
 namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour
