@@ -172,19 +172,19 @@ internal static class CreatureRules
         if (monster == null || !monster.IsEventCreature())
             return false;
         var state = monster.GetComponent<RaidState>();
-        // The cached answer is reused until the filter lists change. Changes to Enabled or to who
-        // is online do not refresh it.
+        // The cached answer is reused until the filter lists change. Enabled and who is online are
+        // read on every call.
         if (state != null && state.filterRevision == _filterRevision)
-            return state.keepHunt;
+            return state.keepHunt && RulesActive();
 
-        bool result = RulesActive() && PassesFilter(ai.m_character) &&
+        bool result = PassesFilter(ai.m_character) &&
             (ModConfig.EnablePersistentChase.Value || ModConfig.EventMonstersSurviveRaidEnd.Value);
         // Added on first use, so each event creature carries at most one RaidState.
         if (state == null)
             state = monster.gameObject.AddComponent<RaidState>();
         state.filterRevision = _filterRevision;
         state.keepHunt = result;
-        return result;
+        return result && RulesActive();
     }
 
     /// <summary>

@@ -111,7 +111,9 @@ namespace Pelsavex.PersistentRaids
             // Runs before the early return so the timeout is checked even with no parked raids.
             RaidEventTimeout.Tick(__instance);
 
-            if (!ModConfig.AllowMultipleRaids.Value || ExtraRaids.Stashed.Count == 0)
+            // Parked raids keep running to their end after AllowMultipleRaids is turned off; the
+            // switch only stops new ones from being parked.
+            if (ExtraRaids.Stashed.Count == 0)
                 return;
 
             ExtraRaids.Tick(__instance, Time.fixedDeltaTime);

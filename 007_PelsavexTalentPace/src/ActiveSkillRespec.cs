@@ -133,9 +133,9 @@ namespace Pelsavex.TalentPace
 
         private static bool EnsureReflection()
         {
-            // A non-null _getTotal short-circuits later calls, so the lookup work runs once after
-            // it succeeds.
-            if (_getTotal != null)
+            // Once all four required members are bound, later calls return at once, so the lookup
+            // work runs once after it succeeds.
+            if (_getTotal != null && _getSpent != null && _resetActives != null && _resetSpent != null)
             {
                 return true;
             }

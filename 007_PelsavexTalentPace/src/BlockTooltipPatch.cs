@@ -82,9 +82,18 @@ namespace Pelsavex.TalentPace
                 return;
             }
 
+            // Parry rows keep their own value.
+            if (line.IndexOf("parry", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                return;
+            }
+
             // Keeps Item1 and replaces the value with the base block power at the item's own
-            // quality, rounded to no decimals, for example 42.6 becomes "43".
-            string bp = item.GetBaseBlockPower(item.m_quality).ToString("0");
+            // quality, rounded to no decimals, for example 42.6 becomes "43"; a block force row
+            // gets the deflection force, as in Restore.
+            string bp = line.IndexOf("force", StringComparison.OrdinalIgnoreCase) >= 0
+                ? item.m_shared.m_deflectionForce.ToString("0")
+                : item.GetBaseBlockPower(item.m_quality).ToString("0");
             __result = Tuple.Create(__result.Item1, bp);
         }
 

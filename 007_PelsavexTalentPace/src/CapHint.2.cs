@@ -525,6 +525,12 @@ namespace Pelsavex.TalentPace
             {
                 canvas = overlayObject.AddComponent<Canvas>();
             }
+            // An overriding canvas takes clicks only through its own raycaster, so the respec
+            // button under it needs one.
+            if (overlayObject.GetComponent<GraphicRaycaster>() == null)
+            {
+                overlayObject.AddComponent<GraphicRaycaster>();
+            }
             // An overriding canvas at root order +1 draws the overlay above the rest of the
             // window.
             if (!canvas.overrideSorting)

@@ -761,7 +761,7 @@ namespace Pelsavex.TalentPace
 
             // TryGet's second parameter is out, so its type is the definition type passed by
             // reference.
-            _tryGet = AccessTools.DeclaredMethod(registryType, "TryGet", new[] { typeof(string), definitionType.MakeByRefType() });
+            _tryGet = definitionType == null ? null : AccessTools.DeclaredMethod(registryType, "TryGet", new[] { typeof(string), definitionType.MakeByRefType() });
             _buildCache = AccessTools.DeclaredMethod(rebuildType, "BuildCache");
             _rebuild = AccessTools.DeclaredMethod(rebuildType, "Rebuild", new[] { runtimeType });
             _commitAndSave = AccessTools.DeclaredMethod(runtimeServiceType, "CommitAndSave", new[] { runtimeType });

@@ -242,7 +242,7 @@ static class Pace
 		Type runtimeSvc = AccessTools.TypeByName("Core.TalentRuntimeService");
 		Type passives = AccessTools.TypeByName("Core.TalentPassivesService");
 		// TryGet has an out parameter, so its signature must use the by-ref definition type.
-		_tryGet = AccessTools.DeclaredMethod(registry, "TryGet", new[] { typeof(string), defn.MakeByRefType() });
+		_tryGet = defn == null ? null : AccessTools.DeclaredMethod(registry, "TryGet", new[] { typeof(string), defn.MakeByRefType() });
 		_buildCache = AccessTools.DeclaredMethod(rebuild, "BuildCache");
 		_sync = AccessTools.DeclaredMethod(passives, "SyncToPlayer", new[] { runtimeType });
 		_getRuntime = AccessTools.DeclaredMethod(runtimeSvc, "Get", new[] { typeof(Player) });

@@ -942,7 +942,7 @@ namespace Pelsavex.TalentPace
             Type passives = TT.Type("Core.TalentPassivesService");
 
             // TryGet's second parameter is an out TalentDefinition, matched here as a by-ref type.
-            _tryGet = AccessTools.DeclaredMethod(reg, "TryGet", new Type[] { typeof(string), def.MakeByRefType() });
+            _tryGet = def == null ? null : AccessTools.DeclaredMethod(reg, "TryGet", new Type[] { typeof(string), def.MakeByRefType() });
             _buildCache = AccessTools.DeclaredMethod(rebuild, "BuildCache", null);
             _rebuild = AccessTools.DeclaredMethod(rebuild, "Rebuild", new Type[] { runtime });
             _commitAndSave = AccessTools.DeclaredMethod(runtimeSvc, "CommitAndSave", new Type[] { runtime });

@@ -133,7 +133,7 @@ namespace Pelsavex.TalentPace
         /// </summary>
         private static bool EnsureTalentReflection()
         {
-            if (_commitAndSave != null)
+            if (_commitAndSave != null && _bonusPointsProp != null)
                 return true;
 
             var stateType = TT.Type("Core.TalentState");

@@ -4,8 +4,8 @@
  * because the target types may load later. EnsureReflection resolves the UI controller, the config
  * type and their members by name and caches them in static fields. A postfix on OnRebirthRequested
  * rewrites the dialog text from the configured level and coin cost. A postfix on
- * RefreshRebirthResetButton clears and hides the small cost label that EnsureCostLabel creates
- * once under the Rebirth button and that BuildCostLine and FormatDialogCost fill.
+ * RefreshRebirthResetButton refreshes the small cost label that EnsureCostLabel creates once under
+ * the Rebirth button and that BuildCostLine and FormatDialogCost fill.
  */
 using System;
 using System.Collections;
@@ -35,8 +35,9 @@ namespace Pelsavex.TalentPace
         private static UI.Text s_costLabel;
 
         /// <summary>
-        /// Reflection cache; once s_uiType is non-null, EnsureReflection returns at once.
+        /// Reflection cache; once s_reflected is set, EnsureReflection returns at once.
         /// </summary>
+        private static bool s_reflected;
         private static Type s_uiType;
         private static Type s_modConfigType;
         private static Type s_itemCostType;
@@ -115,7 +116,7 @@ namespace Pelsavex.TalentPace
 
         private static bool EnsureReflection()
         {
-            if (s_uiType != null)
+            if (s_reflected)
                 return true;
 
             s_uiType = SR.Type("SkillsReworked.UI.SkillPanel.SkillUiController");
@@ -136,7 +137,7 @@ namespace Pelsavex.TalentPace
 
             // The dialog root and the display-name resolver are optional; every other member must
             // be found for reflection to count as ready.
-            return s_rebirthButton != null && s_getTotalAllocated != null &&
+            return s_reflected = s_rebirthButton != null && s_getTotalAllocated != null &&
                 s_rebirthCostEnabled != null && s_rebirthCostMode != null &&
                 s_rebirthLevelLoss != null && s_rebirthItemName != null && s_rebirthItemAmount != null;
         }
@@ -165,13 +166,9 @@ namespace Pelsavex.TalentPace
 
         private static void AfterRefreshRebirthButton()
         {
-            // Runs after every button refresh and only touches a label that EnsureCostLabel has
-            // already created.
-            if (s_costLabel != null)
-            {
-                s_costLabel.text = string.Empty;
-                s_costLabel.gameObject.SetActive(false);
-            }
+            // Runs after every button refresh: RefreshLabel creates the label once, then fills or
+            // hides it.
+            RefreshLabel();
         }
 
         private static void AfterRebirthRequested()

@@ -50,16 +50,27 @@ namespace Pelsavex.TalentPace
 
             harmony.Patch(
                 _setupMaxHealth,
+                prefix: new HarmonyMethod(typeof(VanillaBossHealth), nameof(BeforeSetupMaxHealth)),
                 postfix: new HarmonyMethod(typeof(VanillaBossHealth), nameof(AfterSetupMaxHealth)));
         }
 
         /// <summary>
-        /// Only the owner of the network view changes health, so the new values come from a single
-        /// client. Current health keeps its share of the old maximum: with a 1000 max and 400
-        /// current, a 1.5 multiplier gives a 1500 max and 600 current, while health within 0.5 of
-        /// the old max is set to the new max. The result is clamped between 1 and the new max.
+        /// Keeps the max and current health as they stood before the game's setup, which may lower
+        /// the health to the unscaled max.
         /// </summary>
-        private static void AfterSetupMaxHealth(Character __instance)
+        private static void BeforeSetupMaxHealth(Character __instance, out Vector2 __state)
+        {
+            __state = __instance == null ? Vector2.zero : new Vector2(__instance.GetMaxHealth(), __instance.GetHealth());
+        }
+
+        /// <summary>
+        /// Only the owner of the network view changes health, so the new values come from a single
+        /// client. Current health keeps its share of the maximum it had before the setup: with a
+        /// 1000 max and 400 current, a 1.5 multiplier gives a 1500 max and 600 current, and a
+        /// second setup keeps 600 of 1500, while health within 0.5 of the old max is set to the new
+        /// max. The result is clamped between 1 and the new max.
+        /// </summary>
+        private static void AfterSetupMaxHealth(Character __instance, Vector2 __state)
         {
             if (__instance == null || !Enable.Value)
             {
@@ -93,9 +104,12 @@ namespace Pelsavex.TalentPace
             }
 
             float after = before * multiplier;
-            float currentHp = __instance.GetHealth();
-            bool atFullMax = currentHp >= before - 0.5f;
-            float hpFraction = before > 0f ? currentHp / before : 1f;
+            // The share is taken from the health and max before the setup; a max below 1 there,
+            // as on a first setup, takes the values after it.
+            float oldMax = __state.x >= 1f ? __state.x : before;
+            float currentHp = __state.x >= 1f ? __state.y : __instance.GetHealth();
+            bool atFullMax = currentHp >= oldMax - 0.5f;
+            float hpFraction = oldMax > 0f ? currentHp / oldMax : 1f;
 
             __instance.SetMaxHealth(after);
             __instance.SetHealth(atFullMax ? after : Mathf.Clamp(after * hpFraction, 1f, after));

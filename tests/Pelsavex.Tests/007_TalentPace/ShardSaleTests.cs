@@ -194,6 +194,7 @@ namespace Pelsavex.Tests.TalentPace
             Assert.Equal(plain, ItemDrop.ItemData.GetTooltip(shield, 2, false));
             Assert.Equal(Tuple.Create("$item_blockarmor", "15"), AugaTooltip.PreprocessTooltipStat(shield, "$item_blockarmor", "99"));
             Assert.Equal("99", AugaTooltip.PreprocessTooltipStat(shield, "$item_weight", "99").Item2);
+            Assert.Equal("20", AugaTooltip.PreprocessTooltipStat(shield, "$item_blockforce", "99").Item2);
 
             restore.Value = false;
             try

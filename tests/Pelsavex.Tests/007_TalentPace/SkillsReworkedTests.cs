@@ -230,8 +230,11 @@ namespace Pelsavex.Tests.TalentPace
             Text body = new GameObject("body", typeof(Text)).GetComponent<Text>();
             body.transform.SetParent(dialog.transform, false);
             SkillUiController._rebirthDialogRoot = dialog;
+            SkillUiController.RebirthButton = new GameObject("rebirth", typeof(Button)).GetComponent<Button>();
             try
             {
+                SkillUiController.RefreshRebirthResetButton();
+                Assert.Equal("Cost:\n• 1 Level\n• 1000 Coins", SkillUiController.RebirthButton.transform.Find("TalentPace_RebirthCost").GetComponent<Text>().text);
                 SkillUiController.OnRebirthRequested();
                 Assert.StartsWith("Rebirth?\n\nYou will:\n• Refund all spent Active Skill Points.\n• Reset your Talent Tree", body.text);
                 Assert.EndsWith("Cost:\n• 1 Level\n• 1000 Coins\n\nThis cannot be undone. Continue?", body.text);
@@ -245,6 +248,8 @@ namespace Pelsavex.Tests.TalentPace
                 ModConfig.RebirthCostModeSetting = RebirthCostMode.Both;
                 ModConfig.RebirthLevelLoss = 1;
                 SkillUiController._rebirthDialogRoot = null;
+                Object.Destroy(SkillUiController.RebirthButton.gameObject);
+                SkillUiController.RebirthButton = null;
                 Object.Destroy(dialog);
             }
         }

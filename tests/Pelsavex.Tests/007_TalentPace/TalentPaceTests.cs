@@ -290,6 +290,7 @@ namespace Pelsavex.Tests.TalentPace
                 c.SetMaxHealth(1000f);
                 c.SetHealth(400f);
                 c.SetupMaxHealth();
+                c.SetupMaxHealth();
                 Object.Destroy(c.gameObject);
                 return c;
             }
