@@ -166,7 +166,7 @@ namespace Pelsavex.SenealCapeOnLogin
                 return false;
             }
 
-            var shoulder = ShoulderItem((Humanoid)player);
+            var shoulder = ShoulderItem(player);
             // An empty shoulder slot or a backpack lets the reapply go ahead. Any other shoulder
             // item is left alone and the attempt fails.
             if (shoulder != null && !SenealBackpacks.IsBackpack(shoulder))
