@@ -11,24 +11,24 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
     [Collection("Plugins")]
     public class WeaponSwitchQueueTests
     {
-        private static Player P => Player.m_localPlayer;
+        private static Player LocalPlayer => Player.m_localPlayer;
 
         private static ItemDrop.ItemData Weapon(string name)
         {
             var item = new ItemDrop.ItemData();
             item.m_shared.m_name = name;
             item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-            P.m_inventory.m_inventory.Add(item);
+            LocalPlayer.m_inventory.m_inventory.Add(item);
             return item;
         }
 
         /// <summary>The item is pressed mid-attack, then the attack ends.</summary>
         private static void PressMidAttack(ItemDrop.ItemData item)
         {
-            P.m_inAttack = true;
-            Assert.True(P.ToggleEquipped(item));
+            LocalPlayer.m_inAttack = true;
+            Assert.True(LocalPlayer.ToggleEquipped(item));
             Engine.Step();
-            P.m_inAttack = false;
+            LocalPlayer.m_inAttack = false;
             Engine.Step();
         }
 
@@ -41,10 +41,10 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
 
         private static void Restore()
         {
-            P.m_inAttack = P.m_inDodge = P.m_run = false;
-            P.m_rightItem = P.m_leftItem = null;
-            P.m_inventory.m_inventory.Clear();
-            P.m_hideAnimation = false;
+            LocalPlayer.m_inAttack = LocalPlayer.m_inDodge = LocalPlayer.m_run = false;
+            LocalPlayer.m_rightItem = LocalPlayer.m_leftItem = null;
+            LocalPlayer.m_inventory.m_inventory.Clear();
+            LocalPlayer.m_hideAnimation = false;
         }
 
         [Fact]
@@ -66,32 +66,32 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
             ItemDrop.ItemData sword = Weapon("Sword");
             try
             {
-                P.m_inAttack = true;
-                Assert.True(P.ToggleEquipped(sword));
+                LocalPlayer.m_inAttack = true;
+                Assert.True(LocalPlayer.ToggleEquipped(sword));
                 Engine.Step();
-                P.m_inAttack = false;
-                P.m_inDodge = true;
+                LocalPlayer.m_inAttack = false;
+                LocalPlayer.m_inDodge = true;
                 Engine.Step();
-                Assert.Null(P.GetRightItem());
-                P.m_inDodge = false;
+                Assert.Null(LocalPlayer.GetRightItem());
+                LocalPlayer.m_inDodge = false;
                 Engine.Step();
-                Assert.Same(sword, P.GetRightItem());
-                Assert.Equal(1f, P.m_lastEquipDuration);
+                Assert.Same(sword, LocalPlayer.GetRightItem());
+                Assert.Equal(1f, LocalPlayer.m_lastEquipDuration);
 
-                P.m_rightItem = null;
-                P.m_run = true;
+                LocalPlayer.m_rightItem = null;
+                LocalPlayer.m_run = true;
                 PressMidAttack(sword);
-                Assert.Same(sword, P.GetRightItem());
-                Assert.Equal(0f, P.m_lastEquipDuration);
+                Assert.Same(sword, LocalPlayer.GetRightItem());
+                Assert.Equal(0f, LocalPlayer.m_lastEquipDuration);
                 Assert.Equal(1f, sword.m_shared.m_equipDuration);
 
-                P.m_rightItem = null;
-                P.m_run = false;
-                P.m_lastEquipDuration = 1f;
+                LocalPlayer.m_rightItem = null;
+                LocalPlayer.m_run = false;
+                LocalPlayer.m_lastEquipDuration = 1f;
                 Plugin.InstantEquip.Value = true;
                 PressMidAttack(sword);
-                Assert.Same(sword, P.GetRightItem());
-                Assert.Equal(0f, P.m_lastEquipDuration);
+                Assert.Same(sword, LocalPlayer.GetRightItem());
+                Assert.Equal(0f, LocalPlayer.m_lastEquipDuration);
             }
             finally
             {
@@ -107,25 +107,25 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
             ItemDrop.ItemData axe = Weapon("Axe");
             try
             {
-                P.m_inAttack = true;
-                P.ToggleEquipped(sword);
+                LocalPlayer.m_inAttack = true;
+                LocalPlayer.ToggleEquipped(sword);
                 PressMidAttack(axe);
-                Assert.Same(axe, P.GetRightItem());
+                Assert.Same(axe, LocalPlayer.GetRightItem());
 
-                P.m_rightItem = null;
-                P.m_inAttack = true;
-                P.ToggleEquipped(sword);
+                LocalPlayer.m_rightItem = null;
+                LocalPlayer.m_inAttack = true;
+                LocalPlayer.ToggleEquipped(sword);
                 Engine.Run(Plugin.QueueSeconds.Value + 0.1f);
-                P.m_inAttack = false;
+                LocalPlayer.m_inAttack = false;
                 Engine.Step();
-                Assert.Null(P.GetRightItem());
+                Assert.Null(LocalPlayer.GetRightItem());
 
-                P.m_inAttack = true;
-                P.ToggleEquipped(sword);
-                P.m_inventory.m_inventory.Remove(sword);
-                P.m_inAttack = false;
+                LocalPlayer.m_inAttack = true;
+                LocalPlayer.ToggleEquipped(sword);
+                LocalPlayer.m_inventory.m_inventory.Remove(sword);
+                LocalPlayer.m_inAttack = false;
                 Engine.Step();
-                Assert.Null(P.GetRightItem());
+                Assert.Null(LocalPlayer.GetRightItem());
             }
             finally
             {
@@ -142,15 +142,15 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
                 foreach (bool withoutAnimation in new[] { true, false })
                 {
                     Plugin.HideWithoutAnimation.Value = withoutAnimation;
-                    P.m_rightItem = sword;
-                    P.m_inAttack = true;
+                    LocalPlayer.m_rightItem = sword;
+                    LocalPlayer.m_inAttack = true;
                     HideKey();
                     Engine.Step();
-                    Assert.Same(sword, P.GetRightItem());
-                    P.m_inAttack = false;
+                    Assert.Same(sword, LocalPlayer.GetRightItem());
+                    LocalPlayer.m_inAttack = false;
                     Engine.Step();
-                    Assert.Null(P.GetRightItem());
-                    Assert.Equal(!withoutAnimation, P.m_hideAnimation);
+                    Assert.Null(LocalPlayer.GetRightItem());
+                    Assert.Equal(!withoutAnimation, LocalPlayer.m_hideAnimation);
                 }
             }
             finally
@@ -163,30 +163,30 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
         [Fact]
         public void Upkeep_NoLocalPlayerClearsQueue_NotOwnedIsNotTicked()
         {
-            Player player = P;
+            Player player = LocalPlayer;
             ItemDrop.ItemData sword = Weapon("Sword");
             try
             {
-                P.m_inAttack = true;
-                P.ToggleEquipped(sword);
+                LocalPlayer.m_inAttack = true;
+                LocalPlayer.ToggleEquipped(sword);
                 Player.m_localPlayer = null;
                 Engine.Step();
                 Player.m_localPlayer = player;
-                P.m_inAttack = false;
+                LocalPlayer.m_inAttack = false;
                 Engine.Step();
-                Assert.Null(P.GetRightItem());
+                Assert.Null(LocalPlayer.GetRightItem());
 
-                P.m_nview.m_zdo.m_owner = ZDOMan.GetSessionID() + 1;
+                LocalPlayer.m_nview.m_zdo.m_owner = ZDOMan.GetSessionID() + 1;
                 PressMidAttack(sword);
-                Assert.Null(P.GetRightItem());
-                P.m_nview.m_zdo.m_owner = ZDOMan.GetSessionID();
+                Assert.Null(LocalPlayer.GetRightItem());
+                LocalPlayer.m_nview.m_zdo.m_owner = ZDOMan.GetSessionID();
                 Engine.Step();
-                Assert.Same(sword, P.GetRightItem());
+                Assert.Same(sword, LocalPlayer.GetRightItem());
             }
             finally
             {
                 Player.m_localPlayer = player;
-                P.m_nview.m_zdo.m_owner = ZDOMan.GetSessionID();
+                LocalPlayer.m_nview.m_zdo.m_owner = ZDOMan.GetSessionID();
                 Restore();
             }
         }
@@ -202,14 +202,14 @@ namespace Pelsavex.Tests.WeaponSwitchQueue
                 {
                     Plugin.DebugLogging.Value = on;
                     int seen = PluginsFixture.Log.Count;
-                    P.m_rightItem = null;
-                    P.m_leftItem = sword;
-                    P.m_inAttack = true;
-                    P.ToggleEquipped(sword);
+                    LocalPlayer.m_rightItem = null;
+                    LocalPlayer.m_leftItem = sword;
+                    LocalPlayer.m_inAttack = true;
+                    LocalPlayer.ToggleEquipped(sword);
                     HideKey();
                     Engine.Run(0.6f);
                     HideKey();
-                    P.m_inAttack = false;
+                    LocalPlayer.m_inAttack = false;
                     Engine.Step();
                     string[] lines = PluginsFixture.Log.Skip(seen).Where(l => l.Contains(":WeaponSwitchQueue]")).ToArray();
                     Assert.Equal(on ? new[] { "Queued unequip: Sword", "Queued hide", "Dropped queued switch (timed out)", "Queued hide",
