@@ -80,12 +80,11 @@ internal static class Mods
         {
             var asmName = asms[i].GetName().Name;
             if (asmName == null) continue;
-            var low = asmName;
             // Only assemblies whose names contain one of the three add-on names, in any case, are
             // walked type by type.
-            if (low.IndexOf("HipLantern", StringComparison.OrdinalIgnoreCase) < 0 &&
-                low.IndexOf("SeneaL", StringComparison.OrdinalIgnoreCase) < 0 &&
-                low.IndexOf("EpicLoot", StringComparison.OrdinalIgnoreCase) < 0) continue;
+            if (asmName.IndexOf("HipLantern", StringComparison.OrdinalIgnoreCase) < 0 &&
+                asmName.IndexOf("SeneaL", StringComparison.OrdinalIgnoreCase) < 0 &&
+                asmName.IndexOf("EpicLoot", StringComparison.OrdinalIgnoreCase) < 0) continue;
 
             Type[] types;
             try { types = asms[i].GetTypes(); }
