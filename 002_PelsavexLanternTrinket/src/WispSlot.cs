@@ -144,13 +144,13 @@ namespace Pelsavex.LanternTrinket
                 return;
             }
 
-            object checkedOut;
-            try { _one[0] = inventory; checkedOut = _freeKey.Invoke(null, _one); }
+            object cell;
+            try { _one[0] = inventory; cell = _freeKey.Invoke(null, _one); }
             catch (Exception) { return; }
             finally { _one[0] = null; }
 
             // Any return that is not a Vector2i, or a negative x, means no free key cell.
-            Vector2i position = checkedOut is Vector2i ? (Vector2i)checkedOut : new Vector2i(-1, -1);
+            Vector2i position = cell is Vector2i ? (Vector2i)cell : new Vector2i(-1, -1);
             if (position.x < 0)
             {
                 WarnSlotOff(-1);
@@ -169,7 +169,7 @@ namespace Pelsavex.LanternTrinket
 
         static bool InKeyCell(Inventory inventory, ItemDrop.ItemData item)
         {
-            return KeyCell(inventory, item.m_gridPos.x, item.m_gridPos.y);
+            return IsKeyCell(inventory, item.m_gridPos.x, item.m_gridPos.y);
         }
 
         // Whether this drop would be held by SeneaL for a drag
@@ -179,11 +179,11 @@ namespace Pelsavex.LanternTrinket
             if (inventory == null)
                 return false;
             if (KeyChosen())
-                return KeyCell(inventory, x, y);
-            return CallSlot(inventory, x, y);
+                return IsKeyCell(inventory, x, y);
+            return IsEquipCell(inventory, x, y);
         }
 
-        static bool KeyCell(Inventory inventory, int x, int y)
+        static bool IsKeyCell(Inventory inventory, int x, int y)
         {
             if (_isKeyCell == null)
                 return false;
@@ -271,14 +271,14 @@ namespace Pelsavex.LanternTrinket
             if (_findMain == null)
                 return;
 
-            object checkedOut;
+            object cell;
             // Only the inventory reference is cleared; the boxed flag holds nothing that needs
             // releasing.
-            try { _two[0] = inventory; _two[1] = true; checkedOut = _findMain.Invoke(null, _two); }
+            try { _two[0] = inventory; _two[1] = true; cell = _findMain.Invoke(null, _two); }
             catch (Exception) { return; }
             finally { _two[0] = null; }
 
-            Vector2i position = checkedOut is Vector2i ? (Vector2i)checkedOut : new Vector2i(-1, -1);
+            Vector2i position = cell is Vector2i ? (Vector2i)cell : new Vector2i(-1, -1);
             if (position.x < 0)
                 return;
 
@@ -319,7 +319,7 @@ namespace Pelsavex.LanternTrinket
                 if (one == null || one.m_shared == null || Lit.IsLantern(one))
                     continue;
                 int x = one.m_gridPos.x, y = one.m_gridPos.y;
-                if (x < 0 || y < 0 || x >= width || y != sharedRow || !CallSlot(inventory, x, y))
+                if (x < 0 || y < 0 || x >= width || y != sharedRow || !IsEquipCell(inventory, x, y))
                     continue;
                 if (Fits(inventory, x, y, one))
                     continue;
@@ -426,7 +426,7 @@ namespace Pelsavex.LanternTrinket
             finally { _evictArgs[0] = null; _evictArgs[1] = null; }
         }
 
-        static bool CallSlot(Inventory inventory, int x, int y)
+        static bool IsEquipCell(Inventory inventory, int x, int y)
         {
             try { _three[0] = inventory; _three[1] = x; _three[2] = y; return (bool)_isEquipCell.Invoke(null, _three); }
             catch (Exception) { return false; }
