@@ -152,7 +152,7 @@ namespace Pelsavex.LanternTrinket
             // Fields are bound from the first controller's runtime type. m_character must hold a
             // Player for anything to change.
             Bind(__instance.GetType());
-            var player = _character?.GetValue(__instance) as Character as Player;
+            var player = _character?.GetValue(__instance) as Player;
             if (player == null)
                 return;
             if (Get(Lit.EquippedLantern(player)) < 2)

@@ -160,7 +160,7 @@ public class Plugin : BaseUnityPlugin
 		CountLanternAsCharm.Apply(_harmony);
 		// While the lantern add-on's types do not resolve, this returns without setting
 		// _wispPatched, so the next setup tick tries again.
-		if (!(CountLanternAsCharm.Ready)) return;
+		if (!CountLanternAsCharm.Ready) return;
 		_wispPatched = true;
 		var player = Player.m_localPlayer;
 		// A lantern already worn when the wiring succeeds is moved into the configured cell at
