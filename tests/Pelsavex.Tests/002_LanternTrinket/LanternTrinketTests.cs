@@ -17,14 +17,12 @@ namespace Pelsavex.Tests.LanternTrinket
     [Collection("Plugins")]
     public class LanternTrinketTests
     {
-        private const string Dark = "\"lightEnabled\":false";
-
         public LanternTrinketTests()
         {
             Engine.Run(1f); // the setup ticks have run
         }
 
-        private static Player P => Player.m_localPlayer;
+        private static Player LocalPlayer => Player.m_localPlayer;
 
         private static ItemDrop.ItemData Item(Player owner, string name, int x, int y, bool equipped = false)
         {
@@ -34,13 +32,13 @@ namespace Pelsavex.Tests.LanternTrinket
             return item;
         }
 
-        private static ItemDrop.ItemData Lantern(int x, int y, bool equipped = false) => Item(P, "$item_hiplantern", x, y, equipped);
+        private static ItemDrop.ItemData Lantern(int x, int y, bool equipped = false) => Item(LocalPlayer, "$item_hiplantern", x, y, equipped);
 
-        private static void Remove(params ItemDrop.ItemData[] items) => P.GetInventory().m_inventory.RemoveAll(items.Contains);
+        private static void Remove(params ItemDrop.ItemData[] items) => LocalPlayer.GetInventory().m_inventory.RemoveAll(items.Contains);
 
-        private static bool InKeyCell(ItemDrop.ItemData item) => Slots.IsKeyCell(P.GetInventory(), item.m_gridPos.x, item.m_gridPos.y);
+        private static bool InKeyCell(ItemDrop.ItemData item) => Slots.IsKeyCell(LocalPlayer.GetInventory(), item.m_gridPos.x, item.m_gridPos.y);
 
-        private static bool InMainRows(ItemDrop.ItemData item) => item.m_gridPos.y >= 1 && item.m_gridPos.y < Slots.EqRow(P.GetInventory());
+        private static bool InMainRows(ItemDrop.ItemData item) => item.m_gridPos.y >= 1 && item.m_gridPos.y < Slots.EqRow(LocalPlayer.GetInventory());
 
         private static void PressWisplightKey()
         {
@@ -96,14 +94,14 @@ namespace Pelsavex.Tests.LanternTrinket
         [Fact]
         public void Repair_NewPlayer_MovesMisfitsOutWithOneWarning_AndUnequippedLanternLeavesKeyCell()
         {
-            Player old = P;
+            Player old = LocalPlayer;
             Player.m_localPlayer = new GameObject("Player2", typeof(Player)).GetComponent<Player>();
             try
             {
-                int row = Slots.EqRow(P.GetInventory());
-                var helmet = Item(P, "$item_helmet_bronze", 1, row);
+                int row = Slots.EqRow(LocalPlayer.GetInventory());
+                var helmet = Item(LocalPlayer, "$item_helmet_bronze", 1, row);
                 helmet.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
-                var chest = Item(P, "$item_chest_bronze", 2, row);
+                var chest = Item(LocalPlayer, "$item_chest_bronze", 2, row);
                 chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
                 var lantern = Lantern(0, row + 1);
                 lantern.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Utility;
@@ -112,7 +110,7 @@ namespace Pelsavex.Tests.LanternTrinket
                 Assert.True(InMainRows(lantern));
                 Assert.Equal(ItemDrop.ItemData.ItemType.Misc, lantern.m_shared.m_itemType);
                 Assert.Equal(new Vector2i(2, row), chest.m_gridPos);
-                var cape = Item(P, "$item_cape_deerhide", 0, row);
+                var cape = Item(LocalPlayer, "$item_cape_deerhide", 0, row);
                 cape.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shoulder;
                 Engine.Run(2.1f);
                 Assert.True(InMainRows(cape));
@@ -121,7 +119,7 @@ namespace Pelsavex.Tests.LanternTrinket
             }
             finally
             {
-                Object.Destroy(P.gameObject);
+                Object.Destroy(LocalPlayer.gameObject);
                 Player.m_localPlayer = old;
             }
         }
@@ -131,7 +129,7 @@ namespace Pelsavex.Tests.LanternTrinket
         {
             var lantern = new ItemDrop.ItemData();
             lantern.m_shared.m_name = "$item_hiplantern";
-            Inventory inv = P.GetInventory();
+            Inventory inv = LocalPlayer.GetInventory();
             int keyRow = Slots.EqRow(inv) + 1;
             try
             {
@@ -159,19 +157,19 @@ namespace Pelsavex.Tests.LanternTrinket
         {
             var lantern = Lantern(1, 1);
             lantern.m_customData["LanternTrinketBrightness"] = "2";
-            var vis = P.gameObject.AddComponent<VisEquipment>();
+            var vis = LocalPlayer.gameObject.AddComponent<VisEquipment>();
             try
             {
-                Assert.True(P.EquipItem(lantern));
+                Assert.True(LocalPlayer.EquipItem(lantern));
                 Assert.True(InKeyCell(lantern));
                 Assert.False(LanternItem.IsLightEnabled(lantern));
                 Assert.False(VisEquipmentExtension.Lit[vis]);
                 Assert.False(lantern.m_customData.ContainsKey("LanternTrinketBrightness"));
-                Assert.Equal("Lantern equipped dark — press the lantern light key for light", P.m_messages.Last());
+                Assert.Equal("Lantern equipped dark — press the lantern light key for light", LocalPlayer.m_messages.Last());
                 Plugin.SeneaLSlot.Value = "Belt";
                 var other = Lantern(2, 1);
-                P.EquipItem(other);
-                Assert.Equal(new Vector2i(3, Slots.EqRow(P.GetInventory())), other.m_gridPos);
+                LocalPlayer.EquipItem(other);
+                Assert.Equal(new Vector2i(3, Slots.EqRow(LocalPlayer.GetInventory())), other.m_gridPos);
                 Remove(other);
             }
             finally
@@ -185,15 +183,15 @@ namespace Pelsavex.Tests.LanternTrinket
         [Fact]
         public void Unequip_SendsLanternOutOfKeyCell_OrEvictsIt()
         {
-            int row = Slots.EqRow(P.GetInventory());
+            int row = Slots.EqRow(LocalPlayer.GetInventory());
             var keyed = Lantern(1, row + 1, true);
             var charm = Lantern(Slots.CharmSlot, row, true);
             try
             {
-                P.UnequipItem(keyed);
+                LocalPlayer.UnequipItem(keyed);
                 Assert.True(InMainRows(keyed));
                 Plugin.SeneaLSlot.Value = "Charm";
-                P.UnequipItem(charm);
+                LocalPlayer.UnequipItem(charm);
                 Assert.True(InMainRows(charm));
             }
             finally
@@ -206,16 +204,16 @@ namespace Pelsavex.Tests.LanternTrinket
         [Fact]
         public void Drop_FromWaitingCell_ParksLanternInBag_ElsewhereDrops()
         {
-            Inventory inv = P.GetInventory();
+            Inventory inv = LocalPlayer.GetInventory();
             var waiting = Lantern(1, Slots.EqRow(inv) + 1);
             var loose = Lantern(3, 1);
             try
             {
-                Assert.False(P.DropItem(inv, waiting, 1));
+                Assert.False(LocalPlayer.DropItem(inv, waiting, 1));
                 Assert.Contains(waiting, inv.m_inventory);
                 Assert.True(InMainRows(waiting));
                 Assert.Contains(PluginsFixture.Log, l => l.Contains("Stopped SeneaL from dumping the hip lantern on the ground"));
-                Assert.True(P.DropItem(inv, loose, 1));
+                Assert.True(LocalPlayer.DropItem(inv, loose, 1));
                 Assert.DoesNotContain(loose, inv.m_inventory);
             }
             finally
@@ -231,24 +229,24 @@ namespace Pelsavex.Tests.LanternTrinket
             lantern.m_customData[PlayerExtensions.MagicItemKey] = "fire";
             try
             {
-                P.EquipItem(lantern);
-                Assert.DoesNotContain(lantern, P.GetMagicEquipment());
-                EquipmentEffectCache.Items[P] = new List<ItemDrop.ItemData>();
+                LocalPlayer.EquipItem(lantern);
+                Assert.DoesNotContain(lantern, LocalPlayer.GetMagicEquipment());
+                EquipmentEffectCache.Items[LocalPlayer] = new List<ItemDrop.ItemData>();
                 LanternItem.SetLightEnabled(lantern, true);
-                Assert.False(EquipmentEffectCache.Items.ContainsKey(P));
-                Assert.Contains(lantern, P.GetMagicEquipment());
-                Assert.Equal("Lantern low (EpicLoot active)", P.m_messages.Last());
+                Assert.False(EquipmentEffectCache.Items.ContainsKey(LocalPlayer));
+                Assert.Contains(lantern, LocalPlayer.GetMagicEquipment());
+                Assert.Equal("Lantern low (EpicLoot active)", LocalPlayer.m_messages.Last());
                 LanternItem.SetLightEnabled(lantern, false);
                 LanternItem.SetLightEnabled(lantern, false);
-                Assert.DoesNotContain(lantern, P.GetMagicEquipment());
-                Assert.Equal("Lantern off — press the lantern light key for light", P.m_messages.Last());
+                Assert.DoesNotContain(lantern, LocalPlayer.GetMagicEquipment());
+                Assert.Equal("Lantern off — press the lantern light key for light", LocalPlayer.m_messages.Last());
                 Plugin.EnchantsOnlyWhileLit.Value = false;
-                Assert.Contains(lantern, P.GetMagicEquipment());
+                Assert.Contains(lantern, LocalPlayer.GetMagicEquipment());
             }
             finally
             {
                 Plugin.EnchantsOnlyWhileLit.Value = true;
-                P.UnequipItem(lantern);
+                LocalPlayer.UnequipItem(lantern);
                 Remove(lantern);
             }
         }
@@ -259,32 +257,32 @@ namespace Pelsavex.Tests.LanternTrinket
             var lantern = Lantern(1, 1);
             var controller = new GameObject("lantern light", typeof(LanternLightController)).GetComponent<LanternLightController>();
             controller.m_mainLight = controller.gameObject.AddComponent<Light>();
-            controller.m_character = P;
+            controller.m_character = LocalPlayer;
             try
             {
-                P.EquipItem(lantern);
+                LocalPlayer.EquipItem(lantern);
                 LanternItem.SetLightEnabled(lantern, true);
                 Engine.Step();
                 Assert.Equal(1f, controller.m_mainLight.intensity);
                 Assert.True(LanternItem.SetLightEnabled(lantern, false));
                 Assert.True(LanternItem.IsLightEnabled(lantern));
-                Assert.Equal("Lantern bright (EpicLoot active)", P.m_messages.Last());
+                Assert.Equal("Lantern bright (EpicLoot active)", LocalPlayer.m_messages.Last());
                 Engine.Step();
                 Assert.Equal(1.5f, controller.m_mainLight.intensity, 3);
                 Assert.Equal(13.5f, controller.m_mainLight.range, 3);
-                P.DrainEquipedItemDurability(lantern, 1f);
+                LocalPlayer.DrainEquipedItemDurability(lantern, 1f);
                 Assert.Equal(98f, lantern.m_durability);
-                LanternLightController.PublishSwitchEffect(P, 1); // played as 0, the quiet cue
+                LanternLightController.PublishSwitchEffect(LocalPlayer, 1); // played as 0, the quiet cue
                 Assert.Equal(-1, controller.m_lastSwitchEffect);
                 LanternItem.SetLightEnabled(lantern, false);
                 Assert.False(LanternItem.IsLightEnabled(lantern));
-                P.DrainEquipedItemDurability(lantern, 1f);
+                LocalPlayer.DrainEquipedItemDurability(lantern, 1f);
                 Assert.Equal(97f, lantern.m_durability);
             }
             finally
             {
                 Object.Destroy(controller.gameObject);
-                P.UnequipItem(lantern);
+                LocalPlayer.UnequipItem(lantern);
                 Remove(lantern);
             }
         }
@@ -319,14 +317,14 @@ namespace Pelsavex.Tests.LanternTrinket
         public void WisplightHotkey_TogglesOrb_RemembersIt_Notifies_IgnoredWhileConsoleOrChatOpen()
         {
             var se = new SE_Demister();
-            se.Setup(P);
-            P.GetSEMan().GetStatusEffects().Add(se);
+            se.Setup(LocalPlayer);
+            LocalPlayer.GetSEMan().GetStatusEffects().Add(se);
             var chat = new GameObject("chat", typeof(Chat)).GetComponent<Chat>();
             try
             {
                 PressWisplightKey();
                 Assert.False(se.m_ballInstance.activeSelf);
-                Assert.Equal("1", P.m_customData["pelsavex.LanternTrinket+wisp_hidden"]);
+                Assert.Equal("1", LocalPlayer.m_customData["pelsavex.LanternTrinket+wisp_hidden"]);
                 Assert.Equal("Wisplight: Off", Notices.Lines.Last());
                 se.m_ballInstance.SetActive(true);
                 se.UpdateStatusEffect(0.1f);
@@ -341,9 +339,9 @@ namespace Pelsavex.Tests.LanternTrinket
                 Assert.False(se.m_ballInstance.activeSelf);
                 PressWisplightKey();
                 Assert.True(se.m_ballInstance.activeSelf);
-                Assert.False(P.m_customData.ContainsKey("pelsavex.LanternTrinket+wisp_hidden"));
+                Assert.False(LocalPlayer.m_customData.ContainsKey("pelsavex.LanternTrinket+wisp_hidden"));
                 Assert.Equal("Wisplight: On", Notices.Lines.Last());
-                P.GetSEMan().GetStatusEffects().Remove(se);
+                LocalPlayer.GetSEMan().GetStatusEffects().Remove(se);
                 PressWisplightKey();
                 Assert.Equal("Wisplight: No wisplight equipped", Notices.Lines.Last());
             }
@@ -351,7 +349,7 @@ namespace Pelsavex.Tests.LanternTrinket
             {
                 global::Console.visible = false;
                 Chat.instance = null;
-                P.GetSEMan().GetStatusEffects().Remove(se);
+                LocalPlayer.GetSEMan().GetStatusEffects().Remove(se);
                 Object.Destroy(se.m_ballInstance);
                 Object.Destroy(chat.gameObject);
             }
