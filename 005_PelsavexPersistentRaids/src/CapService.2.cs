@@ -72,8 +72,8 @@ namespace Pelsavex.PersistentRaids
 
             // Sorted by squared distance to the nearest player, descending. With no players, every
             // distance is float.MaxValue and the order is unspecified.
-            raid.Sort((a, b) => NearestPlayer(b.GetPosition(), players)
-                .CompareTo(NearestPlayer(a.GetPosition(), players)));
+            raid.Sort((a, b) => NearestPlayerSqrDistance(b.GetPosition(), players)
+                .CompareTo(NearestPlayerSqrDistance(a.GetPosition(), players)));
 
             // A copy is passed as the ordered list because RemoveExtras also removes items from
             // raid, and iterating raid itself would skip entries.
@@ -193,7 +193,7 @@ namespace Pelsavex.PersistentRaids
             return positions;
         }
 
-        private static float NearestPlayer(Vector3 position, List<Vector3> players)
+        private static float NearestPlayerSqrDistance(Vector3 position, List<Vector3> players)
         {
             // Returns the squared distance, which is enough for ordering. Returns float.MaxValue
             // when the list is empty.

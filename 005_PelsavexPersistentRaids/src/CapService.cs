@@ -107,7 +107,7 @@ internal static class CapService
                 // Creatures are ordered furthest from their nearest player first. With no players
                 // every key is float.MaxValue, so the order among them is arbitrary.
                 raid.Sort((a, b) =>
-                    NearestPlayer(b.GetPosition(), players).CompareTo(NearestPlayer(a.GetPosition(), players)));
+                    NearestPlayerSqrDistance(b.GetPosition(), players).CompareTo(NearestPlayerSqrDistance(a.GetPosition(), players)));
                 RemoveExtras(raid, raid.Count - max, raid, $"on the server (cap {max})");
             }
         }
@@ -291,7 +291,7 @@ internal static class CapService
     /// Returns the squared distance to the closest player, or float.MaxValue for an empty list. It
     /// is only used for ordering, so no root is taken.
     /// </summary>
-    private static float NearestPlayer(Vector3 position, List<Vector3> players)
+    private static float NearestPlayerSqrDistance(Vector3 position, List<Vector3> players)
     {
         float best = float.MaxValue;
         for (int i = 0; i < players.Count; i++)
