@@ -212,10 +212,10 @@ internal static class CreatureRules
         monster.gameObject.AddComponent<RaidChaseApplied>();
         // Values below 1 become 1. Multiplier 3 turns a 30 m chase into 90 m. MaxChaseDistance
         // then caps only the chase distance, not view or alert range.
-        float k = Mathf.Max(1f, ModConfig.ChaseRangeMultiplier.Value);
-        monster.m_maxChaseDistance *= k;
-        monster.m_viewRange *= k;
-        monster.m_alertRange *= k;
+        float multiplier = Mathf.Max(1f, ModConfig.ChaseRangeMultiplier.Value);
+        monster.m_maxChaseDistance *= multiplier;
+        monster.m_viewRange *= multiplier;
+        monster.m_alertRange *= multiplier;
         float cap = ModConfig.MaxChaseDistance.Value;
         if (cap > 0f)
             monster.m_maxChaseDistance = Mathf.Min(monster.m_maxChaseDistance, cap);
