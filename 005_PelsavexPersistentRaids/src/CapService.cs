@@ -10,13 +10,13 @@ namespace Pelsavex.PersistentRaids;
 /// </summary>
 internal static class CapService
 {
+    private static readonly Dictionary<int, bool> CountablePrefabs = new Dictionary<int, bool>();
     /// <summary>
     /// ZDOIDs of raid creatures we know about, fed by the same hooks that mark creatures
     /// persistent and by the one they pass when a creature takes the event-spawned role.
     /// The cap check loops over these instead of walking the world, so counting is
     /// O(raid size) and allocation free.
     /// </summary>
-    private static readonly Dictionary<int, bool> CountablePrefabs = new Dictionary<int, bool>();
     private static readonly HashSet<ZDOID> Tracked = new HashSet<ZDOID>();
     /// <summary>
     /// These buffers are cleared and refilled on each call, so a cap check allocates nothing once
