@@ -124,8 +124,8 @@ namespace Pelsavex.SteadySail
             {
                 var w = rb.angularVelocity;
                 var axis = __instance.transform.up;
-                var rollSpin = axis * Vector3.Dot(w, axis);
-                rb.angularVelocity = rollSpin + (w - rollSpin) * RollAngVelKeep;
+                var yawSpin = axis * Vector3.Dot(w, axis);
+                rb.angularVelocity = yawSpin + (w - yawSpin) * RollAngVelKeep;
                 // The cross product of the hull's up axis and world up gives the axis that turns
                 // the hull back toward level. At up = 0.3 the push is (1 − 0.3) × 8 = 5.6 as
                 // acceleration.
@@ -152,16 +152,15 @@ namespace Pelsavex.SteadySail
             }
 
             var n = __instance.transform.up;
-            var rollOnly = n * Vector3.Dot(rb.angularVelocity, n);
+            var yawOnly = n * Vector3.Dot(rb.angularVelocity, n);
             // Keeps 10% of the spin that is not about the hull's up axis, a stronger cut than the
             // 5% used for tilted hulls above.
-            rb.angularVelocity = rollOnly + (rb.angularVelocity - rollOnly) * RollKeep;
+            rb.angularVelocity = yawOnly + (rb.angularVelocity - yawOnly) * RollKeep;
 
-            var vv = rb.linearVelocity;
-            float vy = vv.y;
+            var vel = rb.linearVelocity;
             float cap = Plugin.UpCap;
             // Only upward speed is capped. Falling speed is left alone.
-            if (vy > cap) { vv.y = cap; rb.linearVelocity = vv; }
+            if (vel.y > cap) { vel.y = cap; rb.linearVelocity = vel; }
         }
     }
 
