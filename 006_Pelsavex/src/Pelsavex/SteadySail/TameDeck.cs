@@ -69,24 +69,24 @@ internal static class TameDeck
         if (own != null) return own;
 
         // The local ship wins over closer ships as long as it is within range.
-        Ship lb = Ship.GetLocalShip();
-        if (lb != null && HorizDist(ch.transform.position, lb) <= range)
-            return lb;
+        Ship localShip = Ship.GetLocalShip();
+        if (localShip != null && HorizDist(ch.transform.position, localShip) <= range)
+            return localShip;
 
         Ship[] all = Object.FindObjectsOfType<Ship>();
         Ship best = null;
-        // bd starts at range, so only ships within range qualify, and each match tightens it; e.g.
+        // bestDist starts at range, so only ships within range qualify, and each match tightens it; e.g.
         // range 10 with ships at 7 then 4 ends on the one at 4. On equal distance the later ship
         // wins.
-        float bd = range;
+        float bestDist = range;
         for (int i = 0; i < all.Length; i++)
         {
             Ship s = all[i];
             if (s == null) continue;
             float d = HorizDist(ch.transform.position, s);
-            if (d > bd) continue;
+            if (d > bestDist) continue;
             best = s;
-            bd = d;
+            bestDist = d;
         }
 
         return best;
@@ -101,14 +101,12 @@ internal static class TameDeck
             // origin.
             Vector3 near = ship.m_floatCollider.ClosestPoint(pos);
             near.y = pos.y;
-            Vector3 p = pos;
-            p.y = near.y;
-            return Vector3.Distance(p, near);
+            return Vector3.Distance(pos, near);
         }
 
-        Vector3 p2 = pos;
-        p2.y = ship.transform.position.y;
-        return Vector3.Distance(p2, ship.transform.position);
+        Vector3 p = pos;
+        p.y = ship.transform.position.y;
+        return Vector3.Distance(p, ship.transform.position);
     }
 
     internal static Ship GetShip(Character ch)
@@ -228,11 +226,9 @@ internal static class NoWalkOffShip
         {
             Vector3 near = ship.m_floatCollider.ClosestPoint(pos);
             near.y = pos.y;
-            Vector3 p = pos;
-            p.y = near.y;
             // A point more than 0.35 flat from the hull footprint counts as off deck without a
             // raycast.
-            if (Vector3.Distance(p, near) > 0.35f) return false; // clearly in the water: stop
+            if (Vector3.Distance(pos, near) > 0.35f) return false; // clearly in the water: stop
         }
 
         // The ray runs along the ship's own up axis from 4 above the point, 10 long, so a tilted
