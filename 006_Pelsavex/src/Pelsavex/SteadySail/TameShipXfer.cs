@@ -118,12 +118,10 @@ namespace Pelsavex.SteadySail
                 return false;
             Character pet = tame.m_character;
             if (pet == null || pet.IsPlayer()) return false;
-            Character userChar = user;
-            if (userChar == null) return false;
-            if (!InTransferRange(userChar as Player, tame)) return false;
+            if (!InTransferRange(user as Player, tame)) return false;
 
             bool petAboard = TameDeck.OnShip(pet);
-            bool userAboard = TameDeck.OnShip(userChar) || Ship.GetLocalShip() != null;
+            bool userAboard = TameDeck.OnShip(user) || Ship.GetLocalShip() != null;
             if (petAboard && userAboard)
             {
                 mode = ShipXferMode.Disembark;
@@ -147,7 +145,7 @@ namespace Pelsavex.SteadySail
             if (tame == null || user == null || tame.m_nview == null || !tame.m_nview.IsValid())
                 return;
             EnsureRpc(tame);
-            tame.m_nview.InvokeRPC("teltebex.ShipXfer", user.GetZDOID(), (int)mode);
+            tame.m_nview.InvokeRPC(Plugin.ShipXferRpc, user.GetZDOID(), (int)mode);
         }
 
         /// <summary>
@@ -159,8 +157,8 @@ namespace Pelsavex.SteadySail
         {
             ZNetView nview = tame != null ? tame.m_nview : null;
             if (nview == null || !nview.IsValid()) return;
-            nview.Unregister("teltebex.ShipXfer");
-            nview.Register<ZDOID, int>("teltebex.ShipXfer",
+            nview.Unregister(Plugin.ShipXferRpc);
+            nview.Register<ZDOID, int>(Plugin.ShipXferRpc,
                 (sender, userId, modeInt) => HandleRpc(tame, userId, modeInt));
         }
 
@@ -258,7 +256,7 @@ namespace Pelsavex.SteadySail
         /// </summary>
         private static void DockAfterBoard(Tameable tame)
         {
-            if ((tame != null ? tame.m_character : null) == null) return;
+            if (tame == null || tame.m_character == null) return;
             SetDocked(tame.m_character, true);
             Sparkle(tame.m_character.transform.position, tame);
         }
