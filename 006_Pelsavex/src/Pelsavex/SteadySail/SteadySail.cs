@@ -42,8 +42,8 @@ namespace Pelsavex.SteadySail
             {
                 // A Rigidbody is a Component but not a Collider, so this recursion goes straight
                 // to the GameObject overload and cannot loop.
-                var byRes = Find(collider.attachedRigidbody);
-                if (byRes != null) return byRes;
+                var byBody = Find(collider.attachedRigidbody);
+                if (byBody != null) return byBody;
             }
             return Find(c.gameObject);
         }
@@ -211,8 +211,8 @@ namespace Pelsavex.SteadySail
         /// These argument arrays are refilled on every call instead of being allocated for each
         /// message.
         /// </summary>
-        private static readonly object[] _announce = new object[3];
-        private static readonly object[] _message = new object[6];
+        private static readonly object[] _announceArgs = new object[3];
+        private static readonly object[] _messageArgs = new object[6];
 
         /// <summary>
         /// Tries three outlets in turn: the external announcement, then the external message, then
@@ -235,10 +235,10 @@ namespace Pelsavex.SteadySail
             if (m == null) return false;
             try
             {
-                _announce[0] = null; _announce[1] = topic; _announce[2] = text;
+                _announceArgs[0] = null; _announceArgs[1] = topic; _announceArgs[2] = text;
                 // Only a boxed true counts as shown. Any other return value, or an exception,
                 // moves on to the next outlet.
-                return m.Invoke(null, _announce) is bool b && b;
+                return m.Invoke(null, _announceArgs) is bool b && b;
             }
             catch (Exception) { return false; }
         }
@@ -250,11 +250,11 @@ namespace Pelsavex.SteadySail
             if (m == null) return false;
             try
             {
-                _message[0] = MessageHud.instance; _message[1] = MessageHud.MessageType.Center;
+                _messageArgs[0] = MessageHud.instance; _messageArgs[1] = MessageHud.MessageType.Center;
                 // These fill the remaining parameters in the order that the exact type list below
                 // requires.
-                _message[2] = text; _message[3] = 0; _message[4] = null; _message[5] = false;
-                return m.Invoke(null, _message) is bool b && b;
+                _messageArgs[2] = text; _messageArgs[3] = 0; _messageArgs[4] = null; _messageArgs[5] = false;
+                return m.Invoke(null, _messageArgs) is bool b && b;
             }
             catch (Exception) { return false; }
         }

@@ -18,7 +18,7 @@ namespace Pelsavex.SteadySail
         /// Keyed by the character's instance id. The value is null when SetFollow ran without a
         /// player.
         /// </summary>
-        private static readonly Dictionary<int, GameObject> ById = new(16);
+        private static readonly Dictionary<int, GameObject> TargetById = new(16);
 
         internal static string HotkeyLabel()
         {
@@ -64,7 +64,7 @@ namespace Pelsavex.SteadySail
             if (ai != null) return ai.GetFollowTarget();
             int id = ch.GetInstanceID();
             // A cached entry must be non-null. Otherwise the target is restored from the ZDO.
-            if (ById.TryGetValue(id, out var g) && g != null) return g;
+            if (TargetById.TryGetValue(id, out var g) && g != null) return g;
             return RestoreFromZdo(ch.GetComponent<Tameable>());
         }
 
@@ -83,7 +83,7 @@ namespace Pelsavex.SteadySail
             }
             // A null player stores null and writes an empty name, which clears any follow.
             var store = player != null ? player.gameObject : null;
-            ById[tame.m_character.GetInstanceID()] = store;
+            TargetById[tame.m_character.GetInstanceID()] = store;
             var nv = tame.m_nview;
             if (nv != null && nv.IsValid() && nv.GetZDO() != null)
                 nv.GetZDO().Set(ZDOVars.s_follow, player != null ? player.GetPlayerName() : "");
@@ -98,7 +98,7 @@ namespace Pelsavex.SteadySail
                 tame.m_monsterAI.SetPatrolPoint();
             }
             if (tame.m_character != null)
-                ById.Remove(tame.m_character.GetInstanceID());
+                TargetById.Remove(tame.m_character.GetInstanceID());
             var nv = tame.m_nview;
             if (nv != null && nv.IsValid() && nv.GetZDO() != null)
                 nv.GetZDO().Set(ZDOVars.s_follow, "");
@@ -151,7 +151,7 @@ namespace Pelsavex.SteadySail
             foreach (var p in Player.GetAllPlayers())
                 if (p != null && p.GetPlayerName() == owner)
                 {
-                    ById[tame.m_character.GetInstanceID()] = p.gameObject;
+                    TargetById[tame.m_character.GetInstanceID()] = p.gameObject;
                     return p.gameObject;
                 }
             return null;

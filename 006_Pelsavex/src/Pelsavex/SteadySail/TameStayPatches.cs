@@ -148,8 +148,8 @@ internal static class StayTightWander
         {
             // A random whole-degree heading and a distance of 0.4 up to the range place the target
             // around the anchor, not around centerPoint.
-            var rot = Quaternion.Euler(0f, Random.Range(0, 360), 0f) * Vector3.forward;
-            __instance.m_randomMoveTarget = anchor + rot * Random.Range(0.4f, range);
+            var dir = Quaternion.Euler(0f, Random.Range(0, 360), 0f) * Vector3.forward;
+            __instance.m_randomMoveTarget = anchor + dir * Random.Range(0.4f, range);
             // If no solid height is found, the target keeps the anchor's height.
             if (snapToGround && ZoneSystem.instance != null
                 && ZoneSystem.instance.GetSolidHeight(

@@ -64,13 +64,13 @@ internal static class TameableShipXferHover
             __result += "\n[<color=yellow><b>" + TameFollow.HotkeyLabel() + "</b></color>] Follow / Stay";
         }
 
-        var xfer = TameShipXfer.HoverHint(__instance, player);
-        if (string.IsNullOrEmpty(xfer)) return;
+        var hint = TameShipXfer.HoverHint(__instance, player);
+        if (string.IsNullOrEmpty(hint)) return;
         // Any of these phrases means a transfer hint is already shown.
         if (__result.IndexOf("boards with you", System.StringComparison.OrdinalIgnoreCase) >= 0
             || __result.IndexOf("Let this one ashore", System.StringComparison.Ordinal) >= 0
             || __result.IndexOf("Cancel ship move", System.StringComparison.Ordinal) >= 0)
             return;
-        __result += xfer;
+        __result += hint;
     }
 }
