@@ -75,9 +75,9 @@ internal static class TameDeck
 
         Ship[] all = Object.FindObjectsOfType<Ship>();
         Ship best = null;
-        // bestDist starts at range, so only ships within range qualify, and each match tightens it; e.g.
-        // range 10 with ships at 7 then 4 ends on the one at 4. On equal distance the later ship
-        // wins.
+        // bestDist starts at range, so only ships within range qualify, and each match tightens
+        // it; e.g. range 10 with ships at 7 then 4 ends on the one at 4. On equal distance the
+        // later ship wins.
         float bestDist = range;
         for (int i = 0; i < all.Length; i++)
         {
