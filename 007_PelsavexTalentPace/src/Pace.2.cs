@@ -219,7 +219,7 @@ namespace Pelsavex.TalentPace
                     continue;
                 }
 
-                object def = _tryGetOne(talentId);
+                object def = FindDefinition(talentId);
                 // Talents with no registered definition add nothing to the total.
                 if (def == null)
                 {
@@ -545,7 +545,7 @@ namespace Pelsavex.TalentPace
                     continue;
                 }
 
-                object def = _tryGetOne(talentId);
+                object def = FindDefinition(talentId);
                 if (def == null)
                 {
                     continue;
@@ -669,7 +669,7 @@ namespace Pelsavex.TalentPace
                 }
                 _isDirty.SetValue(runtime, true, null);
                 // Raises the cache version by one when the property exists.
-                _cacheVersion?.SetValue(runtime, _cacheVersionInt(runtime) + 1, null);
+                _cacheVersion?.SetValue(runtime, ReadCacheVersion(runtime) + 1, null);
 
                 // CommitAndSave is preferred. When neither it nor Rebuild is bound, ranks change
                 // in memory with only IsDirty set.
@@ -703,7 +703,7 @@ namespace Pelsavex.TalentPace
             }
         }
 
-        private static int _cacheVersionInt(object runtime)
+        private static int ReadCacheVersion(object runtime)
         {
             if (_cacheVersion == null)
             {
@@ -713,7 +713,7 @@ namespace Pelsavex.TalentPace
             return version is int i ? i : 0;
         }
 
-        private static object _tryGetOne(string id)
+        private static object FindDefinition(string id)
         {
             _tryGetArgs[0] = id;
             _tryGetArgs[1] = null;

@@ -85,7 +85,7 @@ namespace Pelsavex.TalentPace
         /// </summary>
         private static readonly object[] _oneArg = new object[1];        // reusable single-arg buffer (reflection copies it)
         /// <summary>
-        /// Slot 1 receives TryGet's out value; _tryGetOne clears both slots after each lookup.
+        /// Slot 1 receives TryGet's out value; FindDefinition clears both slots after each lookup.
         /// </summary>
         private static readonly object[] _tryGetArgs = new object[2];    // reusable TryGet(string, out) buffer
 
@@ -388,7 +388,7 @@ namespace Pelsavex.TalentPace
                 int add = entry.Value is int count ? count : 0;
                 if (string.IsNullOrEmpty(id) || add <= 0)
                     continue;
-                var def = _tryGetOne(id);   // re-pick budget: include reserved draft picks
+                var def = FindDefinition(id);   // re-pick budget: include reserved draft picks
                 if (def != null)
                 {
                     // Convert.ToInt32 accepts an enum-typed or other numeric Tier value.
@@ -417,7 +417,7 @@ namespace Pelsavex.TalentPace
                     int rank = cur.Value is int count ? count : 0;
                     if (string.IsNullOrEmpty(id) || rank <= 0) continue;
                     // Ids the registry does not know are skipped, so their ranks cost nothing.
-                    var def = _tryGetOne(id);
+                    var def = FindDefinition(id);
                     if (def == null) continue;
                     int tier = Convert.ToInt32(_tierProp.GetValue(def, null));
                     // Example: rank 3 in a tier 1 talent costs 9 points, and rank 3 in a tier 0
@@ -477,11 +477,11 @@ namespace Pelsavex.TalentPace
             // The rebuild is optional: when the service or method is missing, only the passives
             // sync below runs.
             Type rebuild = TT.Type("Core.TalentRebuildService");
-            MethodInfo buildRank = rebuild == null
+            MethodInfo rebuildMethod = rebuild == null
                 ? null
                 : AccessTools.DeclaredMethod(rebuild, "Rebuild", new Type[] { TT.Type("Core.TalentRuntime") });
-            if (buildRank != null)
-                buildRank.Invoke(null, new object[] { runtime });
+            if (rebuildMethod != null)
+                rebuildMethod.Invoke(null, new object[] { runtime });
             _sync.Invoke(null, new object[] { runtime });
             // Dropping the cached stage also clears the hint cache, so the HUD rebuilds with the
             // new spent count.
@@ -782,7 +782,7 @@ namespace Pelsavex.TalentPace
                 // rebuilt passives give them rank 0 and a persistent trim removes any such id with
                 // a positive rank.
                 if (string.IsNullOrEmpty(id) || rank <= 0) continue;
-                var def = _tryGetOne(id);
+                var def = FindDefinition(id);
                 if (def == null) continue;
                 int ring = Convert.ToInt32(_ringProp.GetValue(def, null));
                 int tier = Convert.ToInt32(_tierProp.GetValue(def, null));
@@ -872,9 +872,9 @@ namespace Pelsavex.TalentPace
                 }
 
                 _isDirty.SetValue(runtime, true, null);
-                // CacheVersion goes up by one, read through _cacheVersionInt so a missing value
+                // CacheVersion goes up by one, read through ReadCacheVersion so a missing value
                 // starts from 0.
-                _cacheVersion?.SetValue(runtime, _cacheVersionInt(runtime) + 1, null);
+                _cacheVersion?.SetValue(runtime, ReadCacheVersion(runtime) + 1, null);
                 // When CommitAndSave is missing, Rebuild and an explicit sync stand in for it.
                 if (_commitAndSave != null)
                     _commitAndSave.Invoke(null, new object[] { runtime });
@@ -897,7 +897,7 @@ namespace Pelsavex.TalentPace
             }
         }
 
-        private static int _cacheVersionInt(object runtime)
+        private static int ReadCacheVersion(object runtime)
         {
             // A missing property or a non-int value is treated as version 0.
             if (_cacheVersion == null) return 0;
@@ -910,7 +910,7 @@ namespace Pelsavex.TalentPace
 
         // ---------- Reflection into the TalentTreeMod ----------
 
-        private static object _tryGetOne(string id)
+        private static object FindDefinition(string id)
         {
             // The array itself is passed to Invoke so the out argument lands in slot 1; clearing
             // the slots afterwards drops the references to the id and the definition.
@@ -954,8 +954,7 @@ namespace Pelsavex.TalentPace
             _playerProp = AccessTools.DeclaredProperty(runtime, "Player");
             _stateProp = AccessTools.DeclaredProperty(runtime, "State");
             _cacheProp = AccessTools.DeclaredProperty(runtime, "Cache");
-            PropertyInfo state = AccessTools.DeclaredProperty(TT.Type("Core.TalentState"), "Ranks");
-            _ranksProp = state;
+            _ranksProp = AccessTools.DeclaredProperty(TT.Type("Core.TalentState"), "Ranks");
             _ringProp = AccessTools.DeclaredProperty(def, "Ring");
             _tierProp = AccessTools.DeclaredProperty(def, "Tier");
 
