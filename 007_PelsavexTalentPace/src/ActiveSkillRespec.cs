@@ -194,7 +194,7 @@ namespace Pelsavex.TalentPace
                 return false;
             }
 
-            Skills skills = ((Character)player).GetSkills();
+            Skills skills = player.GetSkills();
             if (skills == null)
             {
                 return false;
@@ -225,7 +225,7 @@ namespace Pelsavex.TalentPace
             {
             }
 
-            ((Character)player).Message(MessageHud.MessageType.Center, "Active Skill points refunded (over new budget). Spend them again.");
+            player.Message(MessageHud.MessageType.Center, "Active Skill points refunded (over new budget). Spend them again.");
             Plugin.Log("Talent Pace: refunded over-budget Active Skills for " + player.GetPlayerName());
             return true;
         }
@@ -260,8 +260,7 @@ namespace Pelsavex.TalentPace
 
             // A static field, read with a null target. Anything that is not a Button ends the
             // postfix.
-            object value = _rebirthButton.GetValue(null);
-            Button rebirth = value as Button;
+            Button rebirth = _rebirthButton.GetValue(null) as Button;
             if (rebirth == null)
             {
                 return;

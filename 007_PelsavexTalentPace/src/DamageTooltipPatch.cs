@@ -42,20 +42,20 @@ namespace Pelsavex.TalentPace
         /// </summary>
         static void Postfix(HitData.DamageTypes __instance, Skills.SkillType skillType, ref string __result)
         {
-            if ((UnityEngine.Object)Player.m_localPlayer == null)
+            if (Player.m_localPlayer == null)
             {
                 return;
             }
             Plugin.Log($"DamageTooltipFix ran. Result length: {(__result?.Length ?? 0)}");
 
-            if (string.IsNullOrEmpty(__result) || (UnityEngine.Object)Player.m_localPlayer == null)
+            if (string.IsNullOrEmpty(__result) || Player.m_localPlayer == null)
             {
                 return;
             }
 
             // The factor is expected to lie between 0 at skill 0 and 1 at skill 100. With a factor
             // of 0.5, ttFactor is 0.40 + 0.15 = 0.55.
-            float skillFactor = ((Character)Player.m_localPlayer).GetSkillFactor(skillType);
+            float skillFactor = Player.m_localPlayer.GetSkillFactor(skillType);
 
             // final = listed * (0.40 + 0.30 * skill)
             float ttFactor = 0.40f + 0.30f * skillFactor;
