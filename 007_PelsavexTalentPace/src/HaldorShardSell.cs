@@ -36,11 +36,11 @@ namespace Pelsavex.TalentPace
         {
             // Kept so that RetryTePatch can patch the panel later, if its type loads after Apply.
             _harmony = harmony;
-            var storeGui = AccessTools.Method(typeof(StoreGui), "SellItem");
+            var sellItem = AccessTools.Method(typeof(StoreGui), "SellItem");
             // Priority.First makes this prefix run ahead of other prefixes on SellItem, so a shard
             // sale is taken over before other sale logic sees it.
             harmony.Patch(
-                storeGui,
+                sellItem,
                 prefix: new HarmonyMethod(typeof(HaldorShardSell), nameof(VanillaSellPrefix)) { priority = Priority.First }
             );
             harmony.Patch(

@@ -219,8 +219,8 @@ namespace Pelsavex.TalentPace
             // Ratio of the recipient's home optimal level to the kill zone's, clamped to [floor,
             // 1] and squared in the result.
             var opt = Mathf.Clamp((float)homeOpt / killOpt, floor, 1f);
-            var factorRecipient = XpFactor(recipient, homeBiome);
-            var factorHome = XpFactor(recipient, killBiome);
+            var factorAtHome = XpFactor(recipient, homeBiome);
+            var factorAtKill = XpFactor(recipient, killBiome);
             var factorKiller = Mathf.Max(0.01f, XpFactor(killer, killBiome));
             // Every 5 levels past the limit multiplies in another floor. Example: recipient level
             // 20, killer level 60 in Mistlands, limit 15, floor 0.05. The home biome is Meadows,
@@ -230,7 +230,7 @@ namespace Pelsavex.TalentPace
             var extra = Mathf.Pow(floor, excess);
             // Clamped so that a diminished share never drops below the floor, and therefore is
             // never zero.
-            return Mathf.Clamp(opt * opt * factorRecipient * factorHome / factorKiller * extra, floor, 1f);
+            return Mathf.Clamp(opt * opt * factorAtHome * factorAtKill / factorKiller * extra, floor, 1f);
         }
 
         internal static Player FindPlayerByPeerId(long peerId)

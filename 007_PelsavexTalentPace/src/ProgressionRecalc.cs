@@ -137,9 +137,9 @@ namespace Pelsavex.TalentPace
                 return true;
 
             var stateType = TT.Type("Core.TalentState");
-            var runtimeType = TT.Type("Core.TalentRuntimeService");
+            var runtimeServiceType = TT.Type("Core.TalentRuntimeService");
             _bonusPointsProp = stateType == null ? null : AccessTools.Property(stateType, "BonusPoints");
-            _commitAndSave = runtimeType == null ? null : AccessTools.Method(runtimeType, "CommitAndSave", new[] { TT.Type("Core.TalentRuntime") });
+            _commitAndSave = runtimeServiceType == null ? null : AccessTools.Method(runtimeServiceType, "CommitAndSave", new[] { TT.Type("Core.TalentRuntime") });
             return _bonusPointsProp != null && _commitAndSave != null;
         }
 

@@ -748,16 +748,16 @@ namespace Pelsavex.TalentPace
                 types = ex.Types;
             }
             if (types == null) return null;
-            Type ambiguous = null;
+            Type found = null;
             for (int i = 0; i < types.Length; i++)
             {
                 Type candidate = types[i];
                 if (candidate == null) continue;
                 if (candidate.FullName != fullName && candidate.Name != want) continue;
-                if (ambiguous != null && ambiguous != candidate) return ambiguous;
-                ambiguous = candidate;
+                if (found != null && found != candidate) return found;
+                found = candidate;
             }
-            return ambiguous;
+            return found;
         }
     }
 

@@ -45,16 +45,16 @@ namespace Pelsavex.TalentPace
         /// </summary>
         public static void Apply(Harmony harmony)
         {
-            Type tpt = TT.Type("Core.SE_TalentPassives");
-            if (tpt == null)
+            Type passivesType = TT.Type("Core.SE_TalentPassives");
+            if (passivesType == null)
             {
                 Plugin.Log("Talent Tree passives were not found. Effect scaling is off.");
                 return;
             }
 
-            _talentTreeAssembly = tpt.Assembly;
-            MethodInfo sync = AccessTools.DeclaredMethod(tpt, "SyncFromCache");
-            MethodInfo modify = AccessTools.DeclaredMethod(tpt, "ModifyAttack");
+            _talentTreeAssembly = passivesType.Assembly;
+            MethodInfo sync = AccessTools.DeclaredMethod(passivesType, "SyncFromCache");
+            MethodInfo modify = AccessTools.DeclaredMethod(passivesType, "ModifyAttack");
             // SE_Stats.Setup is patched for every status effect in the game; ScaleMovementFields
             // narrows this back to the add-on's types by assembly.
             MethodInfo setup = AccessTools.DeclaredMethod(typeof(SE_Stats), "Setup");

@@ -215,10 +215,10 @@ namespace Pelsavex.TalentPace
 
             int milestoneStep = MilestoneEvery != null ? Math.Max(0, MilestoneEvery.Value) : 0;
             int tenthStep = TenthEvery != null ? Math.Max(0, TenthEvery.Value) : 0;
-            int fiveExtra = MilestonePoints != null ? Math.Max(0, MilestonePoints.Value) : 0;
+            int milestoneExtra = MilestonePoints != null ? Math.Max(0, MilestonePoints.Value) : 0;
             int tenthExtra = TenthPoints != null ? Math.Max(0, TenthPoints.Value) : 0;
             // When both extras are 0, the loop is skipped entirely.
-            if (fiveExtra == 0 && tenthExtra == 0)
+            if (milestoneExtra == 0 && tenthExtra == 0)
             {
                 return 0;
             }
@@ -238,7 +238,7 @@ namespace Pelsavex.TalentPace
                 }
                 else if (milestone)
                 {
-                    sum += fiveExtra;
+                    sum += milestoneExtra;
                 }
             }
 
