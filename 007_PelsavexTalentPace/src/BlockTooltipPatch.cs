@@ -91,10 +91,10 @@ namespace Pelsavex.TalentPace
             // Keeps Item1 and replaces the value with the base block power at the item's own
             // quality, rounded to no decimals, for example 42.6 becomes "43"; a block force row
             // gets the deflection force, as in Restore.
-            string bp = line.IndexOf("force", StringComparison.OrdinalIgnoreCase) >= 0
+            string value = line.IndexOf("force", StringComparison.OrdinalIgnoreCase) >= 0
                 ? item.m_shared.m_deflectionForce.ToString("0")
                 : item.GetBaseBlockPower(item.m_quality).ToString("0");
-            __result = Tuple.Create(__result.Item1, bp);
+            __result = Tuple.Create(__result.Item1, value);
         }
 
         private static void Restore(ref string tooltip, ItemDrop.ItemData item, int quality)
