@@ -182,14 +182,14 @@ namespace Pelsavex.TalentPace
         /// </summary>
         internal static bool IsKnownShardId(string prefab)
         {
-            return prefab == "HBC_Shard_MistQueen"
-                   || prefab == "HBC_Shard_AshDemon"
-                   || prefab == "HBC_Shard_DeepJotunn"
-                   || prefab == "HBC_Shard_Frigga"
-                   || prefab == "HBC_Shard_Balder"
-                   || prefab == "HBC_Shard_Kraken"
-                   || prefab == "HBC_Shard_Surtr"
-                   || prefab == "HBC_Shard_AshQueen"
+            return prefab == EvaSurtrRewards.PrefabMist
+                   || prefab == EvaSurtrRewards.PrefabAsh
+                   || prefab == EvaSurtrRewards.PrefabDeep
+                   || prefab == MlzHeroicRewards.PrefabFrigga
+                   || prefab == MlzHeroicRewards.PrefabBalder
+                   || prefab == MlzHeroicRewards.PrefabKraken
+                   || prefab == MlzHeroicRewards.PrefabSurtr
+                   || prefab == MlzHeroicRewards.PrefabAshQueen
                    || prefab == "Pelsavex_EvaSurtr_Mist"
                    || prefab == "Pelsavex_EvaSurtr_Ash"
                    || prefab == "Pelsavex_EvaSurtr_Deep"

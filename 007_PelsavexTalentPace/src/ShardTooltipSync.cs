@@ -49,16 +49,16 @@ namespace Pelsavex.TalentPace
             if (db == null)
                 return;
 
-            Set(db, "HBC_Shard_MistQueen", Plugin.EvaCapPerBoss.Value, Plugin.EvaCoinsMist.Value);
-            Set(db, "HBC_Shard_AshDemon", Plugin.EvaCapPerBoss.Value, Plugin.EvaCoinsAsh.Value);
+            Set(db, EvaSurtrRewards.PrefabMist, Plugin.EvaCapPerBoss.Value, Plugin.EvaCoinsMist.Value);
+            Set(db, EvaSurtrRewards.PrefabAsh, Plugin.EvaCapPerBoss.Value, Plugin.EvaCoinsAsh.Value);
             // The Jotunn shard has its own cap bonus, while the two shards above share
             // EvaCapPerBoss.
-            Set(db, "HBC_Shard_DeepJotunn", Plugin.EvaJotunnCapBonus.Value, Plugin.EvaCoinsDeep.Value);
-            Set(db, "HBC_Shard_Frigga", Plugin.MlzFriggaCapBonus.Value, Plugin.MlzFriggaCoins.Value);
-            Set(db, "HBC_Shard_Balder", Plugin.MlzBalderCapBonus.Value, Plugin.MlzBalderCoins.Value);
-            Set(db, "HBC_Shard_Kraken", Plugin.MlzKrakenCapBonus.Value, Plugin.MlzKrakenCoins.Value);
-            Set(db, "HBC_Shard_Surtr", Plugin.MlzSurtrCapBonus.Value, Plugin.MlzSurtrCoins.Value);
-            Set(db, "HBC_Shard_AshQueen", Plugin.MlzAshQueenCapBonus.Value, Plugin.MlzAshQueenCoins.Value);
+            Set(db, EvaSurtrRewards.PrefabDeep, Plugin.EvaJotunnCapBonus.Value, Plugin.EvaCoinsDeep.Value);
+            Set(db, MlzHeroicRewards.PrefabFrigga, Plugin.MlzFriggaCapBonus.Value, Plugin.MlzFriggaCoins.Value);
+            Set(db, MlzHeroicRewards.PrefabBalder, Plugin.MlzBalderCapBonus.Value, Plugin.MlzBalderCoins.Value);
+            Set(db, MlzHeroicRewards.PrefabKraken, Plugin.MlzKrakenCapBonus.Value, Plugin.MlzKrakenCoins.Value);
+            Set(db, MlzHeroicRewards.PrefabSurtr, Plugin.MlzSurtrCapBonus.Value, Plugin.MlzSurtrCoins.Value);
+            Set(db, MlzHeroicRewards.PrefabAshQueen, Plugin.MlzAshQueenCapBonus.Value, Plugin.MlzAshQueenCoins.Value);
         }
 
         /// <summary>
