@@ -24,13 +24,13 @@ namespace Pelsavex.TalentPace
                     continue;
                 }
 
-                System.Reflection.ParameterInfo[] prms = method.GetParameters();
-                if (prms.Length != 3 && prms.Length != 6)
+                System.Reflection.ParameterInfo[] parameters = method.GetParameters();
+                if (parameters.Length != 3 && parameters.Length != 6)
                 {
                     continue;
                 }
 
-                if (prms[0].ParameterType != itemType || prms[1].ParameterType != typeof(int) || prms[2].ParameterType != typeof(bool))
+                if (parameters[0].ParameterType != itemType || parameters[1].ParameterType != typeof(int) || parameters[2].ParameterType != typeof(bool))
                 {
                     continue;
                 }
