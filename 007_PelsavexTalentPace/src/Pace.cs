@@ -805,15 +805,15 @@ namespace Pelsavex.TalentPace
             bool differs = false;
             for (int i = 0; i < _nodes.Count; i++)
             {
-                Node nd = _nodes[i];
+                Node node = _nodes[i];
                 // Integer division keeps only whole ranks, and a cost of 0 or less keeps every
                 // rank; once remaining reaches 0, later nodes keep nothing.
-                int canAfford = nd.Cost <= 0 ? nd.Rank : remaining / nd.Cost;
-                int keep = Math.Min(nd.Rank, Math.Max(0, canAfford));
-                _kept[nd.Id] = keep;
-                remaining -= keep * nd.Cost;
-                keptPoints += keep * nd.Cost;
-                if (keep != nd.Rank) differs = true;
+                int canAfford = node.Cost <= 0 ? node.Rank : remaining / node.Cost;
+                int keep = Math.Min(node.Rank, Math.Max(0, canAfford));
+                _kept[node.Id] = keep;
+                remaining -= keep * node.Cost;
+                keptPoints += keep * node.Cost;
+                if (keep != node.Rank) differs = true;
             }
             if (!differs) return;   // already within the cap - leave the cache untouched
 
