@@ -312,14 +312,14 @@ namespace Pelsavex.TalentPace
         /// </summary>
         internal static string DescribeState()
         {
-            string moveText = EnableEffectScaling.Value
+            string scalingText = EnableEffectScaling.Value
                 ? "move " + MovementEffectScale.Value.ToString("0.##") + " damage " + DamageEffectScale.Value.ToString("0.##")
                 : "off";
             string capText = !EnableTalentPointCap.Value
                 ? "off"
                 : (EnableBossTierCaps.Value ? "boss-tier" : "base " + BaseTalentCap.Value);
             string parryText = ParryEffectScale.Value.ToString("0.##");
-            return "Talent Pace: effect scaling " + moveText + ", parry " + parryText + ", point cap " + capText + ".";
+            return "Talent Pace: effect scaling " + scalingText + ", parry " + parryText + ", point cap " + capText + ".";
         }
 
         /// <summary>
