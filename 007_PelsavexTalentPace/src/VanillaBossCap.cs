@@ -257,12 +257,12 @@ namespace Pelsavex.TalentPace
                 return 0;
             }
 
-            int self = 0;
+            int keyCount = 0;
             for (int k = 0; k < DefeatKeys.Length; k++)
             {
                 if (player.HaveUniqueKey(DefeatKeys[k]))
                 {
-                    self++;
+                    keyCount++;
                 }
             }
 
@@ -271,9 +271,9 @@ namespace Pelsavex.TalentPace
                 try
                 {
                     object result = _getDefeatedCount.Invoke(null, new object[] { player });
-                    if (result is int api)
+                    if (result is int apiCount)
                     {
-                        return Math.Max(self, Math.Max(0, api));
+                        return Math.Max(keyCount, Math.Max(0, apiCount));
                     }
                 }
                 catch (Exception)
@@ -281,7 +281,7 @@ namespace Pelsavex.TalentPace
                 }
             }
 
-            return self;
+            return keyCount;
         }
 
         /// <summary>
