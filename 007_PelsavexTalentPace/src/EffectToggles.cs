@@ -196,14 +196,14 @@ namespace Pelsavex.TalentPace
             {
                 return;
             }
-            HarmonyMethod hm = new HarmonyMethod(typeof(EffectToggles), patch);
+            HarmonyMethod patchMethod = new HarmonyMethod(typeof(EffectToggles), patch);
             if (postfix)
             {
-                harmony.Patch(target, postfix: hm);
+                harmony.Patch(target, postfix: patchMethod);
             }
             else
             {
-                harmony.Patch(target, prefix: hm);
+                harmony.Patch(target, prefix: patchMethod);
             }
         }
 

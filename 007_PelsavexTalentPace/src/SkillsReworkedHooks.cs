@@ -735,9 +735,9 @@ namespace Pelsavex.TalentPace
         /// </summary>
         private static Type FindTypeBySimpleName(Assembly assembly, string fullName)
         {
-            string want = fullName;
+            string simpleName = fullName;
             int dot = fullName.LastIndexOf('.');
-            if (dot >= 0) want = fullName.Substring(dot + 1);
+            if (dot >= 0) simpleName = fullName.Substring(dot + 1);
             Type[] types;
             try
             {
@@ -753,7 +753,7 @@ namespace Pelsavex.TalentPace
             {
                 Type candidate = types[i];
                 if (candidate == null) continue;
-                if (candidate.FullName != fullName && candidate.Name != want) continue;
+                if (candidate.FullName != fullName && candidate.Name != simpleName) continue;
                 if (found != null && found != candidate) return found;
                 found = candidate;
             }

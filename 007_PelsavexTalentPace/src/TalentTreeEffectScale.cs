@@ -594,11 +594,11 @@ namespace Pelsavex.TalentPace
         {
             if (_versionMember == null && runtime != null)
             {
-                Type rt = runtime.GetType();
-                MemberInfo member = rt.GetProperty("CacheVersion");
+                Type runtimeType = runtime.GetType();
+                MemberInfo member = runtimeType.GetProperty("CacheVersion");
                 if (member == null)
                 {
-                    member = rt.GetField("CacheVersion",
+                    member = runtimeType.GetField("CacheVersion",
                         BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
                 }
 
