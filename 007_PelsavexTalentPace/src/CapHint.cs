@@ -769,7 +769,7 @@ namespace Pelsavex.TalentPace
             // inherited from the panel's canvas.
             canvas.overrideSorting = true;
 
-            // Clicks are taken by the clip layer below, not by the overlay itself.
+            // Clicks are taken by the click layer below, not by the overlay itself.
             GraphicRaycaster raycaster = go.GetComponent<GraphicRaycaster>();
             if (raycaster != null)
                 UnityEngine.Object.Destroy(raycaster);
