@@ -158,18 +158,18 @@ namespace Pelsavex.ArmorStandEnchant
             Lookup();
             if (dataMethod == null) return;
 
-            object blob;
-            try { blob = dataMethod.Invoke(null, new object[] { item }); }
+            object data;
+            try { data = dataMethod.Invoke(null, new object[] { item }); }
             catch (Exception) { return; }
-            if (blob == null) return;
+            if (data == null) return;
 
             try
             {
-                loadAll?.Invoke(blob, null);
+                loadAll?.Invoke(data, null);
                 if (getMagic != null)
                 {
                     // The empty-string argument is passed to Get as given.
-                    var component = getMagic.Invoke(blob, new object[] { "" });
+                    var component = getMagic.Invoke(data, new object[] { "" });
                     loadMagic?.Invoke(component, null);
                 }
             }
@@ -185,18 +185,18 @@ namespace Pelsavex.ArmorStandEnchant
             if (lookedUp) return;
             lookedUp = true;
 
-            var ext = AccessTools.TypeByName("EpicLoot.Data.ItemExtensions");
-            dataMethod = ext == null ? null : AccessTools.Method(ext, "Data", new Type[] { typeof(ItemDrop.ItemData) });
+            var extensionsType = AccessTools.TypeByName("EpicLoot.Data.ItemExtensions");
+            dataMethod = extensionsType == null ? null : AccessTools.Method(extensionsType, "Data", new Type[] { typeof(ItemDrop.ItemData) });
             if (dataMethod == null) return;
 
-            var blobType = dataMethod.ReturnType;
-            loadAll = AccessTools.Method(blobType, "LoadAll");
+            var dataType = dataMethod.ReturnType;
+            loadAll = AccessTools.Method(dataType, "LoadAll");
 
             var magicType = AccessTools.TypeByName("EpicLoot.MagicItemComponent");
             if (magicType == null) return;
 
             MethodInfo open = null;
-            foreach (var m in blobType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+            foreach (var m in dataType.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             {
                 if (m.Name == "Get" && m.IsGenericMethodDefinition) { open = m; break; }
             }
