@@ -57,7 +57,7 @@ internal static class PatchSetAlerted
     private static bool Prefix(BaseAI __instance, bool alert)
     {
         // Only calming down is blocked. Setting alert true always passes.
-        if (!alert && __instance is MonsterAI ma && ma.m_eventCreature &&
+        if (!alert && __instance is MonsterAI monster && monster.m_eventCreature &&
             CreatureRules.ShouldKeepHunt(__instance))
             return false;
         return true;
@@ -69,7 +69,7 @@ internal static class PatchSetHuntPlayer
 {
     private static bool Prefix(BaseAI __instance, bool hunt)
     {
-        if (!hunt && __instance is MonsterAI ma && ma.m_eventCreature &&
+        if (!hunt && __instance is MonsterAI monster && monster.m_eventCreature &&
             CreatureRules.ShouldKeepHunt(__instance))
             return false;
         return true;
@@ -83,7 +83,7 @@ internal static class PatchFlee
     // The flee is reported as not done and vanilla flee movement never runs.
     private static bool Prefix(BaseAI __instance, ref bool __result)
     {
-        if (__instance is MonsterAI ma && ma.m_eventCreature && CreatureRules.ShouldKeepHunt(__instance))
+        if (__instance is MonsterAI monster && monster.m_eventCreature && CreatureRules.ShouldKeepHunt(__instance))
         {
             __result = false;
             return false;
