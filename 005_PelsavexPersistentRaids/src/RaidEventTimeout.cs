@@ -42,8 +42,8 @@ namespace Pelsavex.PersistentRaids
             if (!CreatureRules.RulesActive() || system == null)
                 return;
 
-            RandomEvent re = system.m_randomEvent;
-            if (re == null)
+            RandomEvent ev = system.m_randomEvent;
+            if (ev == null)
             {
                 Reset();
                 return;
@@ -56,19 +56,19 @@ namespace Pelsavex.PersistentRaids
             if (inactiveMinutes <= 0f && wallMinutes <= 0f)
                 return;
 
-            if (_trackedName != re.m_name)
-                OnEventSet(re);
+            if (_trackedName != ev.m_name)
+                OnEventSet(ev);
 
             float now = Time.time;
             // The wall-clock limit is checked first, so it ends the event even while players are
             // inside the circle. For example, 90 minutes is 5400 s.
             if (wallMinutes > 0f && now - _raidStartedAt >= wallMinutes * 60f)
             {
-                EndEvent(system, re, "wall-clock max " + wallMinutes + " min");
+                EndEvent(system, ev, "wall-clock max " + wallMinutes + " min");
                 return;
             }
 
-            if (IsAnyPlayerInEventArea(re))
+            if (IsAnyPlayerInEventArea(ev))
             {
                 // Any character in the circle resets the idle timer. Nothing here limits this to
                 // players.
@@ -77,16 +77,16 @@ namespace Pelsavex.PersistentRaids
             }
 
             if (inactiveMinutes > 0f && now - _lastPlayerInAreaAt >= inactiveMinutes * 60f)
-                EndEvent(system, re, "no players in event area for " + inactiveMinutes + " min");
+                EndEvent(system, ev, "no players in event area for " + inactiveMinutes + " min");
         }
 
         /// <summary>
         /// X/Z radius test of every character ZDO against the event circle,
         /// ignoring positions above 3000 m.
         /// </summary>
-        private static bool IsAnyPlayerInEventArea(RandomEvent re)
+        private static bool IsAnyPlayerInEventArea(RandomEvent ev)
         {
-            if (ZNet.instance == null || re == null)
+            if (ZNet.instance == null || ev == null)
                 return false;
 
             foreach (ZDO zdo in ZNet.instance.GetAllCharacterZDOS())
@@ -96,11 +96,11 @@ namespace Pelsavex.PersistentRaids
                 if (pos.y > 3000f)
                     continue;
 
-                float dx = pos.x - re.m_pos.x;
-                float dz = pos.z - re.m_pos.z;
+                float dx = pos.x - ev.m_pos.x;
+                float dz = pos.z - ev.m_pos.z;
                 // Only the horizontal distance is used, and the comparison is squared against the
                 // event range.
-                if (dx * dx + dz * dz < re.m_eventRange * re.m_eventRange)
+                if (dx * dx + dz * dz < ev.m_eventRange * ev.m_eventRange)
                     return true;
             }
 
