@@ -91,11 +91,11 @@ internal static class CreatureRules
 
     internal static string PrefabName(Character character)
     {
-        string n = character.gameObject.name;
-        int i = n.IndexOf("(Clone)", StringComparison.Ordinal);
+        string name = character.gameObject.name;
+        int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
         // "Troll(Clone)" gives "Troll". A name starting with "(Clone)" is returned whole, because
         // i must be above 0.
-        return i > 0 ? n.Substring(0, i) : n;
+        return i > 0 ? name.Substring(0, i) : name;
     }
 
     internal static bool PassesFilter(Character character)
