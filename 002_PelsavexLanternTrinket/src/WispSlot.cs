@@ -232,10 +232,10 @@ namespace Pelsavex.LanternTrinket
                 return;
             for (int i = 0; i < items.Count; i++)
             {
-                ItemDrop.ItemData one = items[i];
-                if (one == null || one.m_equipped || !Lit.IsLantern(one) || !InKeyCell(inventory, one))
+                ItemDrop.ItemData item = items[i];
+                if (item == null || item.m_equipped || !Lit.IsLantern(item) || !InKeyCell(inventory, item))
                     continue;
-                ToMain(inventory, one);
+                ToMain(inventory, item);
             }
         }
 
@@ -315,46 +315,46 @@ namespace Pelsavex.LanternTrinket
             int healed = 0;
             for (int i = 0; i < items.Count; i++)
             {
-                ItemDrop.ItemData one = items[i];
-                if (one == null || one.m_shared == null || Lit.IsLantern(one))
+                ItemDrop.ItemData item = items[i];
+                if (item == null || item.m_shared == null || Lit.IsLantern(item))
                     continue;
-                int x = one.m_gridPos.x, y = one.m_gridPos.y;
+                int x = item.m_gridPos.x, y = item.m_gridPos.y;
                 if (x < 0 || y < 0 || x >= width || y != sharedRow || !IsEquipCell(inventory, x, y))
                     continue;
-                if (Fits(inventory, x, y, one))
+                if (Fits(inventory, x, y, item))
                     continue;
 
-                if (one.m_equipped)
+                if (item.m_equipped)
                 {
                     // More than one item on the same cell, for example 2, means the cell is
                     // shared, so this one is evicted before relocating.
                     if (CountAt(inventory, x, y) > 1)
                     {
-                        Evict(inventory, one);
-                        if (one.m_gridPos.x != x || one.m_gridPos.y != y)
+                        Evict(inventory, item);
+                        if (item.m_gridPos.x != x || item.m_gridPos.y != y)
                             healed++;
                     }
-                    Relocate(inventory, one);
-                    if (one.m_gridPos.x != x || one.m_gridPos.y != y)
+                    Relocate(inventory, item);
+                    if (item.m_gridPos.x != x || item.m_gridPos.y != y)
                     {
                         // Only a move into a cell the item fits counts as healed.
-                        if (Fits(inventory, one.m_gridPos.x, one.m_gridPos.y, one))
+                        if (Fits(inventory, item.m_gridPos.x, item.m_gridPos.y, item))
                             healed++;
                         continue;
                     }
-                    if (IsAmmo(one) || SlotFor(one) >= 0)
+                    if (IsAmmo(item) || SlotFor(item) >= 0)
                         continue;
                     // Unequip comes before Evict, so the item is no longer equipped when it leaves
                     // the cell.
                     if (wearer != null)
-                        wearer.UnequipItem(one, false);
-                    Evict(inventory, one);
-                    if (one.m_gridPos.x != x || one.m_gridPos.y != y)
+                        wearer.UnequipItem(item, false);
+                    Evict(inventory, item);
+                    if (item.m_gridPos.x != x || item.m_gridPos.y != y)
                         healed++;
                     continue;
                 }
-                Evict(inventory, one);
-                if (one.m_gridPos.x != x || one.m_gridPos.y != y)
+                Evict(inventory, item);
+                if (item.m_gridPos.x != x || item.m_gridPos.y != y)
                     healed++;
             }
 
@@ -394,8 +394,8 @@ namespace Pelsavex.LanternTrinket
             int n = 0;
             for (int i = 0; i < items.Count; i++)
             {
-                ItemDrop.ItemData one = items[i];
-                if (one != null && one.m_gridPos.x == x && one.m_gridPos.y == y)
+                ItemDrop.ItemData item = items[i];
+                if (item != null && item.m_gridPos.x == x && item.m_gridPos.y == y)
                     n++;
             }
             return n;
