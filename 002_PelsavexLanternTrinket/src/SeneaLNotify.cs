@@ -32,17 +32,17 @@ internal static class SeneaLNotify
         // already appears in any case: "on" becomes "Wisplight on".
         var line = text.IndexOf("wisplight", StringComparison.OrdinalIgnoreCase) >= 0 ? text : "Wisplight " + text;
         if (TryMessage(line)) return;
-        var p = Player.m_localPlayer;
-        if (p != null) p.Message(MessageHud.MessageType.Center, line, 0);
+        var player = Player.m_localPlayer;
+        if (player != null) player.Message(MessageHud.MessageType.Center, line, 0);
     }
 
     private static bool TryAnnounce(string topic, string text)
     {
-        var m = AnnounceMethod();
-        if (m == null) return false;
+        var method = AnnounceMethod();
+        if (method == null) return false;
         // A false or non-bool result, or any exception, counts as not shown, so the caller falls
         // through to the next step.
-        try { _announce[0] = null; _announce[1] = topic; _announce[2] = text; var o = m.Invoke(null, _announce); return o is bool && (bool)o; }
+        try { _announce[0] = null; _announce[1] = topic; _announce[2] = text; var result = method.Invoke(null, _announce); return result is bool && (bool)result; }
         catch (Exception) { return false; }
     }
 
@@ -51,9 +51,9 @@ internal static class SeneaLNotify
         // Without a message HUD there is nothing to pass as the first argument, so this step is
         // skipped.
         if (MessageHud.instance == null) return false;
-        var m = MessageMethod();
-        if (m == null) return false;
-        try { _message[0] = MessageHud.instance; _message[1] = MessageHud.MessageType.Center; _message[2] = text; _message[3] = 0; _message[4] = null; _message[5] = false; var o = m.Invoke(null, _message); return o is bool && (bool)o; }
+        var method = MessageMethod();
+        if (method == null) return false;
+        try { _message[0] = MessageHud.instance; _message[1] = MessageHud.MessageType.Center; _message[2] = text; _message[3] = 0; _message[4] = null; _message[5] = false; var result = method.Invoke(null, _message); return result is bool && (bool)result; }
         catch (Exception) { return false; }
     }
 
