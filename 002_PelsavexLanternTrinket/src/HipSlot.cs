@@ -16,7 +16,7 @@ namespace Pelsavex.LanternTrinket
     {
         private static bool _applied;
         private static FieldInfo _slotType;                    // the add-on's itemSlotType entry
-        private static ItemDrop.ItemData.ItemType? _custom;    // null until KeepCustomType has read it
+        private static ItemDrop.ItemData.ItemType? _customType; // null until KeepCustomType has read it
 
         public static void Apply(Harmony harmony)
         {
@@ -38,17 +38,17 @@ namespace Pelsavex.LanternTrinket
         {
             var entry = _slotType?.GetValue(null);
             if (entry?.GetType().GetProperty("Value")?.GetValue(entry, null) is ItemDrop.ItemData.ItemType type)
-                _custom = type;
+                _customType = type;
         }
 
         public static void RewriteItems()
         {
             var player = Player.m_localPlayer;
-            var items = _custom == null || player == null ? null : player.GetInventory()?.m_inventory;
+            var items = _customType == null || player == null ? null : player.GetInventory()?.m_inventory;
             if (items == null) return;
             for (int i = 0; i < items.Count; i++)
             {
-                if (Lit.IsLantern(items[i])) items[i].m_shared.m_itemType = _custom.Value;
+                if (Lit.IsLantern(items[i])) items[i].m_shared.m_itemType = _customType.Value;
             }
         }
     }
