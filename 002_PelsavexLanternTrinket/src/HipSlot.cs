@@ -15,7 +15,7 @@ namespace Pelsavex.LanternTrinket
     internal static class HipSlot
     {
         private static bool _applied;
-        private static FieldInfo _slotType;                    // the add-on's itemSlotType entry
+        private static FieldInfo _slotType;                     // the add-on's itemSlotType entry
         private static ItemDrop.ItemData.ItemType? _customType; // null until KeepCustomType has read it
 
         public static void Apply(Harmony harmony)
