@@ -37,12 +37,12 @@ namespace Pelsavex.SteadySail
 
         internal static void RequestRight(Ship ship)
         {
-            var nv = ship.m_nview;
-            if (nv == null || !nv.IsValid()) return;
+            var nview = ship.m_nview;
+            if (nview == null || !nview.IsValid()) return;
             // The owner rights the ship at once. Any other client sends the RPC, and the handler
             // acts only where the ship is owned.
-            if (nv.IsOwner()) RightNow(ship);
-            else nv.InvokeRPC(Plugin.RightShipRpc);
+            if (nview.IsOwner()) RightNow(ship);
+            else nview.InvokeRPC(Plugin.RightShipRpc);
         }
 
         /// <summary>
@@ -74,10 +74,10 @@ namespace Pelsavex.SteadySail
     {
         private static void Postfix(Ship __instance)
         {
-            var nv = __instance.m_nview;
+            var nview = __instance.m_nview;
             // Ships without a ZDO are skipped, so they never get the handler.
-            if (nv == null || nv.GetZDO() == null) return;
-            nv.Register(Plugin.RightShipRpc, _ =>
+            if (nview == null || nview.GetZDO() == null) return;
+            nview.Register(Plugin.RightShipRpc, _ =>
             {
                 // Ownership is checked again when the RPC arrives, so only the owner moves the
                 // body.
@@ -105,9 +105,9 @@ namespace Pelsavex.SteadySail
         {
             var rb = __instance.m_body;
             if (rb == null) return;
-            var nv = __instance.m_nview;
+            var nview = __instance.m_nview;
             // A ship with no network view passes this check and is processed locally.
-            if (nv != null && !nv.IsOwner()) return;
+            if (nview != null && !nview.IsOwner()) return;
 
             float up = __instance.transform.up.y;
             // Auto-righting takes priority. The rest of the step is skipped, because the hull has

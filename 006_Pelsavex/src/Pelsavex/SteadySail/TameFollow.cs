@@ -24,11 +24,11 @@ namespace Pelsavex.SteadySail
         {
             // Before the config is bound, the label falls back to the default key.
             if (Plugin.FollowStayHotkey == null) return "Y";
-            var k = Plugin.FollowStayHotkey.Value;
-            if (k.MainKey == KeyCode.None) return "unbound";
+            var hotkey = Plugin.FollowStayHotkey.Value;
+            if (hotkey.MainKey == KeyCode.None) return "unbound";
             // Shortens modifier key names for the tooltip, so LeftControl is shown as Ctrl and
             // RightShift as RShift.
-            return k.ToString()
+            return hotkey.ToString()
                 .Replace("LeftControl", "Ctrl").Replace("RightControl", "RCtrl")
                 .Replace("LeftShift", "Shift").Replace("RightShift", "RShift")
                 .Replace("LeftAlt", "Alt").Replace("RightAlt", "RAlt");
@@ -46,9 +46,9 @@ namespace Pelsavex.SteadySail
         internal static void TryHotkey(Player player)
         {
             if (player == null || Plugin.FollowStayHotkey == null) return;
-            var hk = Plugin.FollowStayHotkey.Value;
-            if (hk.MainKey == KeyCode.None) return;
-            if (!TameShipXfer.HotkeyFired(hk)) return;
+            var hotkey = Plugin.FollowStayHotkey.Value;
+            if (hotkey.MainKey == KeyCode.None) return;
+            if (!TameShipXfer.HotkeyFired(hotkey)) return;
             if (TameShipXfer.UiBlocked()) return;
             var tame = TameShipXfer.FindHoverTame(player);
             if (!Allows(tame) || tame.m_character == null) return;
@@ -84,9 +84,9 @@ namespace Pelsavex.SteadySail
             // A null player stores null and writes an empty name, which clears any follow.
             var store = player != null ? player.gameObject : null;
             TargetById[tame.m_character.GetInstanceID()] = store;
-            var nv = tame.m_nview;
-            if (nv != null && nv.IsValid() && nv.GetZDO() != null)
-                nv.GetZDO().Set(ZDOVars.s_follow, player != null ? player.GetPlayerName() : "");
+            var nview = tame.m_nview;
+            if (nview != null && nview.IsValid() && nview.GetZDO() != null)
+                nview.GetZDO().Set(ZDOVars.s_follow, player != null ? player.GetPlayerName() : "");
         }
 
         internal static void SetStay(Tameable tame)
@@ -99,9 +99,9 @@ namespace Pelsavex.SteadySail
             }
             if (tame.m_character != null)
                 TargetById.Remove(tame.m_character.GetInstanceID());
-            var nv = tame.m_nview;
-            if (nv != null && nv.IsValid() && nv.GetZDO() != null)
-                nv.GetZDO().Set(ZDOVars.s_follow, "");
+            var nview = tame.m_nview;
+            if (nview != null && nview.IsValid() && nview.GetZDO() != null)
+                nview.GetZDO().Set(ZDOVars.s_follow, "");
         }
 
         internal static bool Toggle(Tameable tame, Humanoid user, bool message)
@@ -144,12 +144,12 @@ namespace Pelsavex.SteadySail
         private static GameObject RestoreFromZdo(Tameable tame)
         {
             if (tame == null || tame.m_character == null || tame.m_nview == null || !tame.m_nview.IsValid()) return null;
-            string owner = tame.m_nview.GetZDO().GetString(ZDOVars.s_follow, "");
-            if (string.IsNullOrEmpty(owner)) return null;
+            string playerName = tame.m_nview.GetZDO().GetString(ZDOVars.s_follow, "");
+            if (string.IsNullOrEmpty(playerName)) return null;
             // Only players already loaded can match. If none does, the result is null, and the
             // next call tries again.
             foreach (var p in Player.GetAllPlayers())
-                if (p != null && p.GetPlayerName() == owner)
+                if (p != null && p.GetPlayerName() == playerName)
                 {
                     TargetById[tame.m_character.GetInstanceID()] = p.gameObject;
                     return p.gameObject;
