@@ -31,11 +31,11 @@ internal static class TameDeck
         // Docked for a transfer: stay aboard.
         if (TameShipXfer.IsDocked(ch)) return true;
 
-        GameObject tgt = TameFollow.GetTarget(ai);
+        GameObject target = TameFollow.GetTarget(ai);
         // No follow target means the tame is idling aboard, so it is kept.
-        if (tgt == null) return true;
+        if (target == null) return true;
 
-        Character c = tgt.GetComponent<Character>();
+        Character c = target.GetComponent<Character>();
         // A target without a Character component, or one off the ship, releases the tame so it can
         // follow ashore.
         return c != null && OnShip(c);                  // following someone off the ship: let it go
@@ -46,10 +46,10 @@ internal static class TameDeck
         if (!ShouldKeepOnDeck(ai)) return false;
 
         // Following someone on a ship while aboard itself: let it walk with them.
-        GameObject tgt = TameFollow.GetTarget(ai);
-        if (tgt != null)
+        GameObject target = TameFollow.GetTarget(ai);
+        if (target != null)
         {
-            Character c = tgt.GetComponent<Character>();
+            Character c = target.GetComponent<Character>();
             // A docked tame passes ShouldKeepOnDeck whatever its target, so this rechecks that
             // both are aboard before letting it move.
             if (c != null && OnShip(c) && OnShip(ai.m_character)) return false;

@@ -581,14 +581,14 @@ namespace Pelsavex.SteadySail
                     return;
                 }
                 Player user = FindPlayer(entry.User);
-                MonsterAI ma = ai as MonsterAI;
-                if (user != null && ma != null && TameDeck.OnShip(user))
+                MonsterAI monster = ai as MonsterAI;
+                if (user != null && monster != null && TameDeck.OnShip(user))
                 {
-                    GameObject follow = ma.GetFollowTarget();
+                    GameObject follow = monster.GetFollowTarget();
                     if (follow == null || follow != user.gameObject)
                     {
-                        ma.ResetPatrolPoint();
-                        ma.SetFollowTarget(user.gameObject);
+                        monster.ResetPatrolPoint();
+                        monster.SetFollowTarget(user.gameObject);
                     }
                 }
             }
