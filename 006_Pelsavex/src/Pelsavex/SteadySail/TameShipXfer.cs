@@ -59,10 +59,10 @@ namespace Pelsavex.SteadySail
         /// </summary>
         private static readonly HashSet<int> PendingBoardPets = new HashSet<int>();
         /// <summary>
-        /// Reusable scratch list shared by ReleaseAshore and TransferFollowers. It is refilled
+        /// Reusable scratch list shared by ReleaseAshore and TransferMarked. It is refilled
         /// before each use, so its contents only hold right after filling.
         /// </summary>
-        private static readonly List<Tameable> Followers = new List<Tameable>(8);
+        private static readonly List<Tameable> MarkedPets = new List<Tameable>(8);
         /// <summary>
         /// Effect prefab names tried in order by Sparkle. Only the first one the scene can resolve
         /// is spawned.
@@ -622,7 +622,7 @@ namespace Pelsavex.SteadySail
             {
                 Ship boarded = PendingBoard;
                 PendingBoard = null;
-                TransferFollowers(player, boarded, ShipXferMode.Board);
+                TransferMarked(player, boarded, ShipXferMode.Board);
                 // All boarding marks are cleared after the pass, including pets that were out of
                 // range and got no request.
                 PendingBoardPets.Clear();
@@ -725,7 +725,7 @@ namespace Pelsavex.SteadySail
         private static void ReleaseAshore(Player player, Ship ship)
         {
             if (PendingAshore.Count == 0) return;
-            Followers.Clear();
+            MarkedPets.Clear();
             List<Character> all = Character.GetAllCharacters();
             for (int i = 0; i < all.Count; i++)
             {
@@ -733,11 +733,11 @@ namespace Pelsavex.SteadySail
                 if (c == null || !PendingAshore.Contains(c.GetInstanceID())) continue;
                 Tameable tame = c.GetComponent<Tameable>();
                 if (tame != null)
-                    Followers.Add(tame);
+                    MarkedPets.Add(tame);
             }
-            for (int i = 0; i < Followers.Count; i++)
+            for (int i = 0; i < MarkedPets.Count; i++)
             {
-                Tameable tame = Followers[i];
+                Tameable tame = MarkedPets[i];
                 Request(tame, player, ShipXferMode.Disembark);
                 MessageLocal(player, tame, ShipXferMode.Disembark);
             }
@@ -745,16 +745,16 @@ namespace Pelsavex.SteadySail
         }
 
         /// <summary>
-        /// Requests the given move for each pet CollectFollowers accepts and announces each one to
+        /// Requests the given move for each pet CollectMarked accepts and announces each one to
         /// the player.
         /// </summary>
-        private static void TransferFollowers(Player player, Ship ship, ShipXferMode mode)
+        private static void TransferMarked(Player player, Ship ship, ShipXferMode mode)
         {
-            CollectFollowers(player, ship, mode, Followers);
-            if (Followers.Count == 0) return;
-            for (int i = 0; i < Followers.Count; i++)
+            CollectMarked(player, ship, mode, MarkedPets);
+            if (MarkedPets.Count == 0) return;
+            for (int i = 0; i < MarkedPets.Count; i++)
             {
-                Tameable tame = Followers[i];
+                Tameable tame = MarkedPets[i];
                 if (tame == null) continue;
                 Request(tame, player, mode);
                 MessageLocal(player, tame, mode);
@@ -766,7 +766,7 @@ namespace Pelsavex.SteadySail
         /// takes pets aboard and in the ashore set. Otherwise it takes pets off a ship, in the
         /// board set and within transfer range. The list is cleared first.
         /// </summary>
-        private static void CollectFollowers(Player player, Ship ship, ShipXferMode mode, List<Tameable> into)
+        private static void CollectMarked(Player player, Ship ship, ShipXferMode mode, List<Tameable> into)
         {
             into.Clear();
             List<Character> all = Character.GetAllCharacters();
