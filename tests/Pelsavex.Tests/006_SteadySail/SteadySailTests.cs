@@ -227,7 +227,7 @@ namespace Pelsavex.Tests.SteadySail
             Plugin.StayNearby.Value = false;
             Ship ship = MakeShip();
             Tameable wolf = MakeTame("Wolf", typeof(MonsterAI), At + new Vector3(0f, 0.5f, 0f));
-            var ai = (MonsterAI)wolf.m_monsterAI;
+            var ai = wolf.m_monsterAI;
             try
             {
                 ai.m_moveDir = Vector3.forward;
@@ -256,7 +256,7 @@ namespace Pelsavex.Tests.SteadySail
         public void StayNearby_KeepsWanderAndMovesWithinRange_DropsFarHunts()
         {
             Tameable wolf = MakeTame("Wolf", typeof(MonsterAI), At);
-            var ai = (MonsterAI)wolf.m_monsterAI;
+            var ai = wolf.m_monsterAI;
             ai.SetPatrolPoint(At);
             ai.RandomMovement(0.02f, At + new Vector3(50f, 0f, 0f), false);
             Assert.InRange(Vector3.Distance(new Vector3(ai.m_randomMoveTarget.x, 0f, ai.m_randomMoveTarget.z), At), 0.4f, 3.5f);
